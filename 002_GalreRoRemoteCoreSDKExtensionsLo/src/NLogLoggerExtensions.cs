@@ -1,0 +1,14 @@
+namespace GalreRo.RemoteCoreSDK.Extensions.Loggers.NLog
+{
+    public static class NLogLoggerExtensions
+    {
+        /// <summary>
+        /// Replaces the component's logger with a new NLogLogger; each call makes a fresh instance.
+        /// </summary>
+        public static void UseNLog(this ILoggable loggable, LogLevel level = LogLevel.DEBUG, string prefix = null)
+        {
+            var nlog = new NLogLogger(level, prefix);
+            loggable.SetLogger(nlog);
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace GalreRo.RemoteCoreSDK.Viewer.Data
+{
+    enum StopReason
+    {
+        /// <summary>
+        /// Internal reason passed when a session stops.
+        /// </summary>
+        Error,
+        AuthError,
+        StopByUser
+    };
+}

@@ -11,7 +11,7 @@ namespace GalreRo.RemoteCoreSDK.Extensions.Loggers.NLog
         private LogLevel _level;
         private readonly string _prefix;
 
-        public NLogLogger(LogLevel level = LogLevel.DEBUG, string prefix = null)
+        public NLogLogger(LogLevel level = LogLevel.Debug, string prefix = null)
         {
             _level = level;
             _prefix = prefix;

@@ -5,7 +5,7 @@ namespace GalreRo.RemoteCoreSDK.Extensions.Loggers.NLog
         /// <summary>
         /// Replaces the component's logger with a new NLogLogger; each call makes a fresh instance.
         /// </summary>
-        public static void UseNLog(this ILoggable loggable, LogLevel level = LogLevel.DEBUG, string prefix = null)
+        public static void UseNLog(this ILoggable loggable, LogLevel level = LogLevel.Debug, string prefix = null)
         {
             var nlog = new NLogLogger(level, prefix);
             loggable.SetLogger(nlog);

@@ -191,13 +191,13 @@ namespace GalreRo.RemoteCoreSDK.Viewer
         }
 
         /// <summary>
-        /// The consumer's callback has to call Start on the core; a core still Idle afterwards
+        /// The consumer's callback has to call Start on the core; a core still New afterwards
         /// means it never did.
         /// </summary>
         private async Task StartCore(IViewerCore core)
         {
             await _consumer.StartCore(core).ConfigureAwait(false);
-            if (core.State == ViewerState.Idle)
+            if (core.State == ViewerState.New)
                 throw new InvalidOperationException("No core Start method was invoked in the starter callback");
         }
 

@@ -211,6 +211,11 @@ namespace GalreRo.RemoteCoreSDK.Viewer
                 result.Add((uint)JpegQuality);
             }
 
+            if (DesktopConfigurationEnabled)
+            {
+                result.Add((uint)PseudoEncodingTypes.DesktopConfiguration);
+            }
+
             // Auto sends no compression pseudo-encoding and leaves the choice to the server.
             if (CustomCompression != CompressionCode.Auto)
             {

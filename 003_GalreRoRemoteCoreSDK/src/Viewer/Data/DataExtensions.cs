@@ -1,9 +1,5 @@
 using System;
 using GalreRo.RemoteCoreSDK.Constants;
-using GalreRo.RemoteCoreSDK.Commands;
-using GalreRo.RemoteCoreSDK.CommunicationDevices;
-using GalreRo.RemoteCoreSDK.Crypt;
-using GalreRo.RemoteCoreSDK.Data;
 namespace GalreRo.RemoteCoreSDK.Viewer.Data {
   /// <summary>
   /// Extensions for all enums of used data structure 

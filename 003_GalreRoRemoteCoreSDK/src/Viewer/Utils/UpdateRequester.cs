@@ -125,9 +125,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Utils
                 _captureFlag = false;
                 _renderer.Capture();
             }
-            // With a positive interval, the timer is started after one has been set up; a zero
-            // interval skips the timer entirely.
-            if (_updateInterval == 0)
+            // With a positive interval, the timer is started after one has been set up; zero or
+            // less skips the timer entirely.
+            if (_updateInterval <= 0)
             {
                 await SendSequentialRequest();
             }

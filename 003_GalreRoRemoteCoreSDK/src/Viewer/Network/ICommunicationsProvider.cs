@@ -1,0 +1,8 @@
+namespace GalreRo.RemoteCoreSDK.Viewer.Network
+{
+    internal interface ICommunicationsProvider
+    {
+        IViewerCoreBinaryReader Reader { get; }
+        IViewerCoreBinaryWriter Writer { get; }
+    }
+}

@@ -93,7 +93,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
                 consumer.Settings.PredefinedPassword = "secret";
                 var manager = new CoreManager(consumer, new LoggersConnector());
                 await manager.Start();
-                Wait.Until(() => manager.State == ViewerState.Connected);
+                Wait.Until(() => manager.IsConnected);
                 Assert.Equal($"RFB 003.00{version[2]}", manager.Core.GetProtocolString());
                 server.WaitLine(l => l == "VncAuth ok");
                 manager.Stop();

@@ -2,7 +2,7 @@
 // synthetic desktop, for the protocol parts a Debian VNC server does not offer. It listens on
 // 127.0.0.1 and prints one line to stdout for each client message it receives.
 //   RfbServer PORT [--password PW] [--version 3.3|3.7|3.8] [--size WxH] [--name NAME]
-//                  [--cut-text TEXT] [--bell]
+//                  [--cut-text TEXT] [--bell] [--screens N]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +24,7 @@ namespace RfbServer
         public string Name = "RfbServer stand-in";
         public string CutText;
         public bool Bell;
+        public int Screens;
 
         public static Options Parse(string[] args)
         {
@@ -42,6 +43,7 @@ namespace RfbServer
                     case "--name": o.Name = args[++i]; break;
                     case "--cut-text": o.CutText = args[++i]; break;
                     case "--bell": o.Bell = true; break;
+                    case "--screens": o.Screens = int.Parse(args[++i]); break;
                     default: throw new ArgumentException("Unknown option " + args[i]);
                 }
             }
@@ -188,6 +190,7 @@ namespace RfbServer
         private PixelFormat _format = new PixelFormat();
         private Rectangle? _dirty;
         private bool _updateWanted;
+        private bool _sendCursor, _sendScreens;
 
         public Session(Stream stream, Options options)
         {
@@ -282,6 +285,8 @@ namespace RfbServer
                     var count = _wire.U16();
                     var encodings = Enumerable.Range(0, count).Select(_ => ((int)_wire.U32()).ToString()).ToList();
                     Program.Print("SetEncodings " + string.Join(",", encodings));
+                    _sendCursor = encodings.Contains("-239");
+                    _sendScreens = _options.Screens > 0 && encodings.Contains("-222");
                     break;
                 case 3:
                     var incremental = _wire.U8() != 0;
@@ -346,7 +351,43 @@ namespace RfbServer
             for (var row = 0; row < r.Height; row++)
                 for (var col = 0; col < r.Width; col++)
                     _format.Encode(_desktop[(r.Y + row) * _options.Width + r.X + col], data, (row * r.Width + col) * bytes);
-            _wire.U8(0).U8(0).U16(1).U16(r.X).U16(r.Y).U16(r.Width).U16(r.Height).U32(0).Put(data).Flush();
+            _wire.U8(0).U8(0).U16(1 + (_sendCursor ? 1 : 0) + (_sendScreens ? 1 : 0));
+            if (_sendScreens)
+                SendScreens();
+            if (_sendCursor)
+                SendCursor(bytes);
+            _sendCursor = _sendScreens = false;
+            _wire.U16(r.X).U16(r.Y).U16(r.Width).U16(r.Height).U32(0).Put(data).Flush();
+        }
+
+        /// <summary>
+        /// DesktopConfiguration: the desktop split into N screens side by side.
+        /// </summary>
+        private void SendScreens()
+        {
+            _wire.U16(0).U16(0).U16(_options.Width).U16(_options.Height).U32(0xFFFFFF22).U8(_options.Screens).Put(0, 0, 0);
+            var width = _options.Width / _options.Screens;
+            for (var i = 0; i < _options.Screens; i++)
+                _wire.U32((uint)i + 1).U16(i * width).U16(0).U16(width).U16(_options.Height).U32(0);
+            Program.Print($"Sent DesktopConfiguration of {_options.Screens} screens");
+        }
+
+        /// <summary>
+        /// A rich cursor: an 8x8 black arrow with a white edge, hot spot at its tip.
+        /// </summary>
+        private void SendCursor(int bytes)
+        {
+            var pixels = new byte[64 * bytes];
+            var mask = new byte[8];
+            for (var y = 0; y < 8; y++)
+            {
+                for (var x = 0; x <= y && x < 8 - y / 2; x++)
+                {
+                    mask[y] |= (byte)(0x80 >> x);
+                    _format.Encode(x == 0 || x == y ? 0xFFFFFF : 0x000000, pixels, (y * 8 + x) * bytes);
+                }
+            }
+            _wire.U16(0).U16(0).U16(8).U16(8).U32(0xFFFFFF11).Put(pixels).Put(mask);
         }
     }
 

@@ -159,6 +159,29 @@ namespace GalreRo.RemoteCoreSDK.Tests
             return data;
         }
 
+        /// <summary>
+        /// The next client message whose type byte is type; others are read and dropped.
+        /// </summary>
+        public byte[] ReadMessage(int type)
+        {
+            while (true)
+            {
+                var head = Read(1);
+                byte[] body;
+                switch (head[0])
+                {
+                    case 0: body = Read(19); break;
+                    case 2: var count = Read(3); body = count.Concat(Read((count[1] << 8 | count[2]) * 4)).ToArray(); break;
+                    case 3: body = Read(9); break;
+                    case 4: body = Read(7); break;
+                    case 5: body = Read(5); break;
+                    case 6: var length = Read(7); body = length.Concat(Read(length[3] << 24 | length[4] << 16 | length[5] << 8 | length[6])).ToArray(); break;
+                    default: throw new InvalidOperationException("Unknown client message " + head[0]);
+                }
+                if (head[0] == type) return head.Concat(body).ToArray();
+            }
+        }
+
         public void Write(params byte[] data) => _stream.Write(data, 0, data.Length);
 
         /// <summary>

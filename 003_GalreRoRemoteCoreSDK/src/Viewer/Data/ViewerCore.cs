@@ -160,7 +160,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
             set
             {
                 var (updateEncodings, requestFullUpdate) = Settings.SetCursorMode(value);
-                _renderer.SetIgnoreCursorUpdates(value == CursorTrackingMode.DontShow);
+                _renderer.SetIgnoreCursorUpdates(value != CursorTrackingMode.TrackLocally);
                 if (updateEncodings)
                     SendEncodings();
                 if (requestFullUpdate == true)

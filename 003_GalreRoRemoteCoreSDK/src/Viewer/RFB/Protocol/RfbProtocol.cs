@@ -50,6 +50,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
             {
                 new RawDecoder(renderer, _reader, loggers),
                 new CopyRectDecoder(renderer, _reader, loggers),
+                new RreDecoder(renderer, _reader, loggers),
+                new HextileDecoder(renderer, _reader, loggers),
+                new ZrleDecoder(renderer, _reader, loggers),
                 new ZlibDecoder(renderer, _reader, loggers),
                 new TightDecoder(renderer, _reader, loggers),
                 new CursorDecoder(renderer, _reader, loggers),
@@ -359,6 +362,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
         {
             await _reader.ReadByteAsync().ConfigureAwait(false);
             int count = await _reader.ReadUInt16Async().ConfigureAwait(false);
+            _renderer.BeginUpdate();
             for (var i = 0; i < count; i++)
             {
                 var rect = new FramebufferUpdateRect(
@@ -386,6 +390,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
                 }
             }
 
+            _renderer.EndUpdate();
             BppType? pending;
             lock (_formatLock)
             {

@@ -2,7 +2,8 @@
 // synthetic desktop, for the protocol parts a Debian VNC server does not offer. It listens on
 // 127.0.0.1 and prints one line to stdout for each client message it receives.
 //   RfbServer PORT [--password PW] [--version 3.3|3.7|3.8] [--size WxH] [--name NAME]
-//                  [--cut-text TEXT] [--bell] [--screens N]
+//                  [--cut-text TEXT] [--bell] [--screens N] [--srp] [--dispatcher-id N]
+// From version 3.7 on it offers the Tight security type (16) beside None or VNC authentication.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,6 +13,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using SecureRemotePassword;
 
 namespace RfbServer
 {
@@ -25,6 +27,8 @@ namespace RfbServer
         public string CutText;
         public bool Bell;
         public int Screens;
+        public bool Srp;
+        public string DispatcherId;
 
         public static Options Parse(string[] args)
         {
@@ -44,6 +48,8 @@ namespace RfbServer
                     case "--cut-text": o.CutText = args[++i]; break;
                     case "--bell": o.Bell = true; break;
                     case "--screens": o.Screens = int.Parse(args[++i]); break;
+                    case "--srp": o.Srp = true; break;
+                    case "--dispatcher-id": o.DispatcherId = args[++i]; break;
                     default: throw new ArgumentException("Unknown option " + args[i]);
                 }
             }
@@ -191,6 +197,7 @@ namespace RfbServer
         private Rectangle? _dirty;
         private bool _updateWanted;
         private bool _sendCursor, _sendScreens;
+        private bool _tight;
 
         public Session(Stream stream, Options options)
         {
@@ -218,6 +225,14 @@ namespace RfbServer
 
         private void Handshake()
         {
+            if (_options.DispatcherId != null)
+            {
+                _wire.Put(Encoding.ASCII.GetBytes("RFB 000.000\n")).Flush();
+                var answer = Encoding.ASCII.GetString(_wire.Read(250)).TrimEnd('\0');
+                Program.Print("Dispatcher " + answer);
+                if (answer != "ID:" + _options.DispatcherId)
+                    throw new IOException("Unknown host id");
+            }
             _wire.Put(Encoding.ASCII.GetBytes($"RFB 003.00{_options.Minor}\n")).Flush();
             var version = Encoding.ASCII.GetString(_wire.Read(12));
             Program.Print("ProtocolVersion " + version.TrimEnd('\n'));
@@ -229,12 +244,14 @@ namespace RfbServer
             }
             else
             {
-                _wire.U8(1).U8(type).Flush();
+                _wire.U8(2).U8(16).U8(type).Flush();
                 type = _wire.U8();
                 Program.Print("SecurityType " + type);
             }
-            var ok = type != 2 || VncAuthenticate();
-            if (type == 2 || minor >= 8)
+            if (type == 16)
+                type = NegotiateTight();
+            var ok = type == 1 || (type == 2 ? VncAuthenticate() : SrpAuthenticate());
+            if (type != 1 || minor >= 8)
             {
                 _wire.U32(ok ? 0u : 1u);
                 if (!ok && minor >= 8)
@@ -244,7 +261,62 @@ namespace RfbServer
             if (!ok)
                 throw new IOException("Authentication failed");
             Program.Print("ClientInit shared=" + _wire.U8());
-            _wire.U16(_options.Width).U16(_options.Height).Put(_format.ToBytes()).Str(_options.Name).Flush();
+            _wire.U16(_options.Width).U16(_options.Height).Put(_format.ToBytes()).Str(_options.Name);
+            if (_tight)
+                _wire.U16(0).U16(0).U16(0).U16(0);
+            _wire.Flush();
+        }
+
+        /// <summary>
+        /// Tight security: one tunnel (none), then the auth capabilities this server has; returns
+        /// the auth the client chose.
+        /// </summary>
+        private int NegotiateTight()
+        {
+            _tight = true;
+            _wire.U32(1);
+            Capability(0, "TGHT", "NOTUNNEL").Flush();
+            Program.Print("Tunnel " + _wire.U32());
+            var auths = new List<int>();
+            if (_options.Password != null)
+                auths.Add(2);
+            if (_options.Srp)
+                auths.Add(132);
+            _wire.U32((uint)auths.Count);
+            foreach (var auth in auths)
+                Capability((uint)auth, auth == 2 ? "STDV" : "TGHT", auth == 2 ? "VNCAUTH_" : "SRPAUTC_");
+            _wire.Flush();
+            if (auths.Count == 0)
+                return 1;
+            var choice = (int)_wire.U32();
+            Program.Print("TightAuth " + choice);
+            if (!auths.Contains(choice))
+                throw new IOException("Unknown auth capability");
+            return choice;
+        }
+
+        private Wire Capability(uint code, string vendor, string name) =>
+            _wire.U32(code).Put(Encoding.ASCII.GetBytes(vendor)).Put(Encoding.ASCII.GetBytes(name));
+
+        /// <summary>
+        /// SRP-6a with an empty user name and this server's password.
+        /// </summary>
+        private bool SrpAuthenticate()
+        {
+            var srp = new SrpClient();
+            var saltBytes = new byte[32];
+            using (var random = RandomNumberGenerator.Create())
+                random.GetBytes(saltBytes);
+            var salt = string.Concat(saltBytes.Select(b => b.ToString("x2")));
+            var privateKey = srp.DerivePrivateKey(salt, "", _options.Password ?? "");
+            var ephemeral = srp.GenerateServerEphemeral(privateKey);
+            _wire.Str(salt).Str(ephemeral.Public).Flush();
+            var clientPublic = _wire.Str();
+            var clientProof = _wire.Str();
+            var session = srp.DeriveServerSession(ephemeral, clientPublic, salt, "", privateKey, clientProof);
+            Program.Print("SrpAuth " + (session != null ? "ok" : "failed"));
+            _wire.Str(session != null ? srp.ServerProof(clientPublic, session) : "").Flush();
+            return session != null;
         }
 
         private bool VncAuthenticate()

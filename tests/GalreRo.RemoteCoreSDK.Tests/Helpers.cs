@@ -48,8 +48,14 @@ namespace GalreRo.RemoteCoreSDK.Tests
             return Password;
         }
 
-        public TightSecurityTypes? RequestTightAuthCapability(List<TightSecurityTypes> supportedCapabilities) => supportedCapabilities.FirstOrDefault();
-        public uint? RequestDispatcherId(bool isPredefined) => null;
+        public Func<List<TightSecurityTypes>, TightSecurityTypes?> ChooseTightAuth = offered => offered.First();
+        public uint? DispatcherId;
+        public TightSecurityTypes? RequestTightAuthCapability(List<TightSecurityTypes> supportedCapabilities) => ChooseTightAuth(supportedCapabilities);
+        public uint? RequestDispatcherId(bool isPredefined)
+        {
+            Events.Add($"DispatcherIdRequested predefined={isPredefined}");
+            return DispatcherId;
+        }
         public void OnCoreChanged(IViewerCore newCore, IViewerCore oldCore) => Events.Add("CoreChanged");
         public void OnAuthError(IViewerCore core, string msg, AuthErrorType type) => Events.Add($"AuthError {type}");
         public void OnError(IViewerCore core, string reason) => Events.Add($"Error {reason}");
@@ -127,7 +133,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
         /// Starts core on a stream connected to this server and runs the handshake with the given
         /// size; returns once the core sent its SetPixelFormat and SetEncodings.
         /// </summary>
-        public void Connect(IViewerCore core, int width, int height)
+        public void Connect(IViewerCore core, int width, int height, byte[] tightLists = null)
         {
             var client = new TcpClient();
             client.Connect(IPAddress.Loopback, ((IPEndPoint)_listener.LocalEndpoint).Port);
@@ -136,11 +142,21 @@ namespace GalreRo.RemoteCoreSDK.Tests
             core.Start(client.GetStream(), true);
             Write(Encoding.ASCII.GetBytes("RFB 003.008\n"));
             Read(12);
-            Write(1, 1);
-            Read(1);
+            if (tightLists == null)
+            {
+                Write(1, 1);
+                Read(1);
+            }
+            else
+            {
+                // The Tight type with no tunnels and no authentication.
+                Write(1, 16);
+                Read(1);
+                Write(0, 0, 0, 0, 0, 0, 0, 0);
+            }
             Write(0, 0, 0, 0);
             Read(1);
-            Write(U16(width).Concat(U16(height)).Concat(new byte[] { 32, 24, 0, 1, 0, 255, 0, 255, 0, 255, 16, 8, 0, 0, 0, 0 }).Concat(U32(4)).Concat(Encoding.ASCII.GetBytes("test")).ToArray());
+            Write(U16(width).Concat(U16(height)).Concat(new byte[] { 32, 24, 0, 1, 0, 255, 0, 255, 0, 255, 16, 8, 0, 0, 0, 0 }).Concat(U32(4)).Concat(Encoding.ASCII.GetBytes("test")).Concat(tightLists ?? new byte[0]).ToArray());
             Read(20);
             var encodings = Read(4);
             Read((encodings[2] << 8 | encodings[3]) * 4);

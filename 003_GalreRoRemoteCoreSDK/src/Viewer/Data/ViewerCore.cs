@@ -298,6 +298,29 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
             return password;
         }
 
+        /// <summary>
+        /// The dispatcher host id: the consumer's answer, else the one set on the core or in the
+        /// settings. None stops the session.
+        /// </summary>
+        internal uint AskDispatcherHostId()
+        {
+            var args = new RequestDispatcherDataEventArgs(Settings.PredefinedDispatcherId.HasValue);
+            DispatcherHostId = EventsProvider.OnRequestDispatcherData(this, args)
+                ? args.HostId
+                : DispatcherHostId ?? Settings.PredefinedDispatcherId;
+            return DispatcherHostId ?? throw new ViewerCoreException(Messages.SessionInitializationFailed);
+        }
+
+        /// <summary>
+        /// The consumer picks one of the Tight auth capabilities; with nobody asked, the first.
+        /// </summary>
+        internal TightSecurityTypes? AskTightAuthCapability(List<TightSecurityTypes> supported)
+        {
+            SetState(ViewerState.TightAuthCapabilityRequired);
+            var args = new RequestTightAuthCapabilityEventArgs(supported);
+            return EventsProvider.OnRequestTightAuthCapability(this, args) ? args.SelectedCapability : supported[0];
+        }
+
         private string RequestPassword(bool predefined)
         {
             var args = new RequestPasswordEventArgs(predefined);

@@ -13,7 +13,9 @@ using GalreRo.RemoteCoreSDK.Viewer.Drawing;
 using GalreRo.RemoteCoreSDK.Viewer.Exceptions;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using GalreRo.RemoteCoreSDK.Viewer.Network;
+using GalreRo.RemoteCoreSDK.Viewer.Extensions;
 using GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings;
+using SecureRemotePassword;
 
 namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
 {
@@ -23,6 +25,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
     /// </summary>
     internal class RfbProtocol : IProtocol
     {
+        private const byte ExtensionMessage = 0xFC;
+        private const string DispatcherGreeting = "RFB 000.000\n";
+        private const int DispatcherAnswerLength = 250;
         private static readonly Regex VersionPattern = new Regex(@"^RFB (\d{3})\.(\d{3})\n$");
 
         private readonly ViewerCore _core;
@@ -30,11 +35,14 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
         private readonly IViewerCoreBinaryWriter _writer;
         private readonly FrameBufferRenderer _renderer;
         private readonly ISdkLogger _logger;
+        private readonly LoggersConnector _loggers;
         private readonly Dictionary<uint, DecoderBase> _decoders;
         private readonly object _formatLock = new object();
         private bool _requestOutstanding;
         private BppType? _pendingFormat;
         private int _minorVersion;
+        private bool _tight;
+        private readonly CapabilitiesManager _capabilities;
 
         public event Func<Task> UpdateProceeded;
         public event Func<Task> PixelFormatUpdated;
@@ -45,7 +53,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
             _reader = communications.Reader;
             _writer = communications.Writer;
             _renderer = renderer;
+            _loggers = loggers;
             _logger = loggers.CreateLocalLogger(nameof(RfbProtocol));
+            _capabilities = new CapabilitiesManager(loggers);
             _decoders = new DecoderBase[]
             {
                 new RawDecoder(renderer, _reader, loggers),
@@ -81,6 +91,17 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
             DesktopName = await _reader.ReadStringAsync(checked((int)nameLength), Encoding.UTF8).ConfigureAwait(false);
             _logger.Info($"Desktop '{DesktopName}' {width}x{height}, {Format.BitsPerPixel} bpp");
             _renderer.SetFrameBufferSize(new Size(width, height));
+
+            foreach (var extension in _core.RegisteredExtensions)
+                extension.RegisterCapabilities(_capabilities);
+            if (_tight)
+                await _capabilities.ReadServerLists(_reader).ConfigureAwait(false);
+            foreach (var extension in _core.RegisteredExtensions)
+            {
+                extension.CheckStatus(_capabilities);
+                (extension as IExtensionsContextObserver)?.UpdateContext(
+                    new Dictionary<string, string> { [ExtensionsContext.RemoteNameProperty] = DesktopName });
+            }
         }
 
         /// <summary>
@@ -103,6 +124,14 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
         private async Task NegotiateVersion()
         {
             var serverVersion = await _reader.ReadStringAsync(MessagesLength.ProtocolVersion).ConfigureAwait(false);
+            if (serverVersion == DispatcherGreeting)
+            {
+                var id = Encoding.ASCII.GetBytes($"ID:{_core.AskDispatcherHostId()}");
+                var answer = new byte[DispatcherAnswerLength];
+                Array.Copy(id, answer, Math.Min(id.Length, answer.Length));
+                await _writer.WriteMessage(m => m.AddBlock(answer, 0, answer.Length)).ConfigureAwait(false);
+                serverVersion = await _reader.ReadStringAsync(MessagesLength.ProtocolVersion).ConfigureAwait(false);
+            }
             var version = ChooseVersion(serverVersion);
             _minorVersion = int.Parse(version.Substring(8, 3));
             ProtocolString = version.TrimEnd('\n');
@@ -117,7 +146,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
                 type = (int)await _reader.ReadUInt32Async().ConfigureAwait(false);
                 if (type == SecurityTypes.Invalid)
                     throw new ViewerCoreException(await ReadReason().ConfigureAwait(false));
-                if (type != SecurityTypes.None && type != SecurityTypes.VNCAuthentication)
+                if (!IsSupported(type))
                     throw new AuthenticationUnknownException(Messages.UnsupportedAuthType);
             }
             else
@@ -131,15 +160,83 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
             }
 
             _logger.Debug($"Security type: {type}");
+            if (type == SecurityTypes.Tight)
+            {
+                _tight = true;
+                type = await NegotiateTight().ConfigureAwait(false);
+            }
             if (type == SecurityTypes.VNCAuthentication)
             {
                 await VncAuthenticate().ConfigureAwait(false);
+            }
+            else if (type == (int)TightSecurityTypes.SRPAuthentication)
+            {
+                await SrpAuthenticate().ConfigureAwait(false);
             }
             else if (_minorVersion < 8)
             {
                 return;
             }
             await ReadSecurityResult().ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// The Tight security type: a tunnel (only NOTUNNEL is taken), then an auth capability;
+        /// returns the auth to run, None when the server lists none.
+        /// </summary>
+        private async Task<int> NegotiateTight()
+        {
+            var tunnels = new CapabilityContainer(_loggers);
+            CapabilityContainer.InitKnownTunnelCaps(tunnels);
+            var count = (int)await _reader.ReadUInt32Async().ConfigureAwait(false);
+            if (count > 0)
+            {
+                await tunnels.ReadFromReader(_reader, count).ConfigureAwait(false);
+                if (!tunnels.IsEnabled((uint)TunnelingTypes.None))
+                    throw new AuthenticationUnknownException(Messages.UnsupportedAuthType);
+                await _writer.WriteMessage(m => m.AddValue((uint)TunnelingTypes.None)).ConfigureAwait(false);
+            }
+
+            var auths = new CapabilityContainer(_loggers);
+            CapabilityContainer.InitKnownAuthCaps(auths);
+            count = (int)await _reader.ReadUInt32Async().ConfigureAwait(false);
+            if (count == 0)
+                return SecurityTypes.None;
+            await auths.ReadFromReader(_reader, count).ConfigureAwait(false);
+            var usable = ((TightSecurityTypes[])Enum.GetValues(typeof(TightSecurityTypes)))
+                .Where(t => auths.IsEnabled((uint)t)).ToList();
+            var choice = usable.Count == 1 ? usable[0] : usable.Count > 1 ? _core.AskTightAuthCapability(usable) : null;
+            if (choice == null || !usable.Contains(choice.Value))
+                throw new AuthenticationUnknownException(Messages.UnsupportedAuthType);
+            await _writer.WriteMessage(m => m.AddValue((uint)choice.Value)).ConfigureAwait(false);
+            return (int)choice.Value;
+        }
+
+        /// <summary>
+        /// SRP-6a with an empty user name: salt and B in, A and the client's proof out, then the
+        /// server's proof is checked.
+        /// </summary>
+        private async Task SrpAuthenticate()
+        {
+            var parameters = new SrpParameters();
+            var salt = await _reader.ReadUTF8Async().ConfigureAwait(false);
+            var serverPublic = await _reader.ReadUTF8Async().ConfigureAwait(false);
+            if (!parameters.IsValidSalt(salt) || !SrpUtility.IsValidInteger(serverPublic, parameters.PaddedLength))
+                throw new AuthenticationException();
+            var client = new SrpClient(parameters);
+            var ephemeral = client.GenerateEphemeral();
+            var privateKey = client.DerivePrivateKey(salt, string.Empty, _core.AskPassword());
+            var session = client.DeriveSession(ephemeral.Secret, serverPublic, salt, string.Empty, privateKey);
+            await _writer.WriteMessage(m => m.AddUtf8String(ephemeral.Public).AddUtf8String(session.Proof)).ConfigureAwait(false);
+            var serverProof = await _reader.ReadUTF8Async().ConfigureAwait(false);
+            try
+            {
+                client.VerifySession(ephemeral.Public, session, serverProof);
+            }
+            catch (System.Security.SecurityException)
+            {
+                throw new AuthenticationException();
+            }
         }
 
         /// <summary>
@@ -157,7 +254,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
             throw new AuthenticationUnknownException(Messages.UnsupportedAuthType);
         }
 
-        private static bool IsSupported(int type) => type == SecurityTypes.None || type == SecurityTypes.VNCAuthentication;
+        private static bool IsSupported(int type) => type == SecurityTypes.None || type == SecurityTypes.VNCAuthentication || type == SecurityTypes.Tight;
 
         private async Task VncAuthenticate()
         {
@@ -352,6 +449,12 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
                     var length = await _reader.ReadUInt32Async().ConfigureAwait(false);
                     var text = await _reader.ReadStringAsync(checked((int)length), _core.Settings.ClipboardEncoding).ConfigureAwait(false);
                     _core.EventsProvider.OnCutText(_core, new CutTextEventArgs(text));
+                    break;
+                case ExtensionMessage:
+                    var code = (uint)type << 24 | (uint)await _reader.ReadByteAsync().ConfigureAwait(false) << 16
+                               | await _reader.ReadUInt16Async().ConfigureAwait(false);
+                    var handler = _capabilities.GetHandler(code) ?? throw new ViewerCoreException($"{Messages.BadMsgID}: {code:X}");
+                    await handler.HandleMessage(code, _reader).ConfigureAwait(false);
                     break;
                 default:
                     throw new ViewerCoreException($"{Messages.BadMsgID}: {type}");

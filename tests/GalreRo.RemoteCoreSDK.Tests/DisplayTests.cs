@@ -142,7 +142,8 @@ namespace GalreRo.RemoteCoreSDK.Tests
 
                 server.WriteUpdate(0, 0, 0, 0, 0xFFFFFF18, new byte[0]);
                 consumer.WaitEvent(e => e == "CursorMoved 0,0");
-                Assert.Equal(Color.FromArgb(255, 255, 255), PixelOf(core, 1, 0));
+                // The cursor is drawn again once the update that moved it has been read.
+                Wait.Until(() => PixelOf(core, 1, 0) == Color.FromArgb(255, 255, 255));
                 Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 10, 3));
 
                 core.CursorTrackingMode = CursorTrackingMode.DontShow;

@@ -27,14 +27,28 @@ namespace GalreRo.RemoteCoreSDK.Tests
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
             });
-            _process.OutputDataReceived += (s, e) =>
+            var output = _process.StandardOutput;
+            new Thread(() =>
             {
-                if (e.Data == null) return;
-                lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); }
-            };
-            _process.BeginOutputReadLine();
-            WaitLine(l => l.StartsWith("Listening"));
+                try
+                {
+                    string line;
+                    while ((line = output.ReadLine()) != null)
+                        lock (_lines) { _lines.Add(line); Monitor.PulseAll(_lines); }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                WaitLine(l => l.StartsWith("Listening"));
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public int Port { get; }

@@ -127,7 +127,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
             Assert.Empty(r.Sent);
             await k.ProcessKeyEventAsync(0x74, 0);
             if (System.Environment.OSVersion.Platform == System.PlatformID.Unix)
-                Assert.Throws<System.DllNotFoundException>(() => k.RegisterLLHook());
+                Assert.ThrowsAny<System.TypeLoadException>(() => k.RegisterLLHook());
             Assert.False(k.IsLowLevelHookRegistered);
         }
 

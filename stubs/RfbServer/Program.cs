@@ -2,7 +2,8 @@
 // synthetic desktop, for the protocol parts a Debian VNC server does not offer. It listens on
 // 127.0.0.1 and prints one line to stdout for each client message it receives.
 //   RfbServer PORT [--password PW] [--version 3.3|3.7|3.8] [--size WxH] [--name NAME]
-//                  [--cut-text TEXT] [--bell] [--screens N] [--srp] [--dispatcher-id N]
+//                  [--cut-text TEXT] [--bell] [--screens N] [--srp] [--dispatcher-id N] [--silent]
+// --silent: after the handshake it reads and prints client messages but sends nothing more.
 // From version 3.7 on it offers the Tight security type (16) beside None or VNC authentication.
 using System;
 using System.Collections.Generic;
@@ -29,6 +30,7 @@ namespace RfbServer
         public int Screens;
         public bool Srp;
         public string DispatcherId;
+        public bool Silent;
 
         public static Options Parse(string[] args)
         {
@@ -50,6 +52,7 @@ namespace RfbServer
                     case "--screens": o.Screens = int.Parse(args[++i]); break;
                     case "--srp": o.Srp = true; break;
                     case "--dispatcher-id": o.DispatcherId = args[++i]; break;
+                    case "--silent": o.Silent = true; break;
                     default: throw new ArgumentException("Unknown option " + args[i]);
                 }
             }
@@ -413,7 +416,7 @@ namespace RfbServer
         /// </summary>
         private void SendUpdateIfDue()
         {
-            if (!_updateWanted || _dirty == null)
+            if (!_updateWanted || _dirty == null || _options.Silent)
                 return;
             var r = _dirty.Value;
             _dirty = null;

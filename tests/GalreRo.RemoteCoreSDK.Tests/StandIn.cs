@@ -17,9 +17,12 @@ namespace GalreRo.RemoteCoreSDK.Tests
         private readonly Process _process;
         private readonly List<string> _lines = new List<string>();
 
-        public StandIn(string options = "")
+        /// <summary>
+        /// On a free port, or on port to stand in for a server restarted there.
+        /// </summary>
+        public StandIn(string options = "", int? port = null)
         {
-            Port = FreePort();
+            Port = port ?? FreePort();
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                 "../../../../../stubs/RfbServer/bin/Debug/net48/RfbServer.exe"));
             var mono = Environment.OSVersion.Platform == PlatformID.Unix;

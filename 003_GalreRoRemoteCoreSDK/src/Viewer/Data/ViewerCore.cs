@@ -95,6 +95,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
         private Stream _stream;
         private RfbProtocol _protocol;
         private UpdateRequester _updateRequester;
+        private ConnectionChecker _connectionChecker;
         private DateTime _lastFlush = DateTime.MinValue;
         private Timer _flushTimer;
         private bool _stopping;
@@ -265,6 +266,8 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
                 _updateRequester.PauseUpdating(!Settings.RequestUpdates);
                 SetState(ViewerState.Connected);
                 await _updateRequester.Run(_protocol).ConfigureAwait(false);
+                _connectionChecker = new ConnectionChecker(this, _protocol);
+                _ = Task.Run(() => _connectionChecker.DoWork(token));
                 await new MessageLoop(this, _protocol).DoWork(token).ConfigureAwait(false);
             }
             catch (AuthenticationException e)
@@ -547,9 +550,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
 
         private Task SendEncodings() => IsConnectedProtocol?.SetEncodings(Settings.Encodings) ?? Task.CompletedTask;
 
-        public void ResetConnectionChecker()
-        {
-        }
+        public void ResetConnectionChecker() => _connectionChecker?.Reset();
 
         public void ReserveFramebuffer(Rectangle update, Action<FrameBuffer> callback)
         {

@@ -69,6 +69,11 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
             }.ToDictionary(d => (uint)d.GetId());
         }
 
+        /// <summary>
+        /// When the last server message began.
+        /// </summary>
+        public DateTime LastReceived { get; set; } = DateTime.UtcNow;
+
         public string ProtocolString { get; private set; }
 
         public string DesktopName { get; private set; }
@@ -396,6 +401,20 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
                 .AddValue((ushort)size.Width).AddValue((ushort)size.Height));
         }
 
+        /// <summary>
+        /// A full update of one pixel, which any live server answers.
+        /// </summary>
+        public Task SendPing()
+        {
+            lock (_formatLock)
+                _requestOutstanding = true;
+            return _writer.WriteMessage(m => m
+                .AddValue((byte)ClientToServerMessages.FramebufferUpdateRequest)
+                .AddValue((byte)UpdateMode.NonIncremental)
+                .AddValue((ushort)0).AddValue((ushort)0)
+                .AddValue((ushort)1).AddValue((ushort)1));
+        }
+
         public Task SendKeyEvent(bool down, uint key)
         {
             return _writer.WriteMessage(m => m
@@ -430,6 +449,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
         public async Task ReadServerMessage()
         {
             var type = await _reader.ReadByteAsync().ConfigureAwait(false);
+            LastReceived = DateTime.UtcNow;
             switch (type)
             {
                 case (byte)ServerToClientMessages.FramebufferUpdate:

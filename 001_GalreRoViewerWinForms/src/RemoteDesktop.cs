@@ -37,9 +37,9 @@ namespace GalreRo.Viewer.WinForms
 
         private int _port = RemoteDesktop.DefaultPort;
         private bool _customCompressionLevelEnabled;
-        private CompressionLevel _customCompressionLevel = CompressionLevel.Level6;
+        private CompressionLevel _customCompressionLevel = CompressionLevel.CompressionLevel6;
         private bool _allowJpeg = true;
-        private JpegQualityLevel _jpegQualityLevel = JpegQualityLevel.Level6;
+        private JpegQualityLevel _jpegQualityLevel = JpegQualityLevel.JpegLevel6;
         private readonly List<IViewerCoreExtension> _coreExtensions = new List<IViewerCoreExtension>();
         private bool _authEscaped;
         private bool _isPaused;
@@ -221,11 +221,11 @@ namespace GalreRo.Viewer.WinForms
         [Description("Gets or sets preferred encoding type.")]
         public ViewerEncodings PreferredEncoding
         {
-            get => _coreSettings.PreferredEncoding;
+            get => (ViewerEncodings)_coreSettings.PreferredEncoding;
             set
             {
-                _coreSettings.PreferredEncoding = value;
-                CurrentCore?.SetPreferredEncoding(value);
+                _coreSettings.PreferredEncoding = (GalreRo.RemoteCoreSDK.Constants.EncodingTypes)value;
+                CurrentCore?.SetPreferredEncoding(_coreSettings.PreferredEncoding);
             }
         }
 
@@ -868,7 +868,7 @@ namespace GalreRo.Viewer.WinForms
         private bool CanTryConnect()
         {
             // Reconnects only a control that is started, not connected, and has auto-reconnect on.
-            return IsStarted && !IsConnected && AutoReconnect != AutoReconnectMode.Off;
+            return IsStarted && !IsConnected && AutoReconnect != AutoReconnectMode.Disabled;
         }
 
         /// <summary>
@@ -1088,6 +1088,7 @@ namespace GalreRo.Viewer.WinForms
 
             if (newCore != null)
             {
+                newCore.AttachCoreEvents(this);
                 // OnConnect queues the name, protocol and Connect event before the core is
                 // accepted and Core is assigned.
                 OnConnect(newCore);
@@ -1420,9 +1421,9 @@ namespace GalreRo.Viewer.WinForms
             }
             else
             {
-                // -1 is stored in place of a level when custom compression is off. The same code
+                // Auto is stored in place of a level when custom compression is off. The same code
                 // goes to the settings and to the live core.
-                compressionCode = (CompressionCode)(-1);
+                compressionCode = CompressionCode.Auto;
             }
             _coreSettings.CustomCompression = compressionCode;
             CurrentCore?.SetCompression(compressionCode);
@@ -1437,9 +1438,9 @@ namespace GalreRo.Viewer.WinForms
             }
             else
             {
-                // -1 is stored in place of a quality code when JPEG is disallowed. The same code
+                // DisableJpeg is stored in place of a quality code when JPEG is disallowed. The same code
                 // goes to the settings and to the core.
-                jpegQualityCode = (JpegQualityCode)(-1);
+                jpegQualityCode = JpegQualityCode.DisableJpeg;
             }
             _coreSettings.JpegQuality = jpegQualityCode;
             CurrentCore?.SetJpegQuality(jpegQualityCode);
@@ -1495,7 +1496,7 @@ namespace GalreRo.Viewer.WinForms
             // After a disconnect with auto-reconnect on, IsStarted stays true so TryConnect, which
             // requires it, can start again. Errors and auth failures call this without the flag
             // and always clear it.
-            if (AutoReconnect == AutoReconnectMode.Off || !isDisconnect)
+            if (AutoReconnect == AutoReconnectMode.Disabled || !isDisconnect)
             {
                 IsStarted = false;
             }

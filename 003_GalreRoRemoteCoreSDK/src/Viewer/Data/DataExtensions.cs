@@ -4,7 +4,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
   /// <summary>
   /// Extensions for all enums of used data structure 
   /// </summary>
-  static class DataExtensions {
+  public static class DataExtensions {
     /// <summary>
     /// Maps each JpegQualityLevel one to one onto the JpegQualityCode of the same level. Any value
     /// outside JpegLevel0 to JpegLevel9, such as an integer cast to the enum, throws

@@ -20,6 +20,13 @@ public class DesktopConfiguration(Size frameBufferSize, List<RemoteScreen> scree
     {
     }
 
+    /// <summary>
+    /// A frame buffer size with no screen layout.
+    /// </summary>
+    public DesktopConfiguration(Size frameBufferSize) : this(frameBufferSize, null)
+    {
+    }
+
     public Size FrameBufferSize { get; } = frameBufferSize;
     public List<RemoteScreen> Screens { get; } = screens;
 

@@ -12,6 +12,10 @@ public class RemoteScreen(Rectangle rectangle, int id)
     /// never matches one of those.
     /// </summary>
     public RemoteScreen() : this (Rectangle.Empty, 0) { }
+    /// <summary>
+    /// A screen with Id 0, such as the whole frame buffer.
+    /// </summary>
+    public RemoteScreen(Rectangle rectangle) : this(rectangle, 0) { }
     public int Id { get; } = id;
     public Rectangle Rectangle { get; } = rectangle;
     public override string ToString() => $"{nameof(Id)}:{Id}, {nameof(Rectangle)}:{Rectangle}";

@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using GalreRo.RemoteCoreSDK.Viewer;
+using GalreRo.RemoteCoreSDK.Viewer.Data;
+using GalreRo.RemoteCoreSDK.Viewer.Logging;
+using GalreRo.Viewer.WinForms.Scaling;
+
+namespace GalreRo.Viewer.WinForms.Data
+{
+    /// <summary>
+    /// Keeps the control's local bitmap of the current remote screen, fed from the core's frame
+    /// buffer updates, the screen list from the desktop configuration, and the position strategy
+    /// that paints the bitmap scaled or auto-scaled.
+    /// </summary>
+    internal class ScreenConfigurator
+    {
+        private readonly RemoteDesktop _rd;
+        private readonly ISdkLogger _localLogger;
+        private readonly object _bitmapLock = new object();
+        private Bitmap _bitmap;
+        private IViewerCore _core;
+        private DesktopConfiguration _desktopConfiguration;
+        private bool _uiCleared;
+
+        public ScreenConfigurator(RemoteDesktop rd, ILoggerFactory loggersConnector)
+        {
+            _rd = rd;
+            _localLogger = loggersConnector.CreateLocalLogger(nameof(ScreenConfigurator));
+            PositionStrategy = new ClippedPositionStrategy(rd);
+        }
+
+        public event EventHandler<RemoteScreen> CurrentRemoteScreenChanged;
+        public event EventHandler<List<RemoteScreen>> RemoteScreensChanged;
+
+        public IPositionStrategy PositionStrategy { get; private set; }
+
+        public RemoteScreen CurrentRemoteScreen { get; private set; } = new RemoteScreen();
+
+        public List<RemoteScreen> RemoteScreens { get; private set; } = new List<RemoteScreen> { new RemoteScreen() };
+
+        private Rectangle ScreenRectangle => CurrentRemoteScreen?.Rectangle ?? Rectangle.Empty;
+
+        public void UpdateScale()
+        {
+            PositionStrategy.SetScale(_rd.Scale);
+            UpdateLayout();
+        }
+
+        public void SetAutoScale(bool autoScale)
+        {
+            PositionStrategy = autoScale ? new AutoScalePositionStrategy(_rd) : (IPositionStrategy)new ClippedPositionStrategy(_rd);
+            PositionStrategy.SetScreenRectangle(ScreenRectangle);
+            PositionStrategy.SetScale(_rd.Scale);
+            UpdateLayout();
+        }
+
+        /// <summary>
+        /// Scrolling follows the strategy: the scaled screen's size with a fixed scale, none when
+        /// auto-scaled.
+        /// </summary>
+        private void UpdateLayout()
+        {
+            OnUi(() =>
+            {
+                _rd.AutoScroll = PositionStrategy.IsAutoScroll;
+                _rd.AutoScrollMinSize = PositionStrategy.IsAutoScroll && !ScreenRectangle.IsEmpty ? PositionStrategy.MinSize : Size.Empty;
+                _rd.Invalidate();
+            });
+        }
+
+        public void SelectRemoteScreen(RemoteScreen newScreen = null)
+        {
+            _localLogger.Debug($"Select {nameof(RemoteScreen)}: {newScreen}");
+            var found = newScreen == null ? RemoteScreens[0] : RemoteScreens.FirstOrDefault(screen => Equals(screen, newScreen));
+            if (found == null)
+            {
+                _localLogger.Debug($"Requested {nameof(RemoteScreen)} not found: {newScreen}");
+                return;
+            }
+            UpdateCurrentRemoteScreen(found);
+        }
+
+        public void OnAcceptCore(IViewerCore core)
+        {
+            _core = core;
+            var configuration = core.DesktopConfiguration;
+            Task.Run(() =>
+            {
+                if (configuration != null)
+                    OnRemoteDesktopConfigurationChanged(configuration);
+                else
+                    OnFrameBufferSizeChanged(core.FrameBufferSize);
+            }).ContinueWith(_ =>
+            {
+                try
+                {
+                    core.RefreshFrameBufferAsync().GetAwaiter().GetResult();
+                }
+                catch (Exception e)
+                {
+                    _localLogger.Debug($"error in {nameof(core.RefreshFrameBufferAsync)}", e);
+                }
+            });
+        }
+
+        public void OnRemoteDesktopConfigurationChanged(DesktopConfiguration desktopConfiguration)
+        {
+            _localLogger.Debug($"{nameof(OnRemoteDesktopConfigurationChanged)}: {desktopConfiguration}");
+            if (desktopConfiguration.Equals(_desktopConfiguration))
+            {
+                if (_uiCleared)
+                    RecoverUi();
+                return;
+            }
+            SetDesktopConfiguration(desktopConfiguration);
+        }
+
+        /// <summary>
+        /// A size without a screen layout is taken as a configuration of that size.
+        /// </summary>
+        public void OnFrameBufferSizeChanged(Size size)
+        {
+            _localLogger.Debug($"{nameof(OnFrameBufferSizeChanged)}: {size}");
+            if (_desktopConfiguration?.FrameBufferSize is { } frameBufferSize && frameBufferSize.Equals(size))
+            {
+                if (_uiCleared)
+                    RecoverUi();
+                return;
+            }
+            SetDesktopConfiguration(new DesktopConfiguration(size));
+        }
+
+        /// <summary>
+        /// Copies the updated part of the current screen from the core's frame buffer into the
+        /// bitmap and repaints it.
+        /// </summary>
+        public void OnFrameBufferUpdated(FrameBufferUpdatedEventArgs args)
+        {
+            var update = Rectangle.Intersect(args.UpdatedRectangle, ScreenRectangle);
+            if (update.IsEmpty)
+                return;
+            args.FramebufferProvider.Reserve(fb => CopyToBitmap(fb, update));
+            OnUi(() => _rd.Invalidate(PositionStrategy.GetUpdateRectange(update)));
+        }
+
+        private void CopyToBitmap(FrameBuffer fb, Rectangle update)
+        {
+            lock (_bitmapLock)
+            {
+                var screen = ScreenRectangle;
+                if (_bitmap == null || fb.Width < screen.Right || fb.Height < screen.Bottom)
+                    return;
+                update.Intersect(screen);
+                var local = new Rectangle(update.X - screen.X, update.Y - screen.Y, update.Width, update.Height);
+                local.Intersect(new Rectangle(Point.Empty, _bitmap.Size));
+                if (local.IsEmpty)
+                    return;
+                var bits = _bitmap.LockBits(local, ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
+                try
+                {
+                    for (var row = 0; row < local.Height; row++)
+                        Marshal.Copy(fb.Buffer, (update.Y + row) * fb.Stride + update.X * 4, bits.Scan0 + row * bits.Stride, local.Width * 4);
+                }
+                finally
+                {
+                    _bitmap.UnlockBits(bits);
+                }
+            }
+        }
+
+        public void PaintEventHandler(PaintEventArgs e)
+        {
+            lock (_bitmapLock)
+            {
+                if (_bitmap == null)
+                    return;
+                e.Graphics.DrawImage(_bitmap, PositionStrategy.GetScreenRectangle());
+            }
+        }
+
+        private void SetDesktopConfiguration(DesktopConfiguration desktopConfiguration)
+        {
+            if (_desktopConfiguration != null && _desktopConfiguration.Equals(desktopConfiguration))
+                return;
+            _desktopConfiguration = desktopConfiguration;
+            var screens = CreateScreenList(desktopConfiguration);
+            UpdateCurrentRemoteScreen(screens.FirstOrDefault(screen => Equals(screen, CurrentRemoteScreen)) ?? screens[0], true);
+            if (!RemoteScreen.ScreenListEquals(RemoteScreens, screens))
+            {
+                RemoteScreens = screens;
+                OnUi(() => RemoteScreensChanged?.Invoke(this, screens));
+            }
+        }
+
+        /// <summary>
+        /// The whole frame buffer first, then each screen when there are several.
+        /// </summary>
+        private List<RemoteScreen> CreateScreenList(DesktopConfiguration desktopConfiguration)
+        {
+            if (desktopConfiguration == null)
+                return new List<RemoteScreen> { new RemoteScreen() };
+            var result = new List<RemoteScreen> { new RemoteScreen(new Rectangle(Point.Empty, desktopConfiguration.FrameBufferSize)) };
+            if (desktopConfiguration.Screens is { Count: > 1 })
+                result.AddRange(desktopConfiguration.Screens);
+            return result;
+        }
+
+        /// <summary>
+        /// Makes the bitmap the screen's size and fills it from the frame buffer as it is now.
+        /// </summary>
+        private void UpdateCurrentRemoteScreen(RemoteScreen screen, bool sizeChanged = false)
+        {
+            if (!sizeChanged && Equals(CurrentRemoteScreen, screen))
+                return;
+            var changed = !Equals(CurrentRemoteScreen, screen);
+            CurrentRemoteScreen = screen;
+            PositionStrategy.SetScreenRectangle(screen.Rectangle);
+            RecreateBitmap();
+            UpdateLayout();
+            if (changed)
+                OnUi(() => CurrentRemoteScreenChanged?.Invoke(this, screen));
+        }
+
+        private void RecreateBitmap()
+        {
+            lock (_bitmapLock)
+            {
+                _bitmap?.Dispose();
+                _bitmap = ScreenRectangle.IsEmpty ? null : new Bitmap(ScreenRectangle.Width, ScreenRectangle.Height, PixelFormat.Format32bppRgb);
+                _uiCleared = false;
+            }
+            _core?.ReserveFramebuffer(ScreenRectangle, fb => CopyToBitmap(fb, ScreenRectangle));
+        }
+
+        private void RecoverUi()
+        {
+            _localLogger.Debug("Recover UI after cleaning");
+            RecreateBitmap();
+            UpdateLayout();
+        }
+
+        public void ClearRemoteDesktopBitmap()
+        {
+            lock (_bitmapLock)
+            {
+                _bitmap?.Dispose();
+                _bitmap = null;
+                _uiCleared = true;
+            }
+            OnUi(() => _rd.Invalidate());
+        }
+
+        public void ResetState()
+        {
+            _localLogger.Info("Reset state");
+            _core = null;
+            _uiCleared = false;
+            _desktopConfiguration = null;
+            UpdateCurrentRemoteScreen(new RemoteScreen(), true);
+            RemoteScreens = CreateScreenList(null);
+        }
+
+        private void OnUi(Action action)
+        {
+            if (!_rd.IsHandleCreated)
+                action();
+            else if (_rd.InvokeRequired)
+                _rd.BeginInvoke(action);
+            else
+                action();
+        }
+    }
+}

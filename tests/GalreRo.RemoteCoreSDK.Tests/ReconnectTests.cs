@@ -60,7 +60,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
             using (new StandIn("", port))
                 Wait.Until(() => manager.IsConnected, 15000);
             consumer.WaitEvent(e => e == "Disconnect" || e.StartsWith("Error"));
-            Assert.Null(manager.Core);
+            Wait.Until(() => manager.Core == null);
             using (var again = new StandIn("", port))
             {
                 Wait.Until(() => manager.IsConnected, 20000);

@@ -73,6 +73,11 @@ namespace GalreRo.RemoteCoreSDK.Tests
             }
         }
 
+        public int Count(Func<string, bool> match)
+        {
+            lock (_lines) return _lines.Count(match);
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -68,8 +68,9 @@ namespace GalreRo.Viewer.WinForms.Data
         {
             OnUi(() =>
             {
-                _rd.AutoScroll = PositionStrategy.IsAutoScroll;
+                // Setting the minimum size turns scrolling on, so it goes first.
                 _rd.AutoScrollMinSize = PositionStrategy.IsAutoScroll && !ScreenRectangle.IsEmpty ? PositionStrategy.MinSize : Size.Empty;
+                _rd.AutoScroll = PositionStrategy.IsAutoScroll;
                 _rd.Invalidate();
             });
         }

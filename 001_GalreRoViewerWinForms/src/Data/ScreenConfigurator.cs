@@ -179,9 +179,16 @@ namespace GalreRo.Viewer.WinForms.Data
         {
             lock (_bitmapLock)
             {
-                if (_bitmap == null)
-                    return;
-                e.Graphics.DrawImage(_bitmap, PositionStrategy.GetScreenRectangle());
+                // The control paints opaquely, so what lies around the screen is filled here.
+                var screen = _bitmap == null ? Rectangle.Empty : PositionStrategy.GetScreenRectangle();
+                using (var around = new Region(e.ClipRectangle))
+                using (var background = new SolidBrush(_rd.BackColor))
+                {
+                    around.Exclude(screen);
+                    e.Graphics.FillRegion(background, around);
+                }
+                if (_bitmap != null)
+                    e.Graphics.DrawImage(_bitmap, screen);
             }
         }
 

@@ -94,19 +94,21 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Input.Keyboard
                 {
                     if (down) _modifiers.Add(virtKey); else _modifiers.Remove(virtKey);
                 }
+                if (!down)
+                {
+                    // A key goes up as the keysym it went down as, whatever its key data says now.
+                    if (_pressed.TryGetValue(virtKey, out var pressed))
+                        symbol = pressed;
+                    _pressed.Remove(virtKey);
+                    return symbol == 0 ? null : new DecodeResult(new[] { symbol }, false, false);
+                }
                 if (symbol != 0)
                 {
                     // Numpad digits and operators also type a char.
-                    if (down && virtKey >= 0x60 && virtKey <= 0x6F)
+                    if (virtKey >= 0x60 && virtKey <= 0x6F)
                         _dropNextChar = true;
-                    return new DecodeResult(new[] { symbol }, false, down);
-                }
-                if (!down)
-                {
-                    if (!_pressed.TryGetValue(virtKey, out symbol))
-                        return null;
-                    _pressed.Remove(virtKey);
-                    return new DecodeResult(new[] { symbol }, false, false);
+                    _pressed[virtKey] = symbol;
+                    return new DecodeResult(new[] { symbol }, false, true);
                 }
                 symbol = CharKeySymbol(virtKey);
                 if (symbol == 0 || !IsControlOrAltHeld())

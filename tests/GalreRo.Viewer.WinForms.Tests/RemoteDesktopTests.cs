@@ -176,14 +176,19 @@ namespace GalreRo.Viewer.WinForms.Tests
                 Until(() => captured != null);
                 Assert.Equal(640, captured.RemoteFrameBuffer.Width);
 
+                // The request already with the server may still be answered, by the first
+                // change; the second change waits for the resume.
                 host.Ui(() => host.Desktop.PauseUpdates = true);
+                Thread.Sleep(1000);
                 host.Ui(() => host.Desktop.Mouse(MouseButtons.Left, 80 + 100, 60 + 100, true));
-                server.WaitLine(l => l == "PointerEvent mask=1 x=100 y=100");
                 Thread.Sleep(500);
-                // The stand-in's white square reaches from (98, 98); the local cursor starts at (100, 100).
-                Assert.NotEqual(Color.White.ToArgb(), host.Snapshot().GetPixel(80 + 98, 60 + 98).ToArgb());
+                host.Ui(() => host.Desktop.Mouse(MouseButtons.Left, 80 + 200, 60 + 200, true));
+                server.WaitLine(l => l == "PointerEvent mask=1 x=200 y=200");
+                Thread.Sleep(500);
+                // The stand-in's white square reaches from (198, 198); the local cursor starts at (200, 200).
+                Assert.NotEqual(Color.White.ToArgb(), host.Snapshot().GetPixel(80 + 198, 60 + 198).ToArgb());
                 host.Ui(() => host.Desktop.PauseUpdates = false);
-                Until(() => host.Snapshot().GetPixel(80 + 98, 60 + 98).ToArgb() == Color.White.ToArgb());
+                Until(() => host.Snapshot().GetPixel(80 + 198, 60 + 198).ToArgb() == Color.White.ToArgb());
 
                 host.Ui(() => host.Desktop.Stop());
                 Assert.False(host.Ui(() => host.Desktop.IsStarted));

@@ -3,6 +3,8 @@
 // 127.0.0.1 and prints one line to stdout for each client message it receives.
 //   RfbServer PORT [--password PW] [--version 3.3|3.7|3.8] [--size WxH] [--name NAME]
 //                  [--cut-text TEXT] [--bell] [--screens N] [--srp] [--dispatcher-id N] [--silent]
+//                  [--files DIR]
+// --files: serves file transfer on DIR (announced in the Tight lists).
 // --silent: after the handshake it reads and prints client messages but sends nothing more.
 // From version 3.7 on it offers the Tight security type (16) beside None or VNC authentication.
 using System;
@@ -31,6 +33,7 @@ namespace RfbServer
         public bool Srp;
         public string DispatcherId;
         public bool Silent;
+        public string Files;
 
         public static Options Parse(string[] args)
         {
@@ -53,6 +56,7 @@ namespace RfbServer
                     case "--srp": o.Srp = true; break;
                     case "--dispatcher-id": o.DispatcherId = args[++i]; break;
                     case "--silent": o.Silent = true; break;
+                    case "--files": o.Files = args[++i]; break;
                     default: throw new ArgumentException("Unknown option " + args[i]);
                 }
             }
@@ -201,6 +205,7 @@ namespace RfbServer
         private bool _updateWanted;
         private bool _sendCursor, _sendScreens;
         private bool _tight;
+        private FileServer _files;
 
         public Session(Stream stream, Options options)
         {
@@ -266,7 +271,15 @@ namespace RfbServer
             Program.Print("ClientInit shared=" + _wire.U8());
             _wire.U16(_options.Width).U16(_options.Height).Put(_format.ToBytes()).Str(_options.Name);
             if (_tight)
-                _wire.U16(0).U16(0).U16(0).U16(0);
+            {
+                var replies = _options.Files != null ? FileServer.Replies : new uint[0];
+                var requests = _options.Files != null ? FileServer.Requests : new uint[0];
+                _wire.U16(replies.Length).U16(requests.Length).U16(0).U16(0);
+                foreach (var code in replies.Concat(requests))
+                    Capability(0xFC000000 | code, "TGHT", $"FT{code:X3}{(replies.Contains(code) ? "RP_" : "RQ_")}");
+                if (_options.Files != null)
+                    _files = new FileServer(_wire, _options.Files);
+            }
             _wire.Flush();
         }
 
@@ -380,6 +393,10 @@ namespace RfbServer
                     int x = _wire.U16(), y = _wire.U16();
                     Program.Print($"PointerEvent mask={mask} x={x} y={y}");
                     Draw(x, y, mask != 0 ? 0xFFFFFF : 0xFF0000);
+                    break;
+                case 0xFC when _files != null:
+                    var code = 0xFC000000u | (uint)_wire.U8() << 16 | _wire.U16();
+                    _files.Handle(code);
                     break;
                 case 6:
                     _wire.Read(3);

@@ -19,12 +19,37 @@ namespace GalreRo.RemoteCoreSDK.Viewer
         }
 
         /// <summary>
-        /// Null when the folder is no link (a reparse point); otherwise the folder itself, as net48
-        /// cannot read a link's target.
+        /// Null when the folder is no link (a reparse point); otherwise the folder it points to,
+        /// followed to the last link with returnFinalTarget. Where the target cannot be read
+        /// (Windows junctions under net48), the folder itself.
         /// </summary>
         public static FileSystemInfo ResolveLinkTarget(this DirectoryInfo directory, bool returnFinalTarget)
         {
-            return directory.Attributes.HasFlag(FileAttributes.ReparsePoint) ? directory : null;
+            if (!directory.Attributes.HasFlag(FileAttributes.ReparsePoint))
+                return null;
+            var target = directory;
+            for (var hops = 0; hops < 40; hops++)
+            {
+                var link = ReadLink(target.FullName);
+                if (link == null)
+                    break;
+                target = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(target.FullName) ?? "/", link));
+                if (!returnFinalTarget)
+                    break;
+            }
+            return target;
         }
+
+        private static string ReadLink(string path)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Unix)
+                return null;
+            var buffer = new byte[4096];
+            var length = readlink(path.TrimEnd('/'), buffer, buffer.Length);
+            return length > 0 ? System.Text.Encoding.UTF8.GetString(buffer, 0, length) : null;
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int readlink(string path, byte[] buffer, int size);
     }
 }

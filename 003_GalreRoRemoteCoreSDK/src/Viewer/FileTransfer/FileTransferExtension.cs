@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GalreRo.RemoteCoreSDK.Viewer.Extensions;
+using GalreRo.RemoteCoreSDK.Viewer.Network;
+using GalreRo.RemoteCoreSDK.Viewer.RFB;
+
+namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
+{
+    /// <summary>
+    /// File transfer over the Tight protocol extensions. Register it with the core before the
+    /// session starts (RegisterExtension); Core is usable once IsAvailable.
+    /// </summary>
+    public class FileTransferExtension : IFileTransferExtension, IExtensionsContextObserver
+    {
+        private readonly FileTransferProcessor _processor = new FileTransferProcessor();
+        private readonly ReplyBuffer _replyBuffer = new ReplyBuffer();
+        private readonly FileTransferCore _core;
+
+        public FileTransferExtension()
+        {
+            _processor.AddHandler(_replyBuffer);
+            _core = new FileTransferCore(_processor, _replyBuffer);
+        }
+
+        public IFileTransferCore Core => _core;
+
+        public bool IsAvailable { get; private set; }
+
+        private static IEnumerable<FileTransferMessageCode> Codes => Enum.GetValues(typeof(FileTransferMessageCode)).Cast<FileTransferMessageCode>();
+
+        private static bool IsRequest(FileTransferMessageCode code) => code.ToString().EndsWith("Request");
+
+        /// <summary>
+        /// The capability name: "FT", then the code's last three hex digits, then "RQ_" for a
+        /// request or "RP_" for a reply.
+        /// </summary>
+        private static string Name(FileTransferMessageCode code) => $"FT{(uint)code & 0xFFF:X3}{(IsRequest(code) ? "RQ_" : "RP_")}";
+
+        public void SetOutput(IViewerCoreBinaryWriter writer)
+        {
+            Reset();
+            _core.Sender = new Sender(writer);
+        }
+
+        public void RegisterCapabilities(ICapabilitiesManager capabilitiesManager)
+        {
+            foreach (var code in Codes)
+            {
+                if (IsRequest(code))
+                    capabilitiesManager.AddClientMessageCapability((uint)code, "TGHT", Name(code));
+                else
+                    capabilitiesManager.AddServerMessageCapability((uint)code, "TGHT", Name(code), _processor);
+            }
+        }
+
+        /// <summary>
+        /// Available when the server announced every message; then asks whether it compresses.
+        /// </summary>
+        public void CheckStatus(ICapabilityTester tester)
+        {
+            IsAvailable = Codes.Where(c => c != FileTransferMessageCode.MD5Request && c != FileTransferMessageCode.MD5
+                                           && c != FileTransferMessageCode.DirsizeRequest && c != FileTransferMessageCode.Dirsize)
+                .All(c => tester.IsEnabled((uint)c));
+            if (IsAvailable)
+                _core.Sender.SendCompressionSupportRequest();
+        }
+
+        public void Reset()
+        {
+            IsAvailable = false;
+            _replyBuffer.Reset();
+            _core.Reset();
+        }
+
+        void IExtensionsContextObserver.UpdateContext(IReadOnlyDictionary<string, string> contextUpdate)
+        {
+            if (contextUpdate.TryGetValue(ExtensionsContext.RemoteNameProperty, out var name))
+                _core.RemoteServerName = name;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
+{
+    public class FileTransferOperationException : Exception
+    {
+        public FileTransferOperationException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -10,41 +10,23 @@ namespace GalreRo.RemoteCoreSDK.Tests
     /// </summary>
     public class DecoderTests
     {
-        private static Color PixelOf(IViewerCore core, int x, int y)
-        {
-            var color = Color.Empty;
-            core.ReserveFramebuffer(new Rectangle(x, y, 1, 1), fb => color = Wait.Pixel(fb, x, y));
-            return color;
-        }
-
-        private static (ScriptedServer, IViewerCore, TestConsumer) Connect(int width = 8, int height = 4)
-        {
-            var server = new ScriptedServer();
-            var core = ViewerCoreFactory.Create();
-            var consumer = new TestConsumer(null);
-            core.UseUpdatesCollecting = false;
-            core.AttachCoreEvents(consumer);
-            server.Connect(core, width, height);
-            return (server, core, consumer);
-        }
-
         private static byte[] Bgrx(params int[] rgbs) => rgbs.SelectMany(c => new[] { (byte)c, (byte)(c >> 8), (byte)(c >> 16), (byte)0 }).ToArray();
 
         [Fact]
         public void Raw_CopyRect_and_DesktopSize()
         {
-            var (server, core, consumer) = Connect();
+            var (server, core, consumer) = ScriptedServer.Start(8, 4);
             using (server)
             using (core)
             {
                 server.WriteUpdate(0, 0, 2, 1, 0, Bgrx(0xFF0000, 0x00FF00));
                 Assert.Equal(new Rectangle(0, 0, 2, 1), consumer.WaitUpdate().UpdatedRectangle);
-                Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 0, 0));
-                Assert.Equal(Color.FromArgb(0, 255, 0), PixelOf(core, 1, 0));
+                Assert.Equal(Color.FromArgb(255, 0, 0), ScriptedServer.PixelOf(core, 0, 0));
+                Assert.Equal(Color.FromArgb(0, 255, 0), ScriptedServer.PixelOf(core, 1, 0));
 
                 server.WriteUpdate(5, 2, 2, 1, 1, ScriptedServer.U16(0).Concat(ScriptedServer.U16(0)).ToArray());
                 Assert.Equal(new Rectangle(5, 2, 2, 1), consumer.WaitUpdate().UpdatedRectangle);
-                Assert.Equal(Color.FromArgb(0, 255, 0), PixelOf(core, 6, 2));
+                Assert.Equal(Color.FromArgb(0, 255, 0), ScriptedServer.PixelOf(core, 6, 2));
 
                 server.WriteUpdate(0, 0, 16, 10, 0xFFFFFF21, new byte[0]);
                 consumer.WaitEvent(e => e == "FrameBufferChanged 16x10");
@@ -58,7 +40,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
         [Fact]
         public void Zlib_keeps_one_stream_across_rectangles()
         {
-            var (server, core, consumer) = Connect();
+            var (server, core, consumer) = ScriptedServer.Start(8, 4);
             using (server)
             using (core)
             {
@@ -74,7 +56,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
                     var color = colors[i];
                     server.WriteUpdate(0, 1, 4, 1, 6, ScriptedServer.U32((uint)chunks[i].Length).Concat(chunks[i]).ToArray());
                     consumer.WaitUpdate();
-                    Assert.Equal(Color.FromArgb(color >> 16, (color >> 8) & 0xFF, color & 0xFF), PixelOf(core, 3, 1));
+                    Assert.Equal(Color.FromArgb(color >> 16, (color >> 8) & 0xFF, color & 0xFF), ScriptedServer.PixelOf(core, 3, 1));
                 }
             }
         }
@@ -82,32 +64,32 @@ namespace GalreRo.RemoteCoreSDK.Tests
         [Fact]
         public void Tight_fill_palette_and_basic()
         {
-            var (server, core, consumer) = Connect();
+            var (server, core, consumer) = ScriptedServer.Start(8, 4);
             using (server)
             using (core)
             {
                 server.WriteUpdate(0, 0, 8, 4, 7, new byte[] { 0x80, 10, 20, 30 });
                 consumer.WaitUpdate();
-                Assert.Equal(Color.FromArgb(10, 20, 30), PixelOf(core, 7, 3));
+                Assert.Equal(Color.FromArgb(10, 20, 30), ScriptedServer.PixelOf(core, 7, 3));
 
                 // Two colours, one bit a pixel: 0b10100000 over 8 pixels of row 1.
                 server.WriteUpdate(0, 1, 8, 1, 7, new byte[] { 0x40, 1, 1, 0, 0, 0, 255, 255, 255, 0xA0 });
                 consumer.WaitUpdate();
-                Assert.Equal(Color.FromArgb(255, 255, 255), PixelOf(core, 0, 1));
-                Assert.Equal(Color.FromArgb(0, 0, 0), PixelOf(core, 1, 1));
-                Assert.Equal(Color.FromArgb(255, 255, 255), PixelOf(core, 2, 1));
+                Assert.Equal(Color.FromArgb(255, 255, 255), ScriptedServer.PixelOf(core, 0, 1));
+                Assert.Equal(Color.FromArgb(0, 0, 0), ScriptedServer.PixelOf(core, 1, 1));
+                Assert.Equal(Color.FromArgb(255, 255, 255), ScriptedServer.PixelOf(core, 2, 1));
 
                 // Basic copy of 3-byte pixels, short enough to come uncompressed.
                 server.WriteUpdate(4, 2, 2, 1, 7, new byte[] { 0x00, 1, 2, 3, 4, 5, 6 });
                 consumer.WaitUpdate();
-                Assert.Equal(Color.FromArgb(4, 5, 6), PixelOf(core, 5, 2));
+                Assert.Equal(Color.FromArgb(4, 5, 6), ScriptedServer.PixelOf(core, 5, 2));
             }
         }
 
         [Fact]
         public void An_unknown_encoding_stops_the_session_with_an_error()
         {
-            var (server, core, consumer) = Connect();
+            var (server, core, consumer) = ScriptedServer.Start(8, 4);
             using (server)
             using (core)
             {

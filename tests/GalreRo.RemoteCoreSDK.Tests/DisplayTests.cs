@@ -18,46 +18,28 @@ namespace GalreRo.RemoteCoreSDK.Tests
     {
         private static readonly byte[] Red = { 0, 0, 255, 0 }, Blue = { 255, 0, 0, 0 }, White = { 255, 255, 255, 0 };
 
-        private static Color PixelOf(IViewerCore core, int x, int y)
-        {
-            var color = Color.Empty;
-            core.ReserveFramebuffer(new Rectangle(x, y, 1, 1), fb => color = Wait.Pixel(fb, x, y));
-            return color;
-        }
-
-        private static (ScriptedServer, IViewerCore, TestConsumer) Connect(int width = 20, int height = 4)
-        {
-            var server = new ScriptedServer();
-            var core = ViewerCoreFactory.Create();
-            var consumer = new TestConsumer(null);
-            core.UseUpdatesCollecting = false;
-            core.AttachCoreEvents(consumer);
-            server.Connect(core, width, height);
-            return (server, core, consumer);
-        }
-
         private static byte[] Bytes(params object[] parts) =>
             parts.SelectMany(p => p is byte[] b ? b : p is int i ? new[] { (byte)i } : ScriptedServer.U16((ushort)p)).ToArray();
 
         [Fact]
         public void Rre_fills_the_background_then_its_subrectangles()
         {
-            var (server, core, consumer) = Connect();
+            var (server, core, consumer) = ScriptedServer.Start(20, 4);
             using (server)
             using (core)
             {
                 server.WriteUpdate(0, 0, 4, 3, 2, Bytes(ScriptedServer.U32(1), Red, Blue, (ushort)1, (ushort)1, (ushort)2, (ushort)1));
                 consumer.WaitUpdate();
-                Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 0, 1));
-                Assert.Equal(Color.FromArgb(0, 0, 255), PixelOf(core, 2, 1));
-                Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 3, 1));
+                Assert.Equal(Color.FromArgb(255, 0, 0), ScriptedServer.PixelOf(core, 0, 1));
+                Assert.Equal(Color.FromArgb(0, 0, 255), ScriptedServer.PixelOf(core, 2, 1));
+                Assert.Equal(Color.FromArgb(255, 0, 0), ScriptedServer.PixelOf(core, 3, 1));
             }
         }
 
         [Fact]
         public void Hextile_carries_the_background_into_the_next_tile()
         {
-            var (server, core, consumer) = Connect();
+            var (server, core, consumer) = ScriptedServer.Start(20, 4);
             using (server)
             using (core)
             {
@@ -65,21 +47,21 @@ namespace GalreRo.RemoteCoreSDK.Tests
                 // (x 16..19) gives nothing and keeps the red background.
                 server.WriteUpdate(0, 0, 20, 2, 5, Bytes(14, Red, Blue, 1, 0x10, 0x10, 0));
                 consumer.WaitUpdate();
-                Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 0, 0));
-                Assert.Equal(Color.FromArgb(0, 0, 255), PixelOf(core, 2, 0));
-                Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 18, 1));
+                Assert.Equal(Color.FromArgb(255, 0, 0), ScriptedServer.PixelOf(core, 0, 0));
+                Assert.Equal(Color.FromArgb(0, 0, 255), ScriptedServer.PixelOf(core, 2, 0));
+                Assert.Equal(Color.FromArgb(255, 0, 0), ScriptedServer.PixelOf(core, 18, 1));
 
                 server.WriteUpdate(0, 2, 2, 1, 5, Bytes(1, White, Blue));
                 consumer.WaitUpdate();
-                Assert.Equal(Color.FromArgb(255, 255, 255), PixelOf(core, 0, 2));
-                Assert.Equal(Color.FromArgb(0, 0, 255), PixelOf(core, 1, 2));
+                Assert.Equal(Color.FromArgb(255, 255, 255), ScriptedServer.PixelOf(core, 0, 2));
+                Assert.Equal(Color.FromArgb(0, 0, 255), ScriptedServer.PixelOf(core, 1, 2));
             }
         }
 
         [Fact]
         public void Zrle_packed_palette_and_plain_rle_tiles()
         {
-            var (server, core, consumer) = Connect();
+            var (server, core, consumer) = ScriptedServer.Start(20, 4);
             using (server)
             using (core)
             {
@@ -89,21 +71,21 @@ namespace GalreRo.RemoteCoreSDK.Tests
                 var rle = new byte[] { 0x6A, 0x60, 0xF8, 0xCF, 0xC0, 0x0E, 0x00, 0x00, 0x00, 0xFF, 0xFF };
                 server.WriteUpdate(0, 0, 4, 2, 16, ScriptedServer.U32((uint)palette.Length).Concat(palette).ToArray());
                 consumer.WaitUpdate();
-                Assert.Equal(Color.FromArgb(0, 0, 255), PixelOf(core, 0, 0));
-                Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 1, 0));
-                Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 0, 1));
-                Assert.Equal(Color.FromArgb(0, 0, 255), PixelOf(core, 3, 1));
+                Assert.Equal(Color.FromArgb(0, 0, 255), ScriptedServer.PixelOf(core, 0, 0));
+                Assert.Equal(Color.FromArgb(255, 0, 0), ScriptedServer.PixelOf(core, 1, 0));
+                Assert.Equal(Color.FromArgb(255, 0, 0), ScriptedServer.PixelOf(core, 0, 1));
+                Assert.Equal(Color.FromArgb(0, 0, 255), ScriptedServer.PixelOf(core, 3, 1));
 
                 server.WriteUpdate(8, 0, 4, 2, 16, ScriptedServer.U32((uint)rle.Length).Concat(rle).ToArray());
                 consumer.WaitUpdate();
-                Assert.Equal(Color.FromArgb(0, 255, 0), PixelOf(core, 11, 1));
+                Assert.Equal(Color.FromArgb(0, 255, 0), ScriptedServer.PixelOf(core, 11, 1));
             }
         }
 
         [Fact]
         public void Tight_jpeg_is_drawn()
         {
-            var (server, core, consumer) = Connect();
+            var (server, core, consumer) = ScriptedServer.Start(20, 4);
             using (server)
             using (core)
             using (var bitmap = new Bitmap(8, 8))
@@ -115,7 +97,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
                 var data = jpeg.ToArray();
                 server.WriteUpdate(4, 0, 8, 8, 7, Bytes(0x90, (data.Length & 0x7F) | 0x80, data.Length >> 7, data));
                 consumer.WaitUpdate();
-                var pixel = PixelOf(core, 8, 2);
+                var pixel = ScriptedServer.PixelOf(core, 8, 2);
                 Assert.InRange(pixel.R, 190, 210);
                 Assert.InRange(pixel.G, 30, 50);
                 Assert.InRange(pixel.B, 90, 110);
@@ -125,7 +107,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
         [Fact]
         public async Task Cursor_modes_draw_the_shape_locally_or_not_at_all()
         {
-            var (server, core, consumer) = Connect();
+            var (server, core, consumer) = ScriptedServer.Start(20, 4);
             using (server)
             using (core)
             {
@@ -137,23 +119,23 @@ namespace GalreRo.RemoteCoreSDK.Tests
                 await core.SendPointerEventAsync(0, 5, 2);
                 Assert.Equal(Color.FromArgb(255, 255, 255), Wait.Pixel(CaptureOf(consumer, core), 6, 2));
                 await core.SendPointerEventAsync(0, 9, 3);
-                Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 6, 2));
-                Assert.Equal(Color.FromArgb(255, 255, 255), PixelOf(core, 10, 3));
+                Assert.Equal(Color.FromArgb(255, 0, 0), ScriptedServer.PixelOf(core, 6, 2));
+                Assert.Equal(Color.FromArgb(255, 255, 255), ScriptedServer.PixelOf(core, 10, 3));
 
                 server.WriteUpdate(0, 0, 0, 0, 0xFFFFFF18, new byte[0]);
                 consumer.WaitEvent(e => e == "CursorMoved 0,0");
                 // The cursor is drawn again once the update that moved it has been read.
-                Wait.Until(() => PixelOf(core, 1, 0) == Color.FromArgb(255, 255, 255));
-                Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 10, 3));
+                Wait.Until(() => ScriptedServer.PixelOf(core, 1, 0) == Color.FromArgb(255, 255, 255));
+                Assert.Equal(Color.FromArgb(255, 0, 0), ScriptedServer.PixelOf(core, 10, 3));
 
                 core.CursorTrackingMode = CursorTrackingMode.DontShow;
-                Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 1, 0));
+                Assert.Equal(Color.FromArgb(255, 0, 0), ScriptedServer.PixelOf(core, 1, 0));
                 Assert.Equal(0, server.ReadMessage(3)[1]);
 
                 core.CursorTrackingMode = CursorTrackingMode.TrackRemote;
                 Assert.DoesNotContain(0xFFFFFF11u, Encodings(server.ReadMessage(2)));
                 await core.SendPointerEventAsync(0, 5, 2);
-                Assert.Equal(Color.FromArgb(255, 0, 0), PixelOf(core, 6, 2));
+                Assert.Equal(Color.FromArgb(255, 0, 0), ScriptedServer.PixelOf(core, 6, 2));
             }
         }
 
@@ -170,7 +152,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
         [Fact]
         public void Desktop_configuration_gives_the_size_and_screens()
         {
-            var (server, core, consumer) = Connect();
+            var (server, core, consumer) = ScriptedServer.Start(20, 4);
             using (server)
             using (core)
             {
@@ -189,7 +171,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
         [Fact]
         public async Task Settings_changed_on_a_live_core_reach_the_server_in_order()
         {
-            var (server, core, consumer) = Connect();
+            var (server, core, consumer) = ScriptedServer.Start(20, 4);
             using (server)
             using (core)
             {
@@ -205,7 +187,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
                 // 8-bit pixel: red 7 at shift 0, green 0, blue 3 at shift 6.
                 server.WriteUpdate(1, 0, 1, 1, 0, new byte[] { 7 | 3 << 6 });
                 consumer.WaitUpdate();
-                Assert.Equal(Color.FromArgb(255, 0, 255), PixelOf(core, 1, 0));
+                Assert.Equal(Color.FromArgb(255, 0, 255), ScriptedServer.PixelOf(core, 1, 0));
 
                 var settings = CoreSettings.Default;
                 settings.PixelFormat = BppType.Bpp8;

@@ -130,6 +130,27 @@ namespace GalreRo.RemoteCoreSDK.Tests
         }
 
         /// <summary>
+        /// A core with its observer connected to a new scripted server; updates are not collected.
+        /// </summary>
+        public static (ScriptedServer, IViewerCore, TestConsumer) Start(int width, int height)
+        {
+            var server = new ScriptedServer();
+            var core = ViewerCoreFactory.Create();
+            var consumer = new TestConsumer(null);
+            core.UseUpdatesCollecting = false;
+            core.AttachCoreEvents(consumer);
+            server.Connect(core, width, height);
+            return (server, core, consumer);
+        }
+
+        public static Color PixelOf(IViewerCore core, int x, int y)
+        {
+            var color = Color.Empty;
+            core.ReserveFramebuffer(new Rectangle(x, y, 1, 1), fb => color = Wait.Pixel(fb, x, y));
+            return color;
+        }
+
+        /// <summary>
         /// Starts core on a stream connected to this server and runs the handshake with the given
         /// size; returns once the core sent its SetPixelFormat and SetEncodings.
         /// </summary>

@@ -1,12 +1,5 @@
 namespace GalreRo.RemoteCoreSDK.Viewer.WPF;
 
-public enum CpuManufacturer
-{
-    Unknown = 0,
-    Intel,
-    Amd,
-}
-
 /// <summary>
 /// Two instances are equal when manufacturer and model match.
 /// </summary>

@@ -24,7 +24,7 @@ public class FileTransferPanel : Control
 
     public static readonly DependencyProperty SideProperty =
         DependencyProperty.Register(nameof(Side), typeof(FileTransferSide), typeof(FileTransferPanel),
-            new PropertyMetadata(FileTransferSide.None, SidePropertyChangedCallback));
+            new PropertyMetadata(FileTransferSide.Undefined, SidePropertyChangedCallback));
 
     private static readonly DependencyPropertyKey NodesPropertyKey =
         DependencyProperty.RegisterReadOnly(nameof(Nodes), typeof(ObservableCollection<FileSystemNodeModel>),
@@ -296,7 +296,7 @@ public class FileTransferPanel : Control
     /// </summary>
     private async Task UpdateNodes(string path, bool force, string? fallbackPath = null)
     {
-        if (FileTransferCore == null || Side == FileTransferSide.None)
+        if (FileTransferCore == null || Side == FileTransferSide.Undefined)
         {
             return;
         }

@@ -36,9 +36,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF.Configuration
         public bool AllowCopyRect { get; set; } = true;
         public BppType BppType { get; set; }
         public bool AllowJpeg { get; set; } = false;
-        public JpegQualityLevel JpegQualityLevel { get; set; } = JpegQualityLevel.Level6;
+        public JpegQualityLevel JpegQualityLevel { get; set; } = JpegQualityLevel.JpegLevel6;
         public bool AllowCompression { get; set; } = false;
-        public CompressionLevel CompressionLevel { get; set; } = CompressionLevel.Level6;
+        public CompressionLevel CompressionLevel { get; set; } = CompressionLevel.CompressionLevel6;
         public ViewerEncodings Encoding { get; set; } = ViewerEncodings.Tight;
     }
 

@@ -1,4 +1,3 @@
-using GalreRo.RemoteCoreSDK.Viewer.Core.Connection;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;

@@ -102,6 +102,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
         private readonly object _bufferLock = new object();
         private BitmapBuffer _bitmapBuffer;
         private byte[] _screenPixels = new byte[0];
+        private WriteableBitmap _shownBitmap;
         private ClipboardEventsSource _clipboardEventsSource;
         private ClipboardListener _clipboardListener;
         private ILogger _logger;
@@ -480,12 +481,24 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
             var bitmap = DesktopBitmapSource;
             lock (_bufferLock)
             {
-                if (bitmap == null || _bitmapBuffer == null || bitmap.PixelWidth != _bitmapBuffer.Width || bitmap.PixelHeight != _bitmapBuffer.Height || !_bitmapBuffer.IsChanged)
+                if (bitmap == null || _bitmapBuffer == null || bitmap.PixelWidth != _bitmapBuffer.Width || bitmap.PixelHeight != _bitmapBuffer.Height
+                    || !_bitmapBuffer.IsChanged && ReferenceEquals(bitmap, _shownBitmap))
                     return;
                 bitmap.Lock();
                 try
                 {
-                    var dirty = BitmapBufferExtension.CopyPixels(_bitmapBuffer, bitmap.BackBuffer);
+                    // A bitmap made anew (a recovered UI) gets all of the buffer, else what changed.
+                    Int32Rect dirty;
+                    if (ReferenceEquals(bitmap, _shownBitmap))
+                    {
+                        dirty = BitmapBufferExtension.CopyPixels(_bitmapBuffer, bitmap.BackBuffer);
+                    }
+                    else
+                    {
+                        dirty = new System.Drawing.Rectangle(0, 0, _bitmapBuffer.Width, _bitmapBuffer.Height).ToWpfRect();
+                        _bitmapBuffer.CopyPixels(dirty, bitmap.BackBuffer);
+                        _shownBitmap = bitmap;
+                    }
                     bitmap.AddDirtyRect(dirty);
                 }
                 finally

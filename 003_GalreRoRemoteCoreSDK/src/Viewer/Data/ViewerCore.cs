@@ -209,6 +209,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
                 Stop(failure, StopReason.Error);
                 return;
             }
+            // A Stop while connecting has closed the connection already.
+            if (_stopping)
+                return;
             RunSession(_connector.GetStream());
         }
 

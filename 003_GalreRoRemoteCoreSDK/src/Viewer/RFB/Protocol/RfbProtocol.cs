@@ -389,9 +389,15 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
             });
         }
 
-        public Task SendFrameBufferUpdateRequest(UpdateMode mode)
+        public Task SendFrameBufferUpdateRequest(UpdateMode mode) => SendUpdateRequest(mode, _renderer.BufferSize);
+
+        /// <summary>
+        /// A full update of one pixel, which any live server answers.
+        /// </summary>
+        public Task SendPing() => SendUpdateRequest(UpdateMode.NonIncremental, new Size(1, 1));
+
+        private Task SendUpdateRequest(UpdateMode mode, Size size)
         {
-            var size = _renderer.BufferSize;
             lock (_formatLock)
                 _requestOutstanding = true;
             return _writer.WriteMessage(m => m
@@ -399,20 +405,6 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
                 .AddValue((byte)mode)
                 .AddValue((ushort)0).AddValue((ushort)0)
                 .AddValue((ushort)size.Width).AddValue((ushort)size.Height));
-        }
-
-        /// <summary>
-        /// A full update of one pixel, which any live server answers.
-        /// </summary>
-        public Task SendPing()
-        {
-            lock (_formatLock)
-                _requestOutstanding = true;
-            return _writer.WriteMessage(m => m
-                .AddValue((byte)ClientToServerMessages.FramebufferUpdateRequest)
-                .AddValue((byte)UpdateMode.NonIncremental)
-                .AddValue((ushort)0).AddValue((ushort)0)
-                .AddValue((ushort)1).AddValue((ushort)1));
         }
 
         public Task SendKeyEvent(bool down, uint key)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Threading.Tasks;
 using GalreRo.RemoteCoreSDK.Viewer.FileTransfer.Data;
 using GalreRo.RemoteCoreSDK.Viewer.Network;
@@ -34,15 +33,16 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
         public override async Task HandleFileList(IViewerCoreBinaryReader input)
         {
             var data = await ReadData(input).ConfigureAwait(false);
-            var reader = new BinaryReader(new MemoryStream(data));
-            var count = ReadUInt32(reader);
+            var count = BigEndianConverter.ReadUInt32(data, 0);
             var infos = new List<FileTransferInfo>((int)Math.Min(count, 4096));
-            for (var i = 0; i < count; i++)
+            for (int i = 0, at = 4; i < count; i++)
             {
-                var size = ReadUInt64(reader);
-                var modified = ReadUInt64(reader);
-                var flags = (ushort)(reader.ReadByte() << 8 | reader.ReadByte());
-                var name = System.Text.Encoding.UTF8.GetString(reader.ReadBytes((int)ReadUInt32(reader)));
+                var size = BigEndianConverter.ReadUInt64(data, at);
+                var modified = BigEndianConverter.ReadUInt64(data, at + 8);
+                var flags = BigEndianConverter.ReadUInt16(data, at + 16);
+                var nameLength = (int)BigEndianConverter.ReadUInt32(data, at + 18);
+                var name = System.Text.Encoding.UTF8.GetString(data, at + 22, nameLength);
+                at += 22 + nameLength;
                 infos.Add(new FileTransferInfo(name)
                 {
                     Size = size, LastModified = modified,
@@ -96,10 +96,6 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
                 throw new FileTransferOperationException("Compressed file transfer data is damaged");
             return raw;
         }
-
-        private static uint ReadUInt32(BinaryReader reader) => (uint)(reader.ReadByte() << 24 | reader.ReadByte() << 16 | reader.ReadByte() << 8 | reader.ReadByte());
-
-        private static ulong ReadUInt64(BinaryReader reader) => (ulong)ReadUInt32(reader) << 32 | ReadUInt32(reader);
 
         public void Dispose() => _decompressor.Dispose();
     }

@@ -28,7 +28,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer.Data
         public bool IsDirectory { get; set; }
         public bool IsExecutable { get; set; }
 
-        public DateTime LastModifiedTime => Epoch.AddMilliseconds(LastModified);
+        public DateTime LastModifiedTime => ToDateTime(LastModified);
+
+        internal static DateTime ToDateTime(ulong milliseconds) => Epoch.AddMilliseconds(milliseconds);
 
         internal static ulong ToMilliseconds(DateTime utc) => (ulong)Math.Max(0, (utc - Epoch).TotalMilliseconds);
 

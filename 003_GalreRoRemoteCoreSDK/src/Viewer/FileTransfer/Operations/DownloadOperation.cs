@@ -103,7 +103,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer.Operations
                 }
             }
             if (modified.HasValue)
-                File.SetLastWriteTimeUtc(local, new FileTransferInfo(info.Name) { LastModified = modified.Value }.LastModifiedTime);
+                File.SetLastWriteTimeUtc(local, FileTransferInfo.ToDateTime(modified.Value));
         }
     }
 }

@@ -65,6 +65,40 @@ namespace GalreRo.Viewer.WinForms.Tests
         }
 
         [Fact]
+        public void A_repaint_after_partial_updates_shows_the_frame_buffer()
+        {
+            using (var server = new StandIn())
+            using (var host = Connected(server))
+            {
+                // The full update asked for once the core is accepted comes first.
+                Until(() => host.Snapshot().GetPixel(80 + 320, 60 + 240).ToArgb() == Desktop320x240);
+                Thread.Sleep(500);
+                host.Ui(() => host.Desktop.Mouse(MouseButtons.Left, 80 + 300, 60 + 200, true));
+                host.Ui(() => host.Desktop.Mouse(MouseButtons.Left, 80 + 50, 60 + 400, false));
+                Until(() => host.Snapshot().GetPixel(80 + 48, 60 + 398).ToArgb() == Color.Red.ToArgb());
+                RemoteCoreSDK.Viewer.FrameBufferCapturedEventArgs captured = null;
+                host.Ui(() => host.Desktop.Captured += (s, e) => captured = e);
+                host.Ui(() => host.Desktop.CaptureScreen());
+                Until(() => captured != null);
+                // The snapshot paints the whole control again from its bitmap.
+                var snapshot = host.Snapshot();
+                var bits = snapshot.LockBits(new Rectangle(Point.Empty, snapshot.Size), System.Drawing.Imaging.ImageLockMode.ReadOnly,
+                    System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                var painted = new byte[640 * 4];
+                var differing = 0;
+                for (var row = 0; row < 480; row++)
+                {
+                    System.Runtime.InteropServices.Marshal.Copy(bits.Scan0 + (60 + row) * bits.Stride + 80 * 4, painted, 0, painted.Length);
+                    for (var i = 0; i < painted.Length; i++)
+                        if (i % 4 != 3 && painted[i] != captured.RemoteFrameBuffer.Buffer[row * 640 * 4 + i])
+                            differing++;
+                }
+                snapshot.UnlockBits(bits);
+                Assert.Equal(0, differing);
+            }
+        }
+
+        [Fact]
         public void A_selected_screen_is_shown_alone()
         {
             using (var server = new StandIn("--screens 2"))

@@ -162,11 +162,13 @@ namespace GalreRo.Viewer.WinForms.Data
                 local.Intersect(new Rectangle(Point.Empty, _bitmap.Size));
                 if (local.IsEmpty)
                     return;
-                var bits = _bitmap.LockBits(local, ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
+                // The whole bitmap is locked: Mono's libgdiplus writes a locked part back at the
+                // bitmap's corner as well.
+                var bits = _bitmap.LockBits(new Rectangle(Point.Empty, _bitmap.Size), ImageLockMode.ReadWrite, PixelFormat.Format32bppRgb);
                 try
                 {
                     for (var row = 0; row < local.Height; row++)
-                        Marshal.Copy(fb.Buffer, (update.Y + row) * fb.Stride + update.X * 4, bits.Scan0 + row * bits.Stride, local.Width * 4);
+                        Marshal.Copy(fb.Buffer, (update.Y + row) * fb.Stride + update.X * 4, bits.Scan0 + (local.Y + row) * bits.Stride + local.X * 4, local.Width * 4);
                 }
                 finally
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using GalreRo.RemoteCoreSDK.Viewer;
 using GalreRo.RemoteCoreSDK.Viewer.Data;
@@ -171,9 +172,38 @@ namespace GalreRo.RemoteCoreSDK.Tests
                 manager.Core.FrameBufferCapture();
                 Assert.True(consumer.Captures.TryTake(out var frame, 10000));
                 Assert.Equal(640, frame.Width);
-                // The stand-in's desktop at (320, 240) is 0x7F7FC0.
-                int Quantized(int value, int max) => value * max / 255 * 255 / max;
-                Assert.Equal(Color.FromArgb(Quantized(0x7F, redMax), Quantized(0x7F, greenMax), Quantized(0xC0, blueMax)), Wait.Pixel(frame, 320, 240));
+                Assert.Equal(Desktop320x240(redMax, greenMax, blueMax), Wait.Pixel(frame, 320, 240));
+                manager.Stop();
+            }
+        }
+
+        /// <summary>
+        /// The stand-in's desktop at (320, 240), 0x7F7FC0, as a format of these maxima shows it.
+        /// </summary>
+        private static Color Desktop320x240(int redMax, int greenMax, int blueMax)
+        {
+            int Quantized(int value, int max) => value * max / 255 * 255 / max;
+            return Color.FromArgb(Quantized(0x7F, redMax), Quantized(0x7F, greenMax), Quantized(0xC0, blueMax));
+        }
+
+        [Fact]
+        public async Task A_pixel_format_change_reaches_a_still_screen_at_once()
+        {
+            using (var server = new StandIn())
+            {
+                var consumer = new TestConsumer(Starter("host", server.Port));
+                var manager = new CoreManager(consumer, new LoggersConnector());
+                await manager.Start();
+                consumer.WaitUpdate();
+                Wait.Until(() => manager.IsConnected);
+                // By now the next, incremental request waits for a change that does not come.
+                Thread.Sleep(500);
+                await manager.Core.SetPixelFormatAsync(BppType.Bpp8);
+                Wait.Until(() =>
+                {
+                    manager.Core.FrameBufferCapture();
+                    return consumer.Captures.TryTake(out var frame, 1000) && Wait.Pixel(frame, 320, 240) == Desktop320x240(7, 7, 3);
+                }, 3000);
                 manager.Stop();
             }
         }

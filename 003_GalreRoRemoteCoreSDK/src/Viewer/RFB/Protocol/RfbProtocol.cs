@@ -343,19 +343,22 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol
 
         /// <summary>
         /// Sent at once while no update is awaited; otherwise after the awaited update, so no
-        /// update is read in a format it was not sent in.
+        /// update is read in a format it was not sent in. A full update is asked for then, which
+        /// the server answers even while its screen stays still.
         /// </summary>
         public async Task SetPixelFormat(BppType type)
         {
+            bool awaited;
             lock (_formatLock)
             {
-                if (_requestOutstanding)
-                {
+                awaited = _requestOutstanding;
+                if (awaited)
                     _pendingFormat = type;
-                    return;
-                }
             }
-            await SendPixelFormat(type).ConfigureAwait(false);
+            if (awaited)
+                await SendFrameBufferUpdateRequest(UpdateMode.NonIncremental).ConfigureAwait(false);
+            else
+                await SendPixelFormat(type).ConfigureAwait(false);
         }
 
         private async Task SendPixelFormat(BppType type)

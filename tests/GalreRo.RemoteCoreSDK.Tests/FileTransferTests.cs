@@ -8,6 +8,7 @@ using GalreRo.RemoteCoreSDK.Viewer.Data;
 using GalreRo.RemoteCoreSDK.Viewer.FileTransfer;
 using GalreRo.RemoteCoreSDK.Viewer.FileTransfer.Data;
 using GalreRo.RemoteCoreSDK.Viewer.FileTransfer.Operations;
+using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using Xunit;
 
 namespace GalreRo.RemoteCoreSDK.Tests
@@ -172,6 +173,47 @@ namespace GalreRo.RemoteCoreSDK.Tests
             await _ft.Upload(new[] { Info("big.bin") }, Remote, Panel(_local));
             Assert.True(new FileInfo(Path.Combine(_served, "big.bin")).Length < 8 * 1024 * 1024);
             Assert.Equal(1, finished);
+        }
+
+        [Fact]
+        public async Task A_session_ended_mid_download_fails_the_copy_and_the_next_session_starts_clean()
+        {
+            File.WriteAllBytes(Path.Combine(_served, "big.bin"), new byte[5 * 1024 * 1024]);
+            var port = StandIn.FreePort();
+            var extension = new FileTransferExtension();
+            var consumer = new TestConsumer(core =>
+            {
+                core.RegisterExtension(extension);
+                return core.StartAsync("127.0.0.1", port);
+            });
+            var manager = new CoreManager(consumer, new LoggersConnector()) { AutoReconnectMode = AutoReconnectMode.Always };
+            var errors = new List<string>();
+            extension.Core.Error += (s, e) => { lock (errors) errors.Add(e.Message); };
+            var halfway = new TaskCompletionSource<bool>();
+            extension.Core.CopyProgress += (s, e) => { if (e.TotalBytesCopied > 1024 * 1024) halfway.TrySetResult(true); };
+            Task download;
+            using (new StandIn($"--files {_served}", port))
+            {
+                await manager.Start();
+                Wait.Until(() => extension.IsAvailable, 15000);
+                download = extension.Core.Download(new[] { Info("big.bin") }, Panel(_local), Remote);
+                Assert.True(halfway.Task.Wait(10000));
+            }
+            Assert.True(download.Wait(10000));
+            Assert.Contains(errors, e => e == "The file transfer session has ended");
+            Assert.False(extension.IsAvailable);
+            // With no session, a request fails at once.
+            Assert.Empty(await extension.Core.GetFileSystemEntries(FileTransferSide.Remote, Remote, true));
+            Assert.Contains(errors, e => e == "File transfer is not available");
+
+            using (var again = new StandIn($"--files {_served}", port))
+            {
+                Wait.Until(() => extension.IsAvailable, 20000);
+                var listed = await extension.Core.GetFileSystemEntries(FileTransferSide.Remote, Remote, true);
+                Assert.Contains(listed, n => n.Name == "big.bin");
+                Assert.Equal(1, again.Count(l => l.StartsWith("ClientInit")));
+            }
+            manager.Stop();
         }
 
         public void Dispose()

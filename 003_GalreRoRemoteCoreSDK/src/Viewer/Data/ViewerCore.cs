@@ -15,6 +15,7 @@ using GalreRo.RemoteCoreSDK.Viewer.RFB;
 using GalreRo.RemoteCoreSDK.Viewer.Extensions;
 using GalreRo.RemoteCoreSDK.Viewer.Network;
 using GalreRo.RemoteCoreSDK.Viewer.Exceptions;
+using GalreRo.RemoteCoreSDK.Viewer.FileTransfer;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol;
 using GalreRo.RemoteCoreSDK.Viewer.Utils;
@@ -363,6 +364,8 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
             _flushTimer?.Dispose();
             _stream?.Dispose();
             _connector?.Dispose();
+            foreach (var extension in _extensions)
+                (extension as IFileTransferExtension)?.Reset();
             switch (reason)
             {
                 case StopReason.AuthError:

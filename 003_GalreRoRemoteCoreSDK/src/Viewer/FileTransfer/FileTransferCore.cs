@@ -171,7 +171,8 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
                 try
                 {
                     await operation.Start().ConfigureAwait(false);
-                    await finished.Task.ConfigureAwait(false);
+                    if (!await finished.Task.ConfigureAwait(false))
+                        throw new FileTransferOperationException("The file transfer session has ended");
                 }
                 finally
                 {
@@ -212,15 +213,17 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
         }
 
         /// <summary>
-        /// Fails what is running, when the session it runs on is gone.
+        /// Fails what is running, when the session it runs on is gone; later requests fail until
+        /// the next session is ready.
         /// </summary>
         internal void Reset()
         {
+            Sender = null;
+            _currentFinished?.TrySetResult(false);
             if (_current is CopyOperation copy)
                 copy.Abort();
             else
                 _current?.Terminate();
-            _currentFinished?.TrySetResult(false);
             lock (_listings)
                 _listings.Clear();
         }

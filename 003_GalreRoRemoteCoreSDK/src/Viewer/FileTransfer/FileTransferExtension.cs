@@ -16,6 +16,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
         private readonly FileTransferProcessor _processor = new FileTransferProcessor();
         private readonly ReplyBuffer _replyBuffer = new ReplyBuffer();
         private readonly FileTransferCore _core;
+        private IViewerCoreBinaryWriter _output;
 
         public FileTransferExtension()
         {
@@ -37,10 +38,13 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
         /// </summary>
         private static string Name(FileTransferMessageCode code) => $"FT{(uint)code & 0xFFF:X3}{(IsRequest(code) ? "RQ_" : "RP_")}";
 
+        /// <summary>
+        /// The core sends through writer only once CheckStatus finds the session ready.
+        /// </summary>
         public void SetOutput(IViewerCoreBinaryWriter writer)
         {
             Reset();
-            _core.Sender = new Sender(writer);
+            _output = writer;
         }
 
         public void RegisterCapabilities(ICapabilitiesManager capabilitiesManager)
@@ -62,10 +66,15 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
             IsAvailable = Codes.Where(c => c != FileTransferMessageCode.MD5Request && c != FileTransferMessageCode.MD5
                                            && c != FileTransferMessageCode.DirsizeRequest && c != FileTransferMessageCode.Dirsize)
                 .All(c => tester.IsEnabled((uint)c));
-            if (IsAvailable)
-                _core.Sender.SendCompressionSupportRequest();
+            if (!IsAvailable)
+                return;
+            _core.Sender = new Sender(_output);
+            _core.Sender.SendCompressionSupportRequest();
         }
 
+        /// <summary>
+        /// Called by the core when its session ends, and before the next one.
+        /// </summary>
         public void Reset()
         {
             IsAvailable = false;

@@ -359,13 +359,14 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
                 _stopping = true;
             }
             _logger.Info($"Stopping: {message}");
+            // Extensions stop their work first, so what fails as the connection closes is theirs to ignore.
+            foreach (var extension in _extensions)
+                (extension as IFileTransferExtension)?.Reset();
             _cts.Cancel();
             _updateRequester?.Stop();
             _flushTimer?.Dispose();
             _stream?.Dispose();
             _connector?.Dispose();
-            foreach (var extension in _extensions)
-                (extension as IFileTransferExtension)?.Reset();
             switch (reason)
             {
                 case StopReason.AuthError:

@@ -42,8 +42,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer.Operations
             {
                 await Copy().ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
+            catch (Exception) when (IsTerminating)
             {
+                // Stopped on purpose or aborted with its session, which the core reports.
             }
             catch (Exception e)
             {

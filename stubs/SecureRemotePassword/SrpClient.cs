@@ -25,8 +25,6 @@ namespace SecureRemotePassword
             _parameters = parameters ?? new SrpParameters();
         }
 
-        internal SrpParameters Parameters => _parameters;
-
         /// <summary>
         /// x = H(salt | H(userName ":" password)).
         /// </summary>

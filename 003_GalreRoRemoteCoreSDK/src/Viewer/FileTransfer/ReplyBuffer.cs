@@ -21,7 +21,6 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
         public string LastError { get; private set; }
         public byte[] DownloadData { get; private set; } = new byte[0];
         public ulong DownloadEndModified { get; private set; }
-        public ulong DirSize { get; private set; }
 
         public void Reset() => IsCompressionSupported = false;
 
@@ -68,9 +67,12 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
             DownloadEndModified = await input.ReadUInt64Async().ConfigureAwait(false);
         }
 
+        /// <summary>
+        /// Nothing asks for folder sizes; the reply's bytes are read off the wire all the same.
+        /// </summary>
         public override async Task HandleDirsize(IViewerCoreBinaryReader input)
         {
-            DirSize = await input.ReadUInt64Async().ConfigureAwait(false);
+            await input.ReadUInt64Async().ConfigureAwait(false);
         }
 
         public override async Task HandleLastRequestFailed(IViewerCoreBinaryReader input)

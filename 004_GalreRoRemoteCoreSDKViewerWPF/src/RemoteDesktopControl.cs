@@ -52,41 +52,78 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
 
         public static readonly DependencyProperty RemoteHostAddressProperty = Helper.RegisterProperty<string>(nameof(RemoteHostAddress));
         public static readonly DependencyProperty PortProperty = Helper.RegisterProperty(nameof(Port), defaultValue: DefaultPort);
-        public static readonly DependencyProperty PasswordProperty = Helper.RegisterProperty<string>(nameof(Password), (c, v) => c._settings.PredefinedPassword = v);
+        public static readonly DependencyProperty PasswordProperty =
+            Helper.RegisterProperty<string>(nameof(Password), (c, v) => c._settings.PredefinedPassword = v);
         public static readonly DependencyProperty ConnectionModeProperty = Helper.RegisterProperty<ConnectionMode>(nameof(ConnectionMode));
-        public static readonly DependencyProperty AllowCopyRectProperty = Helper.RegisterProperty(nameof(AllowCopyRect), (c, v) => { c._settings.IsCopyRectEnabled = v; c.CurrentCore?.AllowCopyRect(v); }, true);
+        public static readonly DependencyProperty AllowCopyRectProperty =
+            Helper.RegisterProperty(nameof(AllowCopyRect), (c, v) => { c._settings.IsCopyRectEnabled = v; c.CurrentCore?.AllowCopyRect(v); }, true);
         public static readonly DependencyProperty AllowJPEGProperty = Helper.RegisterProperty(nameof(AllowJPEG), (c, v) => c.SetJpegQuality(), true);
-        public static readonly DependencyProperty JpegQualityLevelProperty = Helper.RegisterProperty(nameof(JpegQualityLevel), (c, v) => c.SetJpegQuality(), JpegQualityLevel.JpegLevel6);
-        public static readonly DependencyProperty CustomCompressionLevelEnabledProperty = Helper.RegisterProperty<bool>(nameof(CustomCompressionLevelEnabled), (c, v) => c.SetCompression());
-        public static readonly DependencyProperty CustomCompressionLevelProperty = Helper.RegisterProperty(nameof(CustomCompressionLevel), (c, v) => c.SetCompression(), CompressionLevel.CompressionLevel6);
-        public static readonly DependencyProperty PixelFormatProperty = Helper.RegisterProperty<BppType>(nameof(PixelFormat), (c, v) => { c._settings.PixelFormat = v; c.CurrentCore?.SetPixelFormatAsync(v); });
-        public static readonly DependencyProperty PreferredEncodingProperty = Helper.RegisterProperty(nameof(PreferredEncoding),
-            (c, v) => { c._settings.PreferredEncoding = (EncodingTypes)v; c.CurrentCore?.SetPreferredEncoding((EncodingTypes)v); }, ViewerEncodings.Tight);
-        public static readonly DependencyProperty ForceFullUpdateRequestsProperty = Helper.RegisterProperty<bool>(nameof(ForceFullUpdateRequests), (c, v) => { c._settings.ForceFullUpdate = v; c.CurrentCore?.ForceFullUpdateRequests(v); });
-        public static readonly DependencyProperty UpdateRequestsDelayProperty = Helper.RegisterProperty<int>(nameof(UpdateRequestsDelay), (c, v) => { c._settings.DeferUpdateRequest = v; c.CurrentCore?.DeferUpdateRequests(v); });
-        public static readonly DependencyProperty TightSecurityEnabledProperty = Helper.RegisterProperty(nameof(TightSecurityEnabled), (c, v) => { c._settings.IsTightEnabled = v; c.CurrentCore?.SetTightSecurityEnabled(v); }, true);
-        public static readonly DependencyProperty IsSessionSharedProperty = Helper.RegisterProperty(nameof(IsSessionShared), (c, v) => c._settings.IsShared = v, true);
-        public static readonly DependencyProperty IsAutoScaleProperty = Helper.RegisterProperty<bool>(nameof(IsAutoScale), (c, v) => c.UpdateScaledSize());
-        public static readonly DependencyProperty ScaleProperty = Helper.RegisterProperty(nameof(Scale), (c, v) => c.UpdateScaledSize(), 100, (c, v) => Math.Max(1, Math.Min(400, (int)v)));
+        public static readonly DependencyProperty JpegQualityLevelProperty =
+            Helper.RegisterProperty(nameof(JpegQualityLevel), (c, v) => c.SetJpegQuality(), JpegQualityLevel.JpegLevel6);
+        public static readonly DependencyProperty CustomCompressionLevelEnabledProperty =
+            Helper.RegisterProperty<bool>(nameof(CustomCompressionLevelEnabled), (c, v) => c.SetCompression());
+        public static readonly DependencyProperty CustomCompressionLevelProperty =
+            Helper.RegisterProperty(nameof(CustomCompressionLevel), (c, v) => c.SetCompression(), CompressionLevel.CompressionLevel6);
+        public static readonly DependencyProperty PixelFormatProperty =
+            Helper.RegisterProperty<BppType>(nameof(PixelFormat), (c, v) => { c._settings.PixelFormat = v; c.CurrentCore?.SetPixelFormatAsync(v); });
+        public static readonly DependencyProperty PreferredEncodingProperty =
+            Helper.RegisterProperty(nameof(PreferredEncoding),
+                (c, v) => { c._settings.PreferredEncoding = (EncodingTypes)v; c.CurrentCore?.SetPreferredEncoding((EncodingTypes)v); },
+                ViewerEncodings.Tight);
+        public static readonly DependencyProperty ForceFullUpdateRequestsProperty =
+            Helper.RegisterProperty<bool>(nameof(ForceFullUpdateRequests),
+                (c, v) => { c._settings.ForceFullUpdate = v; c.CurrentCore?.ForceFullUpdateRequests(v); });
+        public static readonly DependencyProperty UpdateRequestsDelayProperty =
+            Helper.RegisterProperty<int>(nameof(UpdateRequestsDelay),
+                (c, v) => { c._settings.DeferUpdateRequest = v; c.CurrentCore?.DeferUpdateRequests(v); });
+        public static readonly DependencyProperty TightSecurityEnabledProperty =
+            Helper.RegisterProperty(nameof(TightSecurityEnabled),
+                (c, v) => { c._settings.IsTightEnabled = v; c.CurrentCore?.SetTightSecurityEnabled(v); }, true);
+        public static readonly DependencyProperty IsSessionSharedProperty =
+            Helper.RegisterProperty(nameof(IsSessionShared), (c, v) => c._settings.IsShared = v, true);
+        public static readonly DependencyProperty IsAutoScaleProperty =
+            Helper.RegisterProperty<bool>(nameof(IsAutoScale), (c, v) => c.UpdateScaledSize());
+        public static readonly DependencyProperty ScaleProperty = Helper.RegisterProperty(nameof(Scale), (c, v) => c.UpdateScaledSize(), 100);
         public static readonly DependencyProperty ScaledWidthProperty = Helper.RegisterProperty<double>(nameof(ScaledWidth));
         public static readonly DependencyProperty ScaledHeightProperty = Helper.RegisterProperty<double>(nameof(ScaledHeight));
-        public static readonly DependencyProperty IgnoreInputProperty = Helper.RegisterProperty<bool>(nameof(IgnoreInput), (c, v) => { c.MouseController.IsBlocked = v; c._keyboardController.IsBlocked = v; });
-        public static readonly DependencyProperty PauseUpdatesProperty = Helper.RegisterProperty<bool>(nameof(PauseUpdates), (c, v) => { c._settings.RequestUpdates = !v; if (c.CurrentCore != null) c.CurrentCore.RequestUpdates = !v; });
-        public static readonly DependencyProperty UseUpdatesCollectingProperty = Helper.RegisterProperty(nameof(UseUpdatesCollecting), (c, v) => { c._settings.CollectUpdates = v; if (c.CurrentCore != null) c.CurrentCore.UseUpdatesCollecting = v; }, true);
-        public static readonly DependencyProperty UpdatesFlushingTimeoutProperty = Helper.RegisterProperty(nameof(UpdatesFlushingTimeout), (c, v) => { c._settings.UpdatesFlushingTimeout = v; if (c.CurrentCore != null) c.CurrentCore.UpdatesFlushingTimeout = v; }, 100);
-        public static readonly DependencyProperty DesktopConfigurationEnabledProperty = Helper.RegisterProperty(nameof(DesktopConfigurationEnabled), (c, v) => c._settings.DesktopConfigurationEnabled = v, true);
-        public static readonly DependencyProperty CursorTrackingModeProperty = Helper.RegisterProperty<CursorTrackingMode>(nameof(CursorTrackingMode), (c, v) => { c._settings.CursorMode = v; c.CurrentCore.SetCursorTrackingMode(v); });
-        public static readonly DependencyProperty ClipboardEnabledProperty = Helper.RegisterProperty<bool>(nameof(ClipboardEnabled), (c, v) => c.UpdateClipboard());
-        public static readonly DependencyProperty ConnectionCheckIntervalProperty = Helper.RegisterProperty<int>(nameof(ConnectionCheckInterval), (c, v) => { c._settings.ConnectionCheckInterval = v; if (c.CurrentCore != null) c.CurrentCore.ConnectionCheckInterval = v; });
-        public static readonly DependencyProperty AllowedPingTimeoutProperty = Helper.RegisterProperty(nameof(AllowedPingTimeout), (c, v) => { c._settings.AllowedPingTimeout = v; if (c.CurrentCore != null) c.CurrentCore.AllowedPingTimeout = v; }, 100);
-        public static readonly DependencyProperty AutoReconnectProperty = Helper.RegisterProperty<AutoReconnectMode>(nameof(AutoReconnect), (c, v) => c._coreManager.AutoReconnectMode = v);
+        public static readonly DependencyProperty IgnoreInputProperty =
+            Helper.RegisterProperty<bool>(nameof(IgnoreInput), (c, v) => { c.MouseController.IsBlocked = v; c._keyboardController.IsBlocked = v; });
+        public static readonly DependencyProperty PauseUpdatesProperty =
+            Helper.RegisterProperty<bool>(nameof(PauseUpdates),
+                (c, v) => { c._settings.RequestUpdates = !v; if (c.CurrentCore != null) c.CurrentCore.RequestUpdates = !v; });
+        public static readonly DependencyProperty UseUpdatesCollectingProperty =
+            Helper.RegisterProperty(nameof(UseUpdatesCollecting),
+                (c, v) => { c._settings.CollectUpdates = v; if (c.CurrentCore != null) c.CurrentCore.UseUpdatesCollecting = v; }, true);
+        public static readonly DependencyProperty UpdatesFlushingTimeoutProperty =
+            Helper.RegisterProperty(nameof(UpdatesFlushingTimeout),
+                (c, v) => { c._settings.UpdatesFlushingTimeout = v; if (c.CurrentCore != null) c.CurrentCore.UpdatesFlushingTimeout = v; }, 100);
+        public static readonly DependencyProperty DesktopConfigurationEnabledProperty =
+            Helper.RegisterProperty(nameof(DesktopConfigurationEnabled), (c, v) => c._settings.DesktopConfigurationEnabled = v, true);
+        public static readonly DependencyProperty CursorTrackingModeProperty =
+            Helper.RegisterProperty<CursorTrackingMode>(nameof(CursorTrackingMode),
+                (c, v) => { c._settings.CursorMode = v; c.CurrentCore?.SetCursorTrackingMode(v); });
+        public static readonly DependencyProperty ClipboardEnabledProperty =
+            Helper.RegisterProperty<bool>(nameof(ClipboardEnabled), (c, v) => c.UpdateClipboard());
+        public static readonly DependencyProperty ConnectionCheckIntervalProperty =
+            Helper.RegisterProperty<int>(nameof(ConnectionCheckInterval),
+                (c, v) => { c._settings.ConnectionCheckInterval = v; if (c.CurrentCore != null) c.CurrentCore.ConnectionCheckInterval = v; });
+        public static readonly DependencyProperty AllowedPingTimeoutProperty =
+            Helper.RegisterProperty(nameof(AllowedPingTimeout),
+                (c, v) => { c._settings.AllowedPingTimeout = v; if (c.CurrentCore != null) c.CurrentCore.AllowedPingTimeout = v; }, 100);
+        public static readonly DependencyProperty AutoReconnectProperty =
+            Helper.RegisterProperty<AutoReconnectMode>(nameof(AutoReconnect), (c, v) => c._coreManager.AutoReconnectMode = v);
         public static readonly DependencyProperty SuppressDefaultHandlersProperty = Helper.RegisterProperty<bool>(nameof(SuppressDefaultHandlers));
-        public static readonly DependencyProperty FileTransferLocalPathProperty = Helper.RegisterProperty(nameof(FileTransferLocalPath), defaultValue: "/");
-        public static readonly DependencyProperty FileTransferRemotePathProperty = Helper.RegisterProperty(nameof(FileTransferRemotePath), defaultValue: "/");
-        public static readonly DependencyProperty CurrentRemoteScreenProperty = Helper.RegisterProperty(nameof(CurrentRemoteScreen), defaultValue: new RemoteScreen());
-        public static readonly DependencyProperty RemoteScreensProperty = Helper.RegisterProperty(nameof(RemoteScreens), defaultValue: new List<RemoteScreen> { new RemoteScreen() });
+        public static readonly DependencyProperty FileTransferLocalPathProperty =
+            Helper.RegisterProperty(nameof(FileTransferLocalPath), defaultValue: "/");
+        public static readonly DependencyProperty FileTransferRemotePathProperty =
+            Helper.RegisterProperty(nameof(FileTransferRemotePath), defaultValue: "/");
+        public static readonly DependencyProperty CurrentRemoteScreenProperty =
+            Helper.RegisterProperty(nameof(CurrentRemoteScreen), defaultValue: new RemoteScreen());
+        public static readonly DependencyProperty RemoteScreensProperty =
+            Helper.RegisterProperty(nameof(RemoteScreens), defaultValue: new List<RemoteScreen> { new RemoteScreen() });
         public static readonly DependencyProperty DesktopBitmapSourceProperty = Helper.RegisterProperty<WriteableBitmap>(nameof(DesktopBitmapSource));
-        private static readonly DependencyPropertyKey ConflictPromptPropertyKey = Helper.RegisterPropertyReadOnly<ConflictPromptContext>(nameof(ConflictPrompt));
+        private static readonly DependencyPropertyKey ConflictPromptPropertyKey =
+            Helper.RegisterPropertyReadOnly<ConflictPromptContext>(nameof(ConflictPrompt));
         public static readonly DependencyProperty ConflictPromptProperty = ConflictPromptPropertyKey.DependencyProperty;
         private static readonly DependencyPropertyKey IsConnectedPropertyKey = Helper.RegisterPropertyReadOnly<bool>(nameof(IsConnected));
         public static readonly DependencyProperty IsConnectedProperty = IsConnectedPropertyKey.DependencyProperty;
@@ -133,7 +170,11 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
                 if (e.NewStatus == FileTransferStatus.Normal)
                     SetValue(ConflictPromptPropertyKey, null);
             });
-            Loaded += (s, e) => this.SetupGlobalControlSettings(_localLogger);
+            Loaded += (s, e) =>
+            {
+                this.SetupGlobalControlSettings(_localLogger);
+                UpdateClipboard();
+            };
             SizeChanged += (s, e) => UpdateScaledSize();
             PreviewKeyDown += _keyboardController.PreviewKeyDownHandler;
             KeyDown += _keyboardController.KeyDownHandler;
@@ -162,19 +203,47 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
         public string RemoteHostAddress { get => (string)GetValue(RemoteHostAddressProperty); set => SetValue(RemoteHostAddressProperty, value); }
         public ushort Port { get => (ushort)GetValue(PortProperty); set => SetValue(PortProperty, value); }
         public string Password { get => (string)GetValue(PasswordProperty); set => SetValue(PasswordProperty, value); }
-        public ConnectionMode ConnectionMode { get => (ConnectionMode)GetValue(ConnectionModeProperty); set => SetValue(ConnectionModeProperty, value); }
+        public ConnectionMode ConnectionMode
+        {
+            get => (ConnectionMode)GetValue(ConnectionModeProperty);
+            set => SetValue(ConnectionModeProperty, value);
+        }
         public Stream Stream { get; set; }
         public Socket Socket { get; set; }
         public bool AllowCopyRect { get => (bool)GetValue(AllowCopyRectProperty); set => SetValue(AllowCopyRectProperty, value); }
         public bool AllowJPEG { get => (bool)GetValue(AllowJPEGProperty); set => SetValue(AllowJPEGProperty, value); }
-        public JpegQualityLevel JpegQualityLevel { get => (JpegQualityLevel)GetValue(JpegQualityLevelProperty); set => SetValue(JpegQualityLevelProperty, value); }
-        public bool CustomCompressionLevelEnabled { get => (bool)GetValue(CustomCompressionLevelEnabledProperty); set => SetValue(CustomCompressionLevelEnabledProperty, value); }
-        public CompressionLevel CustomCompressionLevel { get => (CompressionLevel)GetValue(CustomCompressionLevelProperty); set => SetValue(CustomCompressionLevelProperty, value); }
+        public JpegQualityLevel JpegQualityLevel
+        {
+            get => (JpegQualityLevel)GetValue(JpegQualityLevelProperty);
+            set => SetValue(JpegQualityLevelProperty, value);
+        }
+        public bool CustomCompressionLevelEnabled
+        {
+            get => (bool)GetValue(CustomCompressionLevelEnabledProperty);
+            set => SetValue(CustomCompressionLevelEnabledProperty, value);
+        }
+        public CompressionLevel CustomCompressionLevel
+        {
+            get => (CompressionLevel)GetValue(CustomCompressionLevelProperty);
+            set => SetValue(CustomCompressionLevelProperty, value);
+        }
         public BppType PixelFormat { get => (BppType)GetValue(PixelFormatProperty); set => SetValue(PixelFormatProperty, value); }
-        public ViewerEncodings PreferredEncoding { get => (ViewerEncodings)GetValue(PreferredEncodingProperty); set => SetValue(PreferredEncodingProperty, value); }
-        public bool ForceFullUpdateRequests { get => (bool)GetValue(ForceFullUpdateRequestsProperty); set => SetValue(ForceFullUpdateRequestsProperty, value); }
+        public ViewerEncodings PreferredEncoding
+        {
+            get => (ViewerEncodings)GetValue(PreferredEncodingProperty);
+            set => SetValue(PreferredEncodingProperty, value);
+        }
+        public bool ForceFullUpdateRequests
+        {
+            get => (bool)GetValue(ForceFullUpdateRequestsProperty);
+            set => SetValue(ForceFullUpdateRequestsProperty, value);
+        }
         public int UpdateRequestsDelay { get => (int)GetValue(UpdateRequestsDelayProperty); set => SetValue(UpdateRequestsDelayProperty, value); }
-        public bool TightSecurityEnabled { get => (bool)GetValue(TightSecurityEnabledProperty); set => SetValue(TightSecurityEnabledProperty, value); }
+        public bool TightSecurityEnabled
+        {
+            get => (bool)GetValue(TightSecurityEnabledProperty);
+            set => SetValue(TightSecurityEnabledProperty, value);
+        }
         public bool IsSessionShared { get => (bool)GetValue(IsSessionSharedProperty); set => SetValue(IsSessionSharedProperty, value); }
         public bool IsAutoScale { get => (bool)GetValue(IsAutoScaleProperty); set => SetValue(IsAutoScaleProperty, value); }
         public int Scale { get => (int)GetValue(ScaleProperty); set => SetValue(ScaleProperty, value); }
@@ -182,20 +251,68 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
         public double ScaledHeight { get => (double)GetValue(ScaledHeightProperty); set => SetValue(ScaledHeightProperty, value); }
         public bool IgnoreInput { get => (bool)GetValue(IgnoreInputProperty); set => SetValue(IgnoreInputProperty, value); }
         public bool PauseUpdates { get => (bool)GetValue(PauseUpdatesProperty); set => SetValue(PauseUpdatesProperty, value); }
-        public bool UseUpdatesCollecting { get => (bool)GetValue(UseUpdatesCollectingProperty); set => SetValue(UseUpdatesCollectingProperty, value); }
-        public int UpdatesFlushingTimeout { get => (int)GetValue(UpdatesFlushingTimeoutProperty); set => SetValue(UpdatesFlushingTimeoutProperty, value); }
-        public bool DesktopConfigurationEnabled { get => (bool)GetValue(DesktopConfigurationEnabledProperty); set => SetValue(DesktopConfigurationEnabledProperty, value); }
-        public CursorTrackingMode CursorTrackingMode { get => (CursorTrackingMode)GetValue(CursorTrackingModeProperty); set => SetValue(CursorTrackingModeProperty, value); }
+        public bool UseUpdatesCollecting
+        {
+            get => (bool)GetValue(UseUpdatesCollectingProperty);
+            set => SetValue(UseUpdatesCollectingProperty, value);
+        }
+        public int UpdatesFlushingTimeout
+        {
+            get => (int)GetValue(UpdatesFlushingTimeoutProperty);
+            set => SetValue(UpdatesFlushingTimeoutProperty, value);
+        }
+        public bool DesktopConfigurationEnabled
+        {
+            get => (bool)GetValue(DesktopConfigurationEnabledProperty);
+            set => SetValue(DesktopConfigurationEnabledProperty, value);
+        }
+        public CursorTrackingMode CursorTrackingMode
+        {
+            get => (CursorTrackingMode)GetValue(CursorTrackingModeProperty);
+            set => SetValue(CursorTrackingModeProperty, value);
+        }
         public bool ClipboardEnabled { get => (bool)GetValue(ClipboardEnabledProperty); set => SetValue(ClipboardEnabledProperty, value); }
-        public int ConnectionCheckInterval { get => (int)GetValue(ConnectionCheckIntervalProperty); set => SetValue(ConnectionCheckIntervalProperty, value); }
+        public int ConnectionCheckInterval
+        {
+            get => (int)GetValue(ConnectionCheckIntervalProperty);
+            set => SetValue(ConnectionCheckIntervalProperty, value);
+        }
         public int AllowedPingTimeout { get => (int)GetValue(AllowedPingTimeoutProperty); set => SetValue(AllowedPingTimeoutProperty, value); }
-        public AutoReconnectMode AutoReconnect { get => (AutoReconnectMode)GetValue(AutoReconnectProperty); set => SetValue(AutoReconnectProperty, value); }
-        public bool SuppressDefaultHandlers { get => (bool)GetValue(SuppressDefaultHandlersProperty); set => SetValue(SuppressDefaultHandlersProperty, value); }
-        public string FileTransferLocalPath { get => (string)GetValue(FileTransferLocalPathProperty); set => SetValue(FileTransferLocalPathProperty, value); }
-        public string FileTransferRemotePath { get => (string)GetValue(FileTransferRemotePathProperty); set => SetValue(FileTransferRemotePathProperty, value); }
-        public RemoteScreen CurrentRemoteScreen { get => (RemoteScreen)GetValue(CurrentRemoteScreenProperty); set => SetValue(CurrentRemoteScreenProperty, value); }
-        public List<RemoteScreen> RemoteScreens { get => (List<RemoteScreen>)GetValue(RemoteScreensProperty); set => SetValue(RemoteScreensProperty, value); }
-        public WriteableBitmap DesktopBitmapSource { get => (WriteableBitmap)GetValue(DesktopBitmapSourceProperty); set => SetValue(DesktopBitmapSourceProperty, value); }
+        public AutoReconnectMode AutoReconnect
+        {
+            get => (AutoReconnectMode)GetValue(AutoReconnectProperty);
+            set => SetValue(AutoReconnectProperty, value);
+        }
+        public bool SuppressDefaultHandlers
+        {
+            get => (bool)GetValue(SuppressDefaultHandlersProperty);
+            set => SetValue(SuppressDefaultHandlersProperty, value);
+        }
+        public string FileTransferLocalPath
+        {
+            get => (string)GetValue(FileTransferLocalPathProperty);
+            set => SetValue(FileTransferLocalPathProperty, value);
+        }
+        public string FileTransferRemotePath
+        {
+            get => (string)GetValue(FileTransferRemotePathProperty);
+            set => SetValue(FileTransferRemotePathProperty, value);
+        }
+        public RemoteScreen CurrentRemoteScreen
+        {
+            get => (RemoteScreen)GetValue(CurrentRemoteScreenProperty);
+            set => SetValue(CurrentRemoteScreenProperty, value);
+        }
+        public List<RemoteScreen> RemoteScreens
+        {
+            get => (List<RemoteScreen>)GetValue(RemoteScreensProperty);
+            set => SetValue(RemoteScreensProperty, value);
+        }
+        public WriteableBitmap DesktopBitmapSource
+        {
+            get => (WriteableBitmap)GetValue(DesktopBitmapSourceProperty);
+            set => SetValue(DesktopBitmapSourceProperty, value);
+        }
         public ConflictPromptContext ConflictPrompt => (ConflictPromptContext)GetValue(ConflictPromptProperty);
         public bool IsConnected => (bool)GetValue(IsConnectedProperty);
         public bool IsStarted { get; private set; }
@@ -405,6 +522,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
 
         public virtual void OnAuthError(IViewerCore core, string msg, AuthErrorType type)
         {
+            IsStarted = false;
             if (_authEscaped)
             {
                 _authEscaped = false;
@@ -421,6 +539,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
 
         public virtual void OnError(IViewerCore core, string reason)
         {
+            IsStarted = false;
             Dispatcher.InvokeAsync(() =>
             {
                 if (Error != null)
@@ -435,11 +554,15 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
             Dispatcher.InvokeAsync(() =>
             {
                 SetValue(IsConnectedPropertyKey, false);
+                // With auto-reconnect on, the control stays started for TryConnect.
+                if (AutoReconnect == AutoReconnectMode.Disabled)
+                    IsStarted = false;
                 Disconnect?.Invoke(this, EventArgs.Empty);
             });
         }
 
-        public void FrameBufferChanged(object sender, FrameBufferSizeChangedEventArgs args) => _screenConfigurator.OnFrameBufferSizeChanged(args.NewSize);
+        public void FrameBufferChanged(object sender, FrameBufferSizeChangedEventArgs args) =>
+            _screenConfigurator.OnFrameBufferSizeChanged(args.NewSize);
 
         public void DesktopConfigurationChanged(object sender, DesktopConfigurationChangedEventArgs args) =>
             _screenConfigurator.OnRemoteDesktopConfigurationChanged(args.DesktopConfiguration);
@@ -458,14 +581,17 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
             {
                 lock (_bufferLock)
                 {
-                    if (_bitmapBuffer == null || _bitmapBuffer.Width != screen.Width || _bitmapBuffer.Height != screen.Height || fb.Width < screen.Right || fb.Height < screen.Bottom)
+                    if (_bitmapBuffer == null || _bitmapBuffer.Width != screen.Width || _bitmapBuffer.Height != screen.Height
+                        || fb.Width < screen.Right || fb.Height < screen.Bottom)
                         return;
                     for (var y = update.Top; y < update.Bottom; y++)
-                        Array.Copy(fb.Buffer, y * fb.Stride + update.X * 4, _screenPixels, ((y - screen.Y) * screen.Width + update.X - screen.X) * 4, update.Width * 4);
+                        Array.Copy(fb.Buffer, y * fb.Stride + update.X * 4, _screenPixels,
+                            ((y - screen.Y) * screen.Width + update.X - screen.X) * 4, update.Width * 4);
                     var handle = GCHandle.Alloc(_screenPixels, GCHandleType.Pinned);
                     try
                     {
-                        _bitmapBuffer.WritePixels(new System.Drawing.Rectangle(update.X - screen.X, update.Y - screen.Y, update.Width, update.Height), handle.AddrOfPinnedObject());
+                        _bitmapBuffer.WritePixels(new System.Drawing.Rectangle(update.X - screen.X, update.Y - screen.Y, update.Width, update.Height),
+                            handle.AddrOfPinnedObject());
                     }
                     finally
                     {
@@ -527,7 +653,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
         /// <summary>
         /// Auto-scale fits the screen into the control keeping its shape; otherwise Scale percent.
         /// </summary>
-        private void UpdateScaledSize()
+        internal void UpdateScaledSize()
         {
             var screen = CurrentRemoteScreen?.Rectangle ?? System.Drawing.Rectangle.Empty;
             if (screen.IsEmpty)
@@ -550,7 +676,8 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
 
         public void OnPingTimeoutExpired(object sender, EventArgs args) => Dispatcher.InvokeAsyncEx(PingTimeoutExpired, this);
 
-        public void OnServerCursorMoved(object sender, ServerCursorPositionChangedEventArgs args) => Dispatcher.InvokeAsyncEx(ServerCursorPositionChanged, this, args);
+        public void OnServerCursorMoved(object sender, ServerCursorPositionChangedEventArgs args) =>
+            Dispatcher.InvokeAsyncEx(ServerCursorPositionChanged, this, args);
 
         public void OnCutText(object sender, CutTextEventArgs args)
         {
@@ -560,9 +687,12 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF
 
         public void SendCutText(string cutText) => CurrentCore?.SendCutTextEventAsync(cutText);
 
+        /// <summary>
+        /// The clipboard source needs the control's window, so it is made once the control is loaded.
+        /// </summary>
         private void UpdateClipboard()
         {
-            if (ClipboardEnabled && _clipboardListener == null)
+            if (ClipboardEnabled && _clipboardListener == null && IsLoaded)
             {
                 _clipboardEventsSource = new ClipboardEventsSource(this, _loggersConnector);
                 _clipboardListener = new ClipboardListener(_clipboardEventsSource);

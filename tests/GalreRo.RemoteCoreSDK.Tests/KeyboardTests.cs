@@ -12,7 +12,7 @@ namespace GalreRo.RemoteCoreSDK.Tests
     {
         private class Keyboard : KeyboardControllerBase
         {
-            public Keyboard(bool disableWinKeys = false) : base(disableWinKeys) { }
+            public Keyboard(bool disableWinKeys = false, bool noCharsFollowKeys = false) : base(disableWinKeys, noCharsFollowKeys) { }
         }
 
         private class Recorder : IRFBKeyEventsSender
@@ -24,9 +24,9 @@ namespace GalreRo.RemoteCoreSDK.Tests
 
         private const uint Extended = 1u << 24;
 
-        private static (Keyboard, Recorder) Make(bool disableWinKeys = false)
+        private static (Keyboard, Recorder) Make(bool disableWinKeys = false, bool noCharsFollowKeys = false)
         {
-            var keyboard = new Keyboard(disableWinKeys);
+            var keyboard = new Keyboard(disableWinKeys, noCharsFollowKeys);
             var recorder = new Recorder();
             keyboard.SetSender(recorder);
             return (keyboard, recorder);
@@ -109,6 +109,23 @@ namespace GalreRo.RemoteCoreSDK.Tests
             await k.SendKeyEventAsync(0x45, true);
             await k.SendCharEventAsync('€');
             Assert.Equal(new[] { "+FFE3", "+FFE9", "+10020AC", "-10020AC" }, r.Sent);
+        }
+
+        [Fact]
+        public async Task Where_no_chars_follow_keys_as_in_WPF_a_key_sends_the_char_it_types()
+        {
+            // As the WPF controller makes it: Windows keys off, no char after a key.
+            var (k, r) = Make(true, true);
+            await Press(k, 0x41);
+            await k.SendKeyEventAsync(0x10, true, 0x2A << 16);
+            await Press(k, 0x41);
+            await Press(k, 0x32);
+            await Press(k, 0xBA);
+            await k.SendKeyEventAsync(0x10, false, 0x2A << 16);
+            await Press(k, 0x31);
+            await k.SendKeyEventAsync(0x11, true);
+            await Press(k, 0x43);
+            Assert.Equal(new[] { "+61", "-61", "+FFE1", "+41", "-41", "+40", "-40", "+3A", "-3A", "-FFE1", "+31", "-31", "+FFE3", "+63", "-63" }, r.Sent);
         }
 
         [Fact]

@@ -66,11 +66,21 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF.Clipboard
             return IntPtr.Zero;
         };
 
-        public void SetWndProcHook(Action<int> callback)
+        /// <summary>
+        /// Replaces the hook; a null callback removes it.
+        /// </summary>
+        public void SetWndProcHook(Action<int>? callback)
         {
-            // Kept so Dispose removes the same delegate instance that was added.
-            _wndProc = SetWndProc(callback);
-            _hwndSource?.AddHook(_wndProc);
+            // Kept so the same delegate instance that was added is removed.
+            if (_wndProc != null)
+            {
+                _hwndSource?.RemoveHook(_wndProc);
+            }
+            _wndProc = callback == null ? null : SetWndProc(callback);
+            if (_wndProc != null)
+            {
+                _hwndSource?.AddHook(_wndProc);
+            }
         }
 
         public void Perform(Action act)

@@ -260,7 +260,7 @@ internal class ScreenConfigurator : IDisposable
         // The bitmap must be resized before the mouse controller takes the new bounds, so input
         // maps onto the new image size.
         UpdateUiBitmap(rectangle);
-        ChangeScaledSize();
+        _rdc.UpdateScaledSize();
         _rdc.MouseController.SetSize(rectangle);
     }
 

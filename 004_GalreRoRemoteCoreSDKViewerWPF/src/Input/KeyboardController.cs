@@ -28,8 +28,11 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF.Input
       }
     }
 
+    /// <summary>
+    /// KeyDown is marked handled, so WPF makes no char of the key: the base sends the key's char.
+    /// </summary>
     public KeyboardController()
-      : base(true)
+      : base(true, true)
     {
     }
 

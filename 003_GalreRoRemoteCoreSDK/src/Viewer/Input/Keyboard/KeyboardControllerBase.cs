@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace GalreRo.RemoteCoreSDK.Viewer.Input.Keyboard
@@ -9,7 +11,8 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Input.Keyboard
     /// Turns Windows virtual keys (with their key data, the lParam of a key message) and chars
     /// into X keysyms for the core's key events. A key that also arrives as a char is sent once:
     /// keys that type a char go out on the char, unless Ctrl or Alt is held, when they go out as
-    /// keys and their char is dropped.
+    /// keys and their char is dropped. Where no char follows a key (WPF, whose handled KeyDown
+    /// makes none), such a key goes out as the keysym of the char it types.
     /// </summary>
     public abstract class KeyboardControllerBase : IKeyEventsProcessor, IDisposable
     {
@@ -20,6 +23,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Input.Keyboard
         private const uint XkControlL = 0xFFE3, XkAltL = 0xFFE9, XkDelete = 0xFFFF;
 
         private readonly bool _disableWinKeys;
+        private readonly bool _noCharsFollowKeys;
         private readonly object _lock = new object();
         private readonly Dictionary<int, uint> _pressed = new Dictionary<int, uint>();
         private readonly HashSet<int> _modifiers = new HashSet<int>();
@@ -28,9 +32,10 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Input.Keyboard
         private IntPtr _hook = IntPtr.Zero;
         private Win32.LowLevelKeyboardProc _hookProc;
 
-        protected KeyboardControllerBase(bool disableWinKeys)
+        protected KeyboardControllerBase(bool disableWinKeys, bool noCharsFollowKeys = false)
         {
             _disableWinKeys = disableWinKeys;
+            _noCharsFollowKeys = noCharsFollowKeys;
         }
 
         /// <summary>
@@ -111,7 +116,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Input.Keyboard
                     return new DecodeResult(new[] { symbol }, false, true);
                 }
                 symbol = CharKeySymbol(virtKey);
-                if (symbol == 0 || !IsControlOrAltHeld())
+                if (symbol != 0 && !IsControlOrAltHeld())
+                    symbol = _noCharsFollowKeys ? TypedCharSymbol(virtKey, addKeyData) : 0;
+                if (symbol == 0)
                     return null;
                 _pressed[virtKey] = symbol;
                 _dropNextChar = true;
@@ -133,10 +140,36 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Input.Keyboard
                     return null;
                 }
             }
-            if (charCode < 0x20 || charCode >= 0x7F && charCode < 0xA0)
-                return null;
-            var symbol = charCode <= 0xFF ? charCode : 0x01000000u + charCode;
-            return new DecodeResult(new[] { symbol }, true, true);
+            var symbol = CharSymbol(charCode);
+            return symbol == 0 ? null : new DecodeResult(new[] { symbol }, true, true);
+        }
+
+        private static uint CharSymbol(char charCode) =>
+            charCode < 0x20 || charCode >= 0x7F && charCode < 0xA0 ? 0 : charCode <= 0xFF ? charCode : 0x01000000u + charCode;
+
+        /// <summary>
+        /// The keysym of the char a key types with the modifiers as pressed: by the keyboard
+        /// layout on Windows, elsewhere as on a US layout.
+        /// </summary>
+        private uint TypedCharSymbol(int virtKey, uint addKeyData)
+        {
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                var state = new byte[256];
+                var typed = new StringBuilder(4);
+                // Flag 4 leaves the layout's dead-key state as it is.
+                return Win32.GetKeyboardState(state) && Win32.ToUnicode((uint)virtKey, (addKeyData >> 16) & 0xFF, state, typed, typed.Capacity, 4) == 1
+                    ? CharSymbol(typed[0])
+                    : 0;
+            }
+            var symbol = CharKeySymbol(virtKey);
+            if (!_modifiers.Contains(VkShift) && !_modifiers.Contains(0xA0) && !_modifiers.Contains(0xA1))
+                return symbol;
+            if (symbol >= 'a' && symbol <= 'z')
+                return symbol - 0x20;
+            var shifted = "`~1!2@3#4$5%6^7&8*9(0)-_=+[{]}\\|;:'\",<.>/?";
+            var index = shifted.IndexOf((char)symbol);
+            return index >= 0 && index % 2 == 0 ? shifted[index + 1] : symbol;
         }
 
         private bool IsControlOrAltHeld()

@@ -437,10 +437,14 @@ namespace GalreRo.Viewer.WinForms
             set
             {
                 _scale = value;
-                // Before the handle exists, the scale is only stored.
+                // Before the handle exists, the scale is only stored and handed to the strategy.
                 if(Created)
                 {
                     _screenConfigurator.UpdateScale();
+                }
+                else
+                {
+                    _screenConfigurator.PositionStrategy.SetScale(value);
                 }
             }
         }
@@ -1307,6 +1311,7 @@ namespace GalreRo.Viewer.WinForms
             {
                 _coreManager?.Dispose();
                 _keyboardController?.Dispose();
+                DisableClipboard();
             }
 
             base.Dispose(disposing);
@@ -1609,7 +1614,9 @@ namespace GalreRo.Viewer.WinForms
                 case wmKeyup:
                 case wmSyskeyup:
                     var keycode = (int)m.WParam;
-                    var dword = new Dword { Value = (int)m.LParam };
+                    // Only the low 32 bits count; in a 64-bit process a key-up's lParam is above
+                    // int.MaxValue, where the checked IntPtr-to-int conversion would throw.
+                    var dword = new Dword { Value = (int)m.LParam.ToInt64() };
                     // The scan code is the low byte of High, which is bits 16–23 of the key
                     // message's lParam.
                     uint scanCode = (uint)(dword.High & 0xff);

@@ -74,6 +74,7 @@ public class FileTransferPanel : Control
     private const string RootPath = "/";
 
     private string? _lastError;
+    private string? _failedPath;
 
     static FileTransferPanel()
     {
@@ -308,19 +309,23 @@ public class FileTransferPanel : Control
 
         if (_lastError != null)
         {
-            // Stops when the failing folder is itself the fallback (compared ignoring case), so
-            // CurrentPath is not set again to the same folder.
-            if (path.Equals(fallbackPath, StringComparison.CurrentCultureIgnoreCase))
+            // Stops when the failing folder is itself the fallback, or when the fallback is the
+            // folder that failed just before (compared ignoring case), so CurrentPath is not set
+            // again to the same folder and two failing folders do not take turns.
+            if (path.Equals(fallbackPath, StringComparison.CurrentCultureIgnoreCase)
+                || (fallbackPath ?? RootPath).Equals(_failedPath, StringComparison.CurrentCultureIgnoreCase))
             {
                 return;
             }
 
             // Setting CurrentPath re-enters PathChangedCallback, which loads the fallback with the
             // failed path as its own fallback.
+            _failedPath = path;
             CurrentPath = fallbackPath ?? RootPath;
             return;
         }
 
+        _failedPath = null;
         InvalidateView(nodes);
         // Asks WPF to re-query command availability after the listing changes.
         CommandManager.InvalidateRequerySuggested();

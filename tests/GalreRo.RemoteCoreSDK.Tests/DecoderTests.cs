@@ -83,6 +83,11 @@ namespace GalreRo.RemoteCoreSDK.Tests
                 server.WriteUpdate(4, 2, 2, 1, 7, new byte[] { 0x00, 1, 2, 3, 4, 5, 6 });
                 consumer.WaitUpdate();
                 Assert.Equal(Color.FromArgb(4, 5, 6), ScriptedServer.PixelOf(core, 5, 2));
+
+                // The same with zlib stream 3 reset and the copy filter named.
+                server.WriteUpdate(4, 3, 2, 1, 7, new byte[] { 0x48, 0, 7, 8, 9, 10, 11, 12 });
+                consumer.WaitUpdate();
+                Assert.Equal(Color.FromArgb(10, 11, 12), ScriptedServer.PixelOf(core, 5, 3));
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using GalreRo.RemoteCoreSDK.Viewer;
 using GalreRo.RemoteCoreSDK.Viewer.Data;
@@ -173,6 +174,40 @@ namespace GalreRo.RemoteCoreSDK.Tests
             await _ft.Upload(new[] { Info("big.bin") }, Remote, Panel(_local));
             Assert.True(new FileInfo(Path.Combine(_served, "big.bin")).Length < 8 * 1024 * 1024);
             Assert.Equal(1, finished);
+        }
+
+        [Fact]
+        public void A_session_ended_during_a_local_job_ends_it_quietly()
+        {
+            MakeTree(_local);
+            var jobs = new Func<IFileTransferCore, Task>[]
+            {
+                ft => ft.LocalFolderCreate(Panel(Path.Combine(_local, "made"))),
+                ft => ft.LocalFilesRename(Info("tree", true), Info("renamed", true), Panel(_local)),
+                ft => ft.LocalFilesDelete(new[] { Info("renamed", true) }, Panel(_local)),
+            };
+            foreach (var job in jobs)
+            {
+                var extension = new FileTransferExtension();
+                using (var viewer = ViewerCoreFactory.Create())
+                using (var release = new ManualResetEventSlim())
+                using (var started = new ManualResetEventSlim())
+                {
+                    viewer.RegisterExtension(extension);
+                    viewer.StartAsync("127.0.0.1", _server.Port).Wait();
+                    Wait.Until(() => extension.IsAvailable);
+                    extension.Core.OperationStarted += (s, e) => { started.Set(); release.Wait(5000); };
+                    var running = job(extension.Core);
+                    Assert.True(started.Wait(5000));
+                    viewer.Stop();
+                    release.Set();
+                    Assert.True(running.Wait(5000));
+                    Assert.Equal(ViewerState.Disconnected, viewer.State);
+                }
+            }
+            // The folder was made and renamed; the delete stopped before its first entry.
+            Assert.True(Directory.Exists(Path.Combine(_local, "made")));
+            Assert.True(Directory.Exists(Path.Combine(_local, "renamed", "sub")));
         }
 
         [Fact]

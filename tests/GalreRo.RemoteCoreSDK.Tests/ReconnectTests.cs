@@ -70,6 +70,24 @@ namespace GalreRo.RemoteCoreSDK.Tests
         }
 
         [Fact]
+        public async Task A_core_that_connects_and_fails_within_its_start_callback_still_reports_the_error()
+        {
+            var server = new StandIn();
+            var consumer = new TestConsumer(async core =>
+            {
+                await core.StartAsync("127.0.0.1", server.Port);
+                Wait.Until(() => core.State == ViewerState.Connected);
+                server.Dispose();
+                Wait.Until(() => core.State == ViewerState.Error);
+            });
+            var manager = new CoreManager(consumer, new LoggersConnector()) { AutoReconnectMode = AutoReconnectMode.Always };
+            await manager.Start();
+            // The error is this core's, before the loop takes the core it connected.
+            Assert.StartsWith("Error", consumer.WaitEvent(e => e.StartsWith("Error") || e == "CoreChanged"));
+            manager.Stop();
+        }
+
+        [Fact]
         public async Task OnlyAfterSuccessfulConnection_waits_for_a_first_success_and_Disabled_does_not_reconnect()
         {
             var port = StandIn.FreePort();

@@ -68,6 +68,15 @@ namespace GalreRo.RemoteCoreSDK.Tests
             requester.PauseUpdating(false);
             Assert.Equal(UpdateMode.NonIncremental, protocol.Next());
             requester.Dispose();
+
+            // A deferred request that falls due after the session's token is cancelled is not sent.
+            var ended = new FakeProtocol();
+            var cancelled = new UpdateRequester(new LoggersConnector(), null, m => Task.CompletedTask, new CancellationToken(true));
+            cancelled.SetDeferInterval(50);
+            await cancelled.Run(ended);
+            Assert.Equal(UpdateMode.NonIncremental, ended.Next());
+            await ended.Update();
+            Assert.Null(ended.Next(500));
         }
 
         [Fact]

@@ -34,9 +34,12 @@ namespace GalreRo.Viewer.WinForms.Dialogs
 
         private void HostIdBoxKeyPress(object sender, KeyPressEventArgs e)
         {
-            // The check parses the current text with the key appended, rejecting letters or a
-            // digit that passes uint.MaxValue. Control keys such as Backspace always pass.
-            var successParse = uint.TryParse(((TextBox)sender).Text + e.KeyChar.ToString(), out uint id);
+            // The check parses the text the key would make, the selection replaced by the key at
+            // the caret, rejecting letters or a digit that passes uint.MaxValue. Control keys such
+            // as Backspace always pass.
+            var box = (TextBox)sender;
+            var text = box.Text.Remove(box.SelectionStart, box.SelectionLength).Insert(box.SelectionStart, e.KeyChar.ToString());
+            var successParse = uint.TryParse(text, out uint id);
             e.Handled = !char.IsControl(e.KeyChar) && !successParse;
         }
     }

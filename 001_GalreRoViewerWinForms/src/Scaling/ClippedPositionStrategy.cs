@@ -14,6 +14,7 @@ namespace GalreRo.Viewer.WinForms.Scaling
 
         public ClippedPositionStrategy(RemoteDesktop remoteDesktop) : base(remoteDesktop)
         {
+            SetScale(remoteDesktop.Scale);
         }
 
         public override bool IsAutoScroll
@@ -123,8 +124,8 @@ namespace GalreRo.Viewer.WinForms.Scaling
 
         private double GetScaleFactor()
         {
-            // Scale is a percentage, so 150 gives a factor of 1.5.
-            return DesktopControl.Scale / 100.0;
+            // The clamped scale is a percentage, so 150 gives a factor of 1.5.
+            return _scale / 100.0;
         }
 
         private int ScaledWidth

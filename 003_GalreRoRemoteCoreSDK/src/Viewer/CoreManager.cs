@@ -334,8 +334,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer
 
         /// <summary>
         /// Every core's state is mirrored, but only the loop's connecting core can complete the
-        /// reply source. SetResult throws if it is already complete, so at most one final state may
-        /// arrive per source.
+        /// reply source. Its first final state completes the source; later ones are ignored.
         /// </summary>
         private void OnStateChanged(object sender, ViewerState state)
         {
@@ -351,7 +350,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer
                 case ViewerState.AuthFailed: 
                 case ViewerState.Error: 
                 case ViewerState.Disconnected: 
-                    _coreRepliedTcs.SetResult(state); 
+                    _coreRepliedTcs.TrySetResult(state); 
                     break;
             }
 
@@ -430,6 +429,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer
                 // its late events cannot reach this manager.
                 CleanCore(_connectingCore);
                 _connectingCore?.Dispose();
+                // A new source for each attempt, made once the old core's handlers are gone, so
+                // none of its late states can complete it.
+                _coreRepliedTcs = new TaskCompletionSource<ViewerState>();
                 _connectingCore = CreateCore();
 
 
@@ -448,10 +450,6 @@ namespace GalreRo.RemoteCoreSDK.Viewer
                 _logger.Debug("Waiting the core to the reply...");
                 var state = await CoreRepliedTask.ConfigureAwait(false);
                 _logger.Debug($"Core state: {state}");
-
-                // A new source is made before the next attempt; the completed one cannot be set
-                // again.
-                _coreRepliedTcs = new TaskCompletionSource<ViewerState>();
 
                 switch (state)
                 {

@@ -53,8 +53,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF.Configuration
         public static ViewerConfiguration GetConfiguration(this RemoteDesktopControl ctrl)
         {
             // The nested initializers fill the section objects created by ViewerConfiguration's
-            // defaults rather than new ones. DesktopConfigurationEnabled is not written back, so a
-            // saved configuration keeps its default of true.
+            // defaults rather than new ones.
             return new ViewerConfiguration
             {
                 ConnectionConfiguration =
@@ -84,6 +83,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF.Configuration
                     UpdateDelay = ctrl.UpdateRequestsDelay,
                     UpdatesFlushingTimeout = ctrl.UpdatesFlushingTimeout,
                     UseUpdatesCollecting = ctrl.UseUpdatesCollecting,
+                    DesktopConfigurationEnabled = ctrl.DesktopConfigurationEnabled,
                 },
                 CursorSettings =
                 {

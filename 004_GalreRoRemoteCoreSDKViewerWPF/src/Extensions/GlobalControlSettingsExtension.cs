@@ -182,7 +182,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF.Extensions
         // "model" must exist and must not be the last token.
         if (modelPos == -1 || modelPos >= splitArr.Length - 1)
         {
-          throw new ArgumentException(nameof(modelPos), $"Error detecting the CPU model number. The 'model' index is: {modelPos}");
+          throw new ArgumentException($"Error detecting the CPU model number. The 'model' index is: {modelPos}", nameof(modelPos));
         }
 
         modelNumber = int.Parse(splitArr[modelPos + 1]);

@@ -82,8 +82,11 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF.Input
         case Key.Up:
         case Key.Right:
         case Key.Down:
-        // Arrows go through KeyDownHandler, which also marks the event handled.
-        KeyDownHandler(this, args);
+        // Arrows go through KeyDownHandler or KeyUpHandler, which also mark the event handled.
+        if (down)
+          KeyDownHandler(this, args);
+        else
+          KeyUpHandler(this, args);
         break;
         // Under an IME the Key field is consumed, so the key is recovered from the raw scan code.
         case Key.ImeProcessed:

@@ -15,6 +15,11 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Exceptions
             _type = AuthErrorType.AuthError;
         }
 
+        protected AuthenticationException(string message) : base(message)
+        {
+            _type = AuthErrorType.AuthError;
+        }
+
         public AuthErrorType Type
         {
             get

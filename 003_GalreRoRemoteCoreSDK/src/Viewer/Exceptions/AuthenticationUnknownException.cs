@@ -2,10 +2,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Exceptions
 {
     public class AuthenticationUnknownException : AuthenticationException
     {
-        /// <summary>
-        /// The message argument is never stored; Message comes from the base as an empty string.
-        /// </summary>
-        public AuthenticationUnknownException(string message)
+        public AuthenticationUnknownException(string message) : base(message)
         {
             _type = AuthErrorType.AuthUnknownType;
         }

@@ -202,14 +202,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
         /// </summary>
         public void TerminateCurrentOperation()
         {
-            try
-            {
-                _current?.Terminate();
-            }
-            catch (InvalidOperationException)
-            {
-                // A local operation's worker cannot be disposed while it runs; it stops itself.
-            }
+            _current?.Terminate();
         }
 
         /// <summary>

@@ -66,6 +66,8 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer
 
             if (lastHandler != handler)
             {
+                // The popped handler is put back, so a wrong call unregisters nothing.
+                _handlers.Push(lastHandler);
                 throw new InvalidOperationException("Handlers should be deleted in LIFO order");
             }
         }

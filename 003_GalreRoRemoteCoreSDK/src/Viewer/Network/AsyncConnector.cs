@@ -102,7 +102,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Network
             {
                 // Maps common socket errors to short reasons; a missing host adds the host name so
                 // the log shows which name failed.
-                var reason = (SocketError)e.ErrorCode switch
+                var reason = e.SocketErrorCode switch
                 {
                     SocketError.TimedOut => "Connection is timed out",
                     SocketError.ConnectionReset => "Connection reset by peer",

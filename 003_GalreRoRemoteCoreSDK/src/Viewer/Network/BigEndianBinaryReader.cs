@@ -346,7 +346,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Network
                 readTotal += currentRead;
             }
 
-            _logger?.Trace(() => BitConverter.ToString(buffer, 0, readTotal));
+            _logger?.Trace(() => BitConverter.ToString(buffer, index, readTotal));
 
             return readTotal;
         }
@@ -387,12 +387,14 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Network
                 }
                 else
                 {
+                    // A value task may be consumed once: the task made of it is awaited and read.
+                    var pendingRead = readTask.AsTask();
                     await Task
-                        .WhenAny(readTask.AsTask(), _delayTask)
+                        .WhenAny(pendingRead, _delayTask)
                         .ConfigureAwait(false);
                     _cancellationToken.ThrowIfCancellationRequested();
 
-                    currentRead = readTask.GetAwaiter().GetResult();
+                    currentRead = pendingRead.GetAwaiter().GetResult();
                 }
 
                 if (currentRead == 0)
@@ -408,7 +410,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Network
                 readTotal += currentRead;
             }
 
-            _logger?.Trace(() => BitConverter.ToString(buffer, 0, readTotal));
+            _logger?.Trace(() => BitConverter.ToString(buffer, index, readTotal));
 
             return readTotal;
         }

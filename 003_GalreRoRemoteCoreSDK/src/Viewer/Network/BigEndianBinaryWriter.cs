@@ -69,12 +69,12 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Network
             await _semaphore.WaitAsync(_cancellationToken)
                 .ConfigureAwait(false);
 
-            // Checked again after the wait so a cancel that lands while waiting stops before any
-            // byte is written.
-            _cancellationToken.ThrowIfCancellationRequested();
-
             try
             {
+                // Checked again after the wait so a cancel that lands while waiting stops before
+                // any byte is written; the lock is still released.
+                _cancellationToken.ThrowIfCancellationRequested();
+
                 var segments = message.GetSegments();
                 foreach (var segment in segments)
                 {

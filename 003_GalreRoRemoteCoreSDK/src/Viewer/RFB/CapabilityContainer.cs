@@ -146,14 +146,14 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB
         }
 
         /// <summary>
-        /// Returns true as soon as any capability in the container is enabled, and false for an
-        /// empty container.
+        /// Returns true when the NOTUNNEL capability (ID 0) is enabled; a real tunnel such as the
+        /// secure channel does not count.
         /// </summary>
         public bool HaveNoTunnel()
         {
             foreach (var k in _capabilities)
             {
-                if (k.Value.IsEnabled())
+                if (k.Key == 0u && k.Value.IsEnabled())
                 {
                     return true;
                 }

@@ -152,8 +152,8 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Utils
             // update restarts.
             _updateTimer.Stop();
             // A zero timeout skips this tick if a previous tick's request is still being sent, so
-            // requests never overlap.
-            if (await _timerLock.WaitAsync(0, _token))
+            // requests never overlap. A tick after the session's token is cancelled sends nothing.
+            if (!_token.IsCancellationRequested && await _timerLock.WaitAsync(0))
             {
                 try
                 {
@@ -181,8 +181,11 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Utils
             {
                 if (_isPaused)
                 {
-                    SendRequest(UpdateMode.NonIncremental, true);
+                    // The flag is set first, so an update that arrives at once is captured; a
+                    // failed request stops the core as other failed requests do.
                     _captureFlag = true;
+                    SendRequest(UpdateMode.NonIncremental, true).ContinueWith(
+                        _ => _coreStopper("Connection is suddenly closed"), TaskContinuationOptions.OnlyOnFaulted);
                     return;
                 }
             }

@@ -28,11 +28,10 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Drawing.Watermarks
         /// </summary>
         public void SetProperties(int width, int height, byte[] buffer)
         {
-            Width = width;
-            Height = height;
-
             lock (_lock)
             {
+                Width = width;
+                Height = height;
                 Buffer = buffer;
                 UpdateRects();
                 _drawingBuffer = new FrameBuffer(new byte[Lenght], Width, Height);

@@ -48,7 +48,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer.Operations
         public override void Terminate()
         {
             base.Terminate();
-            _worker.Dispose();
+            // A running worker cannot be disposed; it stops at the next entry.
+            if (_worker?.IsCompleted == true)
+                _worker.Dispose();
         }
 
         void DoWork()

@@ -36,7 +36,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.FileTransfer.Operations
         public override void Terminate()
         {
             base.Terminate();
-            _worker.Dispose();
+            // A running worker cannot be disposed; it finishes by itself.
+            if (_worker?.IsCompleted == true)
+                _worker.Dispose();
         }
 
         public void DoWork()

@@ -22,7 +22,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
         private const byte PaletteFilter    = 1;
         private const byte GradientFilter   = 2;
 
-        private const byte BasicCompTypeMask= 8;
+        private const byte BasicCompTypeMask= 128;           // == 10000000b;
         private const byte FilterIDMask     = 64;            // == 01000000b;
         private const byte StreamIDMask     = 48;            // == 00110000b;
 

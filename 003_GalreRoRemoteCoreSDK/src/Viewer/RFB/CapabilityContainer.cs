@@ -151,14 +151,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB
         /// </summary>
         public bool HaveNoTunnel()
         {
-            foreach (var k in _capabilities)
-            {
-                if (k.Key == 0u && k.Value.IsEnabled())
-                {
-                    return true;
-                }
-            }
-            return false;
+            return IsEnabled(0u);
         }
 
         /// <summary>

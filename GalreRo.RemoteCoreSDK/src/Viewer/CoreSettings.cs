@@ -160,8 +160,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer
         {
             get
             {
-                var result = GetEncodingsImpl().ToArray();
-                return result;
+                return GetEncodingsImpl().ToArray();
             }
         }
 
@@ -230,8 +229,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer
         /// </summary>
         public static uint[] GetDefaultAuthTypes()
         {
-            //SecTypeTight, SecTypeVncAuth and SecTypeNone
-            return new uint[] { 16, 2, 1 };
+            return new uint[] { SecurityTypes.Tight, SecurityTypes.VNCAuthentication, SecurityTypes.None };
         }
 
         /// <summary>

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
+using GalreRo.RemoteCoreSDK.Constants;
+using GalreRo.RemoteCoreSDK.Viewer.Constants;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using GalreRo.RemoteCoreSDK.Viewer.Network;
 
@@ -24,7 +26,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB
         /// <param name="loggerFactory">Logging factory</param>
         public CapabilityContainer(ILoggerFactory loggerFactory)
         {
-            _logger = loggerFactory.CreateLocalLogger("CapabilityContainer");
+            _logger = loggerFactory.CreateLocalLogger(nameof(CapabilityContainer));
             _capabilities = new Dictionary<uint, ProtocolCapability>();
         }
 
@@ -138,11 +140,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB
         /// <param name="cont">Capability container</param>
         public static void InitKnownAuthCaps(CapabilityContainer cont)
         {
-            cont.AddCapability(1u, "STDV", "NOAUTH__"); // No authentication
-            cont.AddCapability(2u, "STDV", "VNCAUTH_"); // VNC authentication
-            var vendor = GetBytes("TGHT");
-            var name = GetBytes("SRPAUTC");
-            cont.AddCapability(132u, vendor, name);
+            cont.AddCapability((uint)TightSecurityTypes.None, "STDV", "NOAUTH__");
+            cont.AddCapability((uint)TightSecurityTypes.VNCAuthentication, "STDV", "VNCAUTH_");
+            cont.AddCapability((uint)TightSecurityTypes.SRPAuthentication, GetBytes("TGHT"), GetBytes("SRPAUTC"));
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB
         /// </summary>
         public bool HaveNoTunnel()
         {
-            return IsEnabled(0u);
+            return IsEnabled((uint)TunnelingTypes.None);
         }
 
         /// <summary>
@@ -160,9 +160,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB
         /// <param name="cont">Capability container</param>
         public static void InitKnownTunnelCaps(CapabilityContainer cont)
         {
-            cont.AddCapability(0u, Encoding.ASCII.GetBytes("TGHT"), Encoding.ASCII.GetBytes("NOTUNNEL"));
-            cont.AddCapability(1u, Encoding.ASCII.GetBytes("SICR"), Encoding.ASCII.GetBytes("SCHANNEL"));
-            cont.AddCapability(2u, Encoding.ASCII.GetBytes("SICR"), Encoding.ASCII.GetBytes("SCHANLPW"));
+            cont.AddCapability((uint)TunnelingTypes.None, Encoding.ASCII.GetBytes("TGHT"), Encoding.ASCII.GetBytes("NOTUNNEL"));
+            cont.AddCapability((uint)TunnelingTypes.Sicr1, Encoding.ASCII.GetBytes("SICR"), Encoding.ASCII.GetBytes("SCHANNEL"));
+            cont.AddCapability((uint)TunnelingTypes.Sicr2, Encoding.ASCII.GetBytes("SICR"), Encoding.ASCII.GetBytes("SCHANLPW"));
         }
 
         /// <summary>
@@ -172,21 +172,21 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB
         public static void InitKnownEncodingCaps(CapabilityContainer cont)
         {
             // Encodings capabilities
-            cont.AddCapability(1u, "STDV", "COPYRECT"); // CopyRect
-            cont.AddCapability(5u, "STDV", "HEXTILE_"); // Hextile
-            cont.AddCapability(6u, "TRDV", "ZLIB____"); // Zlib
-            cont.AddCapability(16u, "TRDV", "ZRLE____"); // ZRLE
-            cont.AddCapability(7u, "TGHT", "TIGHT___"); // Tight
+            cont.AddCapability((uint)EncodingTypes.CopyRect, "STDV", "COPYRECT");
+            cont.AddCapability((uint)EncodingTypes.Hextile, "STDV", "HEXTILE_");
+            cont.AddCapability((uint)EncodingTypes.Zlib, "TRDV", "ZLIB____");
+            cont.AddCapability((uint)EncodingTypes.ZRLE, "TRDV", "ZRLE____");
+            cont.AddCapability((uint)EncodingTypes.Tight, "TGHT", "TIGHT___");
 
             // Control messages: server to client
 
             // Cursor shape update messages
-            cont.AddCapability(0xFFFFFF11u, "TGHT", "RCHCURSR");
-            cont.AddCapability(0xFFFFFF18u, "TGHT", "POINTPOS");
+            cont.AddCapability((uint)PseudoEncodingTypes.Cursor, "TGHT", "RCHCURSR");
+            cont.AddCapability((uint)PseudoEncodingTypes.CursorPos, "TGHT", "POINTPOS");
 
             // Desktop size updates messages
-            cont.AddCapability(0xFFFFFF21u, "TGHT", "NEWFBSIZ");
-            cont.AddCapability(0xFFFFFF22u, "TGHT", "NEWFBCNF");
+            cont.AddCapability((uint)PseudoEncodingTypes.DesktopSize, "TGHT", "NEWFBSIZ");
+            cont.AddCapability((uint)PseudoEncodingTypes.DesktopConfiguration, "TGHT", "NEWFBCNF");
         }
 
         private static byte[] GetBytes(string str) => Encoding.ASCII.GetBytes(str);

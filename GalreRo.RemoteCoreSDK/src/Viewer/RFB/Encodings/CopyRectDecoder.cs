@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Threading.Tasks;
+using GalreRo.RemoteCoreSDK.Constants;
 using GalreRo.RemoteCoreSDK.Viewer.Drawing;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using GalreRo.RemoteCoreSDK.Viewer.Network;
@@ -16,7 +17,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
 
         public override string GetSignature() => "COPYRECT";
 
-        public override int GetId() => 1;
+        public override int GetId() => (int)EncodingTypes.CopyRect;
 
         protected override async Task DecodeImpl()
         {

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using GalreRo.RemoteCoreSDK.Constants;
 using GalreRo.RemoteCoreSDK.Viewer.Drawing;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using GalreRo.RemoteCoreSDK.Viewer.Network;
@@ -19,7 +20,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
 
         public override string GetSignature() => "RCHCURSR";
 
-        public override int GetId() => unchecked((int)0xFFFFFF11);
+        public override int GetId() => unchecked((int)PseudoEncodingTypes.Cursor);
 
         protected override async Task DecodeImpl()
         {

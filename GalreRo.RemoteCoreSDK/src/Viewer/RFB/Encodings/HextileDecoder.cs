@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Threading.Tasks;
+using GalreRo.RemoteCoreSDK.Constants;
 using GalreRo.RemoteCoreSDK.Viewer.Drawing;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using GalreRo.RemoteCoreSDK.Viewer.Network;
@@ -22,7 +23,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
 
         public override string GetSignature() => "HEXTILE_";
 
-        public override int GetId() => 5;
+        public override int GetId() => (int)EncodingTypes.Hextile;
 
         protected override async Task DecodeImpl()
         {

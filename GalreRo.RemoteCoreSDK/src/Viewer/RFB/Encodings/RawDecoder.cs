@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using GalreRo.RemoteCoreSDK.Constants;
 using GalreRo.RemoteCoreSDK.Viewer.Drawing;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using GalreRo.RemoteCoreSDK.Viewer.Network;
@@ -15,7 +16,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
 
         public override string GetSignature() => "RAW_____";
 
-        public override int GetId() => 0;
+        public override int GetId() => (int)EncodingTypes.Raw;
 
         protected override async Task DecodeImpl()
         {

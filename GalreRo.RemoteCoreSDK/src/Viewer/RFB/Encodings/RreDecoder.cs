@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Threading.Tasks;
+using GalreRo.RemoteCoreSDK.Constants;
 using GalreRo.RemoteCoreSDK.Viewer.Drawing;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using GalreRo.RemoteCoreSDK.Viewer.Network;
@@ -19,7 +20,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
 
         public override string GetSignature() => "RRE_____";
 
-        public override int GetId() => 2;
+        public override int GetId() => (int)EncodingTypes.RRE;
 
         protected override async Task DecodeImpl()
         {

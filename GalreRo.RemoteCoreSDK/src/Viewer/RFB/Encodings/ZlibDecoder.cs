@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using GalreRo.RemoteCoreSDK.Constants;
 using GalreRo.RemoteCoreSDK.Viewer.Drawing;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using GalreRo.RemoteCoreSDK.Viewer.Network;
@@ -21,7 +22,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
 
         public override int GetId()
         {
-            return 6;
+            return (int)EncodingTypes.Zlib;
         }
 
         protected string Signature = "ZLIB____";

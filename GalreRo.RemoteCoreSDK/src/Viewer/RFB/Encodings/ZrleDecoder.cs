@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using GalreRo.RemoteCoreSDK.Constants;
 using GalreRo.RemoteCoreSDK.Viewer.Drawing;
 using GalreRo.RemoteCoreSDK.Viewer.Exceptions;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
@@ -27,7 +28,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
 
         public override string GetSignature() => "ZRLE____";
 
-        public override int GetId() => 16;
+        public override int GetId() => (int)EncodingTypes.ZRLE;
 
         protected override async Task DecodeImpl()
         {

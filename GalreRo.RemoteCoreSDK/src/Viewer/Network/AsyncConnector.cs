@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using GalreRo.RemoteCoreSDK.Viewer.Constants;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 
 
@@ -104,9 +105,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Network
                 // the log shows which name failed.
                 var reason = e.SocketErrorCode switch
                 {
-                    SocketError.TimedOut => "Connection is timed out",
-                    SocketError.ConnectionReset => "Connection reset by peer",
-                    SocketError.NetworkUnreachable => "Network is unreachable",
+                    SocketError.TimedOut => Messages.ConnectionTimedOut,
+                    SocketError.ConnectionReset => Messages.ConnectionResetByPeer,
+                    SocketError.NetworkUnreachable => Messages.NetworkUnreachable,
                     SocketError.HostNotFound => e.Message + " (" + _host + ")",
                     _ => e.Message,
                 };
@@ -116,7 +117,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Network
             {
                 // Any non-socket failure gets one fixed reason; the exception still carries the
                 // detail.
-                OnFailed("Connection is suddenly closed", e);
+                OnFailed(Messages.ConnectionClosed, e);
             }
         }
 

@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using GalreRo.RemoteCoreSDK.Constants;
+using GalreRo.RemoteCoreSDK.Viewer.Constants;
 using GalreRo.RemoteCoreSDK.Viewer.Drawing;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using GalreRo.RemoteCoreSDK.Viewer.RFB.Protocol;
@@ -35,7 +36,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Utils
             _renderer = renderer;
             _coreStopper = coreStopper;
             _token = token;
-            _logger = loggerFactory.CreateLocalLogger("UpdateRequester");
+            _logger = loggerFactory.CreateLocalLogger(nameof(UpdateRequester));
         }
 
         /// <summary>
@@ -88,7 +89,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Utils
                 _logger.Error("Error sending initial FB update request", ex);
                 // A failed first request stops the whole core instead of leaving it waiting for
                 // updates that will never come.
-                await _coreStopper("Connection is suddenly closed");
+                await _coreStopper(Messages.ConnectionClosed);
             }
         }
 
@@ -105,7 +106,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Utils
             catch (Exception ex)
             {
                 _logger.Error("Error sending non-incremental FB update request", ex);
-                return _coreStopper("Connection is suddenly closed");
+                return _coreStopper(Messages.ConnectionClosed);
             }
         }
 
@@ -162,7 +163,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Utils
                 catch (Exception ex)
                 {
                     _logger.Error("Error sending FB update request in deffer times callback", ex);
-                    await _coreStopper("Connection is suddenly closed");
+                    await _coreStopper(Messages.ConnectionClosed);
                 }
                 finally
                 {
@@ -185,12 +186,12 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Utils
                     // failed request stops the core as other failed requests do.
                     _captureFlag = true;
                     SendRequest(UpdateMode.NonIncremental, true).ContinueWith(
-                        _ => _coreStopper("Connection is suddenly closed"), TaskContinuationOptions.OnlyOnFaulted);
+                        _ => _coreStopper(Messages.ConnectionClosed), TaskContinuationOptions.OnlyOnFaulted);
                     return;
                 }
             }
             // When not paused, the current screen is captured on a worker thread without waiting.
-            Task.Run((() => _renderer.Capture()));
+            Task.Run(() => _renderer.Capture());
         }
 
         public void PauseUpdating(bool pause)

@@ -252,13 +252,11 @@ namespace GalreRo.RemoteCoreSDK.Viewer
 
             if (newCore != null)
             {
-                var state = newCore.State;
-                SetState(in state);
+                SetState(newCore.State);
             }
             else
             {
-                var state = ViewerState.Disconnected;
-                SetState(in state);
+                SetState(ViewerState.Disconnected);
                 _consumer.OnDisconnect(null);
             }
 
@@ -356,7 +354,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer
 
         }
 
-        private void OnRequestPassword(object a, RequestPasswordEventArgs args)
+        private void OnRequestPassword(object sender, RequestPasswordEventArgs args)
         {
             args.Password = _consumer.RequestPassword(args.IsPasswordPredefined);
             // A null answer to a password that was not predefined means the user cancelled; the
@@ -368,12 +366,12 @@ namespace GalreRo.RemoteCoreSDK.Viewer
             }
         }
 
-        private void OnRequestTightAuthCapability(object a, RequestTightAuthCapabilityEventArgs args)
+        private void OnRequestTightAuthCapability(object sender, RequestTightAuthCapabilityEventArgs args)
         {
             args.SelectedCapability = _consumer.RequestTightAuthCapability(args.SupportedTightAuthCapabilities);
         }
 
-        private void OnRequestDispatcherData(object a, RequestDispatcherDataEventArgs args)
+        private void OnRequestDispatcherData(object sender, RequestDispatcherDataEventArgs args)
         {
             args.HostId = _consumer.RequestDispatcherId(args.IsHostIdPredefined);
         }

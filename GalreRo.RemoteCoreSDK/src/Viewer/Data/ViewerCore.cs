@@ -432,13 +432,13 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
         public void SendCutTextEvent(string cutText) => SendCutTextEventAsync(cutText).GetAwaiter().GetResult();
 
         public Task SendCutTextEventAsync(string cutText) =>
-            IsConnectedProtocol?.SendCutText(cutText, Settings.ClipboardEncoding) ?? Task.CompletedTask;
+            ConnectedProtocol?.SendCutText(cutText, Settings.ClipboardEncoding) ?? Task.CompletedTask;
 
         [Obsolete("It is recommended to use SendKeyboardEventAsync instead")]
         public void SendKeyboardEvent(bool downFlag, uint key) => SendKeyboardEventAsync(downFlag, key).GetAwaiter().GetResult();
 
         public Task SendKeyboardEventAsync(bool downFlag, uint key) =>
-            IsConnectedProtocol?.SendKeyEvent(downFlag, key) ?? Task.CompletedTask;
+            ConnectedProtocol?.SendKeyEvent(downFlag, key) ?? Task.CompletedTask;
 
         [Obsolete("It is recommended to use SendPointerEventAsync instead")]
         public void SendPointerEvent(byte buttonMask, int x, int y) => SendPointerEventAsync(buttonMask, x, y).GetAwaiter().GetResult();
@@ -446,10 +446,10 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
         public Task SendPointerEventAsync(byte bitmask, int x, int y)
         {
             _renderer.LocalCursorEvent(bitmask, new Point(x, y));
-            return IsConnectedProtocol?.SendPointerEvent(bitmask, x, y) ?? Task.CompletedTask;
+            return ConnectedProtocol?.SendPointerEvent(bitmask, x, y) ?? Task.CompletedTask;
         }
 
-        private RfbProtocol IsConnectedProtocol => State == ViewerState.Connected ? _protocol : null;
+        private RfbProtocol ConnectedProtocol => State == ViewerState.Connected ? _protocol : null;
 
         public void SetPreferredEncoding(EncodingTypes encodingType)
         {
@@ -502,7 +502,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
         {
             if (!Settings.SetPixelFormat(newFormat))
                 return Task.CompletedTask;
-            return IsConnectedProtocol?.SetPixelFormat(newFormat) ?? Task.CompletedTask;
+            return ConnectedProtocol?.SetPixelFormat(newFormat) ?? Task.CompletedTask;
         }
 
         public void SetTightSecurityEnabled(bool enabled) => Settings.IsTightEnabled = enabled;
@@ -555,7 +555,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.Data {
             await SetPixelFormatAsync(settings.PixelFormat).ConfigureAwait(false);
         }
 
-        private Task SendEncodings() => IsConnectedProtocol?.SetEncodings(Settings.Encodings) ?? Task.CompletedTask;
+        private Task SendEncodings() => ConnectedProtocol?.SetEncodings(Settings.Encodings) ?? Task.CompletedTask;
 
         public void ResetConnectionChecker() => _connectionChecker?.Reset();
 

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
+using GalreRo.RemoteCoreSDK.Constants;
 using GalreRo.RemoteCoreSDK.Viewer.Exceptions;
 using GalreRo.RemoteCoreSDK.Viewer.Logging;
 using GalreRo.RemoteCoreSDK.Viewer.Network;
@@ -46,7 +47,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
 
         public override int GetId()
         {
-            return 7;
+            return (int)EncodingTypes.Tight;
         }
 
         internal int LastType => _lastType;
@@ -91,9 +92,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
             _streamId = -1; 
             BytesPerPixel = Format.BitsPerPixel == 32 ? 3 : Format.BitsPerPixel / 8; 
             IsRgb = BytesPerPixel != 3; 
-            byte u = await Reader.ReadByteAsync().ConfigureAwait(false);
-            CheckForStreamsReset(u & 0x0F);
-            int comp = (u >> 4) & 0x0F;
+            byte compControl = await Reader.ReadByteAsync().ConfigureAwait(false);
+            CheckForStreamsReset(compControl & 0x0F);
+            int comp = (compControl >> 4) & 0x0F;
             switch (comp)
             {
                 case FillCompType:
@@ -113,7 +114,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
                     {
                         throw new EncodingException("Compression control byte is incorrect!");
                     }
-                    await ProcessBasicType(u).ConfigureAwait(false);
+                    await ProcessBasicType(compControl).ConfigureAwait(false);
                     break;
             }
             Renderer.Refresh(Rect.Rectangle);
@@ -164,9 +165,9 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
                     else
                     {
                         byte temp = *ptr;
-                        *b = GetBlue((byte)(temp));
-                        b[1] = GetGreen((byte)(temp));
-                        b[2] = GetRed((byte)(temp));
+                        *b = GetBlue(temp);
+                        b[1] = GetGreen(temp);
+                        b[2] = GetRed(temp);
                     }
                     p32[i] = b32;
                     ptr += BytesPerPixel;
@@ -205,9 +206,8 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
                 size += (b2 & 0x7F) << 7;
                 if ((b2 & 0x80) > 0)
                 {// next
-                    int i = size;
                     byte b3 = await Reader.ReadByteAsync().ConfigureAwait(false);
-                    size = i + (b3 << 14);
+                    size += b3 << 14;
                 }
             }
             return size;
@@ -236,7 +236,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
             }
         }
 
-        private async Task ReadUncomperssedData(int size)
+        private async Task ReadUncompressedData(int size)
         {
             CheckBufferForSize(size);
             int readCount = await Reader.ReadBytesAsync(Buffer, size).ConfigureAwait(false);
@@ -248,14 +248,14 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
         
         private async Task ProcessBasicType(byte compControl)
         {
-            bool stillCompressed = false;
+            bool explicitFilter = false;
             int filterId = 0;
             if ((compControl & BasicCompTypeMask) == 0)
             {// see RFB_tight.txt
-                stillCompressed = (compControl & FilterIDMask) > 0;
+                explicitFilter = (compControl & FilterIDMask) > 0;
                 _streamId = (compControl & StreamIDMask) >> 4;
             }
-            if (stillCompressed)
+            if (explicitFilter)
             {
                 filterId = await Reader.ReadByteAsync().ConfigureAwait(false);
             }
@@ -270,13 +270,13 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
                         Logger.Trace($"Basic: {_streamId}");
                     }
                     CheckRawBufferForSize(length32Bpp);
-                    if (pixelSize >= 12)
+                    if (pixelSize >= MinSize)
                     {
                         await ReadCompressedData(pixelSize).ConfigureAwait(false);
                     }
                     else
                     {
-                        await ReadUncomperssedData(pixelSize).ConfigureAwait(false);
+                        await ReadUncompressedData(pixelSize).ConfigureAwait(false);
                     }
                     TranslateFrom8BppTo32BppEx(Buffer, Rect.Height * Rect.Width);
                     break;
@@ -307,7 +307,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
                     }
                     else
                     {
-                        await ReadUncomperssedData(dataSize).ConfigureAwait(false);
+                        await ReadUncompressedData(dataSize).ConfigureAwait(false);
                     }
                     Check32BppBufferForSize(length32Bpp);
                     fill.Invoke(Buffer32Bpp, Buffer);
@@ -325,7 +325,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.RFB.Encodings
                     }
                     else
                     {
-                        await ReadUncomperssedData(pixelSize).ConfigureAwait(false);
+                        await ReadUncompressedData(pixelSize).ConfigureAwait(false);
                     }
                     int windowSize = Rect.Width * BytesPerPixel;
                     for (int y = 0; y < Rect.Height; y++)

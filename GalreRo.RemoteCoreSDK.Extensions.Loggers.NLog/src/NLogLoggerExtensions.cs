@@ -7,8 +7,7 @@ namespace GalreRo.RemoteCoreSDK.Extensions.Loggers.NLog
         /// </summary>
         public static void UseNLog(this ILoggable loggable, LogLevel level = LogLevel.Debug, string prefix = null)
         {
-            var nlog = new NLogLogger(level, prefix);
-            loggable.SetLogger(nlog);
+            loggable.SetLogger(new NLogLogger(level, prefix));
         }
     }
 }

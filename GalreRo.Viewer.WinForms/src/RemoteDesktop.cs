@@ -162,7 +162,7 @@ namespace GalreRo.Viewer.WinForms
                 {
                     // Out-of-range values fall back to 5900 rather than throwing. 0 is accepted
                     // here, but CanStart refuses to connect with port 0.
-                    _port = RemoteDesktop.DefaultPort;;
+                    _port = RemoteDesktop.DefaultPort;
                 }
             }
         }
@@ -254,8 +254,8 @@ namespace GalreRo.Viewer.WinForms
             set
             {
                 _customCompressionLevel = value;
-                // SetCompressionLevel overwrites this with -1 while custom compression is off, so
-                // the settings hold a level code only while it is enabled.
+                // SetCompressionLevel overwrites this with Auto while custom compression is off,
+                // so the settings hold a level code only while it is enabled.
                 _coreSettings.CustomCompression = value.GetCode();
                 SetCompressionLevel();
             }
@@ -286,8 +286,8 @@ namespace GalreRo.Viewer.WinForms
             set
             {
                 _jpegQualityLevel = value;
-                // SetJpegQualityLevel overwrites this with -1 while JPEG is disallowed, so the
-                // settings hold a quality code only while JPEG is allowed.
+                // SetJpegQualityLevel overwrites this with DisableJpeg while JPEG is disallowed,
+                // so the settings hold a quality code only while JPEG is allowed.
                 _coreSettings.JpegQuality = value.GetCode();
                 SetJpegQualityLevel();
             }
@@ -992,13 +992,13 @@ namespace GalreRo.Viewer.WinForms
                 // Password is set before it is returned below.
                 Invoke(new Action(() =>
                 {
-                    var ea = new PasswordRequestedEventArgs(isPredefined);
-                    PasswordRequested.Invoke(this, ea);
+                    var args = new PasswordRequestedEventArgs(isPredefined);
+                    PasswordRequested.Invoke(this, args);
 
                     // A null password from a handler is stored as empty. The handler's Cancel
                     // value overwrites the escape flag, so it can also clear an earlier escape.
-                    Password = ea.Password ?? string.Empty;
-                    _authEscaped = ea.Cancel;
+                    Password = args.Password ?? string.Empty;
+                    _authEscaped = args.Cancel;
                 }));
             }
             else if (!isPredefined && !SuppressDefaultHandlers)
@@ -1007,15 +1007,15 @@ namespace GalreRo.Viewer.WinForms
                 // not predefined, and default handlers are not suppressed.
                 Invoke(new Action(() =>
                 {
-                    var ad = new AuthenticationDialog { HostName = $"{RemoteHostAddress ?? string.Empty}::{Port}" };
-                    if (ad.ShowDialog() != DialogResult.OK)
+                    var dialog = new AuthenticationDialog { HostName = $"{RemoteHostAddress ?? string.Empty}::{Port}" };
+                    if (dialog.ShowDialog() != DialogResult.OK)
                     {
                         // Closing the dialog any way but OK marks the attempt as escaped. Whatever
                         // was typed is still stored below.
                         _authEscaped = true;
                     }
 
-                    Password = ad.Password ?? string.Empty;
+                    Password = dialog.Password ?? string.Empty;
                 }));
             }
 
@@ -1047,7 +1047,7 @@ namespace GalreRo.Viewer.WinForms
         [Obsolete("All Dispatcher related functionality will be removed in a future major release")]
         public virtual uint? RequestDispatcherId(bool isPredefined)
         {
-            var ea = new RequestDispatcherDataEventArgs(isPredefined);
+            var args = new RequestDispatcherDataEventArgs(isPredefined);
 
             // A handler takes precedence. Otherwise the dialog is shown, unless the ID is
             // predefined or default handlers are suppressed, in which case DispatcherHostId is
@@ -1055,29 +1055,29 @@ namespace GalreRo.Viewer.WinForms
             if (DispatcherDataRequested != null)
             {
                 Invoke(new Action(() =>
-                { DispatcherDataRequested(this, ea); }));
+                { DispatcherDataRequested(this, args); }));
             }
             else
             {
-                if (!ea.IsHostIdPredefined && !SuppressDefaultHandlers)
+                if (!args.IsHostIdPredefined && !SuppressDefaultHandlers)
                 {
                     Invoke(new Action(() =>
                     {
-                        var dd = new DispatcherDataDialog();
-                        dd.ShowDialog();
+                        var dialog = new DispatcherDataDialog();
+                        dialog.ShowDialog();
 
                         // The dialog's result is not checked; HostId is read however the dialog
                         // was closed.
-                        ea.HostId = dd.HostId;
+                        args.HostId = dialog.HostId;
                     }));
                 }
                 else
                 {
-                    ea.HostId = DispatcherHostId;
+                    args.HostId = DispatcherHostId;
                 }
             }
 
-            return ea.HostId;
+            return args.HostId;
         }
 
         /// <inheritdoc />
@@ -1622,7 +1622,7 @@ namespace GalreRo.Viewer.WinForms
                     uint scanCode = (uint)(dword.High & 0xff);
                     // True when bit 31 of lParam (the transition state) is clear, which holds for
                     // key-down and sys-key-down messages. False selects the key-up handler below.
-                    var extended = (dword.Value & 0x80000000) == 0;
+                    var isKeyDown = (dword.Value & 0x80000000) == 0;
 
                     // While an IME is composing, wParam carries VK_PROCESSKEY instead of the real
                     // key, so the key is recovered from the scan code.
@@ -1646,7 +1646,7 @@ namespace GalreRo.Viewer.WinForms
                     {
                         var keyArgs = new KeyEventArgs((Keys)keycode);
                         Action<object, KeyEventArgs, uint> handler = _keyboardController.KeyDownHandler;
-                        if (extended == false)
+                        if (!isKeyDown)
                         {
                             handler = _keyboardController.KeyUpHandler;
                         }

@@ -20,7 +20,7 @@ namespace GalreRo.Viewer.WinForms.Data
     /// </summary>
     internal class ScreenConfigurator
     {
-        private readonly RemoteDesktop _rd;
+        private readonly RemoteDesktop _remoteDesktop;
         private readonly ISdkLogger _localLogger;
         private readonly object _bitmapLock = new object();
         private Bitmap _bitmap;
@@ -28,11 +28,11 @@ namespace GalreRo.Viewer.WinForms.Data
         private DesktopConfiguration _desktopConfiguration;
         private bool _uiCleared;
 
-        public ScreenConfigurator(RemoteDesktop rd, ILoggerFactory loggersConnector)
+        public ScreenConfigurator(RemoteDesktop remoteDesktop, ILoggerFactory loggersConnector)
         {
-            _rd = rd;
+            _remoteDesktop = remoteDesktop;
             _localLogger = loggersConnector.CreateLocalLogger(nameof(ScreenConfigurator));
-            PositionStrategy = new ClippedPositionStrategy(rd);
+            PositionStrategy = new ClippedPositionStrategy(remoteDesktop);
         }
 
         public event EventHandler<RemoteScreen> CurrentRemoteScreenChanged;
@@ -48,15 +48,15 @@ namespace GalreRo.Viewer.WinForms.Data
 
         public void UpdateScale()
         {
-            PositionStrategy.SetScale(_rd.Scale);
+            PositionStrategy.SetScale(_remoteDesktop.Scale);
             UpdateLayout();
         }
 
         public void SetAutoScale(bool autoScale)
         {
-            PositionStrategy = autoScale ? new AutoScalePositionStrategy(_rd) : (IPositionStrategy)new ClippedPositionStrategy(_rd);
+            PositionStrategy = autoScale ? new AutoScalePositionStrategy(_remoteDesktop) : (IPositionStrategy)new ClippedPositionStrategy(_remoteDesktop);
             PositionStrategy.SetScreenRectangle(ScreenRectangle);
-            PositionStrategy.SetScale(_rd.Scale);
+            PositionStrategy.SetScale(_remoteDesktop.Scale);
             UpdateLayout();
         }
 
@@ -69,9 +69,9 @@ namespace GalreRo.Viewer.WinForms.Data
             OnUi(() =>
             {
                 // Setting the minimum size turns scrolling on, so it goes first.
-                _rd.AutoScrollMinSize = PositionStrategy.IsAutoScroll && !ScreenRectangle.IsEmpty ? PositionStrategy.MinSize : Size.Empty;
-                _rd.AutoScroll = PositionStrategy.IsAutoScroll;
-                _rd.Invalidate();
+                _remoteDesktop.AutoScrollMinSize = PositionStrategy.IsAutoScroll && !ScreenRectangle.IsEmpty ? PositionStrategy.MinSize : Size.Empty;
+                _remoteDesktop.AutoScroll = PositionStrategy.IsAutoScroll;
+                _remoteDesktop.Invalidate();
             });
         }
 
@@ -147,7 +147,7 @@ namespace GalreRo.Viewer.WinForms.Data
             if (update.IsEmpty)
                 return;
             args.FramebufferProvider.Reserve(fb => CopyToBitmap(fb, update));
-            OnUi(() => _rd.Invalidate(PositionStrategy.GetUpdateRectange(update)));
+            OnUi(() => _remoteDesktop.Invalidate(PositionStrategy.GetUpdateRectange(update)));
         }
 
         private void CopyToBitmap(FrameBuffer fb, Rectangle update)
@@ -184,7 +184,7 @@ namespace GalreRo.Viewer.WinForms.Data
                 // The control paints opaquely, so what lies around the screen is filled here.
                 var screen = _bitmap == null ? Rectangle.Empty : PositionStrategy.GetScreenRectangle();
                 using (var around = new Region(e.ClipRectangle))
-                using (var background = new SolidBrush(_rd.BackColor))
+                using (var background = new SolidBrush(_remoteDesktop.BackColor))
                 {
                     around.Exclude(screen);
                     e.Graphics.FillRegion(background, around);
@@ -263,7 +263,7 @@ namespace GalreRo.Viewer.WinForms.Data
                 _bitmap = null;
                 _uiCleared = true;
             }
-            OnUi(() => _rd.Invalidate());
+            OnUi(() => _remoteDesktop.Invalidate());
         }
 
         public void ResetState()
@@ -278,10 +278,10 @@ namespace GalreRo.Viewer.WinForms.Data
 
         private void OnUi(Action action)
         {
-            if (!_rd.IsHandleCreated)
+            if (!_remoteDesktop.IsHandleCreated)
                 action();
-            else if (_rd.InvokeRequired)
-                _rd.BeginInvoke(action);
+            else if (_remoteDesktop.InvokeRequired)
+                _remoteDesktop.BeginInvoke(action);
             else
                 action();
         }

@@ -130,7 +130,7 @@ namespace GalreRo.Viewer.WinForms.Input
             // A new sender starts with no buttons held. A null sender throws
             // ArgumentNullException.
             _buttonMask = 0;
-            _sender = sender ?? throw new ArgumentNullException("sender");
+            _sender = sender ?? throw new ArgumentNullException(nameof(sender));
         }
 
         public void ResetSender()

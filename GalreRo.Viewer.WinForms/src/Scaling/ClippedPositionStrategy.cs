@@ -70,11 +70,11 @@ namespace GalreRo.Viewer.WinForms.Scaling
             int width = ScaledWidth < ClientRectangle.Width
                             ? ScaledWidth
                             : ClientRectangle.Width;
-            int higth = ScaledHeight < ClientRectangle.Height
+            int height = ScaledHeight < ClientRectangle.Height
                             ? ScaledHeight
                             : ClientRectangle.Height;
             var transScreen = new Rectangle(
-                transX, transY, width, higth);
+                transX, transY, width, height);
             return transScreen.Contains(x, y);
         }
 

@@ -117,7 +117,7 @@ public class FileTransferPanel : Control
 
     private static async void PathChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not FileTransferPanel ftp)
+        if (d is not FileTransferPanel panel)
         {
             return;
         }
@@ -133,7 +133,7 @@ public class FileTransferPanel : Control
         {
             // A path change always forces a reload, and the previous path becomes the fallback if
             // the new folder cannot be read.
-            await ftp.UpdateNodes(newPath, force: true, fallbackPath: e.OldValue as string ?? RootPath);
+            await panel.UpdateNodes(newPath, force: true, fallbackPath: e.OldValue as string ?? RootPath);
         }
         catch (Exception)
         {
@@ -148,7 +148,7 @@ public class FileTransferPanel : Control
 
     private static async void CoreChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not FileTransferPanel ftp)
+        if (d is not FileTransferPanel panel)
         {
             return;
         }
@@ -157,17 +157,17 @@ public class FileTransferPanel : Control
         // before its first load.
         if (e.NewValue is IFileTransferCore newCore)
         {
-            newCore.Error += ftp.OnCoreError;
+            newCore.Error += panel.OnCoreError;
         }
 
         if (e.OldValue is IFileTransferCore oldCore)
         {
-            oldCore.Error -= ftp.OnCoreError;
+            oldCore.Error -= panel.OnCoreError;
         }
 
-        await ftp.UpdateNodes(force: false);
+        await panel.UpdateNodes(force: false);
 
-        ftp.InvalidateAllCommands();
+        panel.InvalidateAllCommands();
     }
 
     private void InvalidateCommands(params ICommand[] args)
@@ -197,12 +197,12 @@ public class FileTransferPanel : Control
 
     private static async void SidePropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not FileTransferPanel ftp)
+        if (d is not FileTransferPanel panel)
         {
             return;
         }
 
-        await ftp.UpdateNodes(force: false);
+        await panel.UpdateNodes(force: false);
     }
 
     public FileTransferSide Side
@@ -258,8 +258,8 @@ public class FileTransferPanel : Control
                 $"{nameof(FileTransferCore)} should be accessed before copying files");
         }
 
-        // The direction follows Side: a Local panel uploads, a Remote panel downloads, and None
-        // throws.
+        // The direction follows Side: a Local panel uploads, a Remote panel downloads, and
+        // Undefined throws.
         return Side switch
         {
             FileTransferSide.Local => FileTransferCore.Upload(fileInfos, pathToTarget, CurrentPath),
@@ -276,8 +276,7 @@ public class FileTransferPanel : Control
             return;
         }
 
-        var levelUpPath = GetLevelUpPath();
-        CurrentPath = levelUpPath;
+        CurrentPath = GetLevelUpPath();
     }
 
     /// <summary>

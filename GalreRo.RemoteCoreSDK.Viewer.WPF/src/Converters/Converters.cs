@@ -120,9 +120,9 @@ internal class SizeToFileSizeStringConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // Only long values are formatted; other numeric types give an empty string.
-        if (value is long uValue)
+        if (value is long size)
         {
-            return uValue.ToFileSizeString();
+            return size.ToFileSizeString();
         }
 
         return string.Empty;

@@ -29,8 +29,8 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF.Dialogs
             // Tests the current text with the new input appended, not inserted at the caret. For
             // example, "42" + "7" gives 427, which is accepted. "4294967295" + "1" overflows uint
             // and is rejected.
-            Boolean isText = UInt32.TryParse(((TextBox)sender).Text + e.Text, out UInt32 id);
-            e.Handled = !isText;
+            Boolean isNumber = UInt32.TryParse(((TextBox)sender).Text + e.Text, out UInt32 id);
+            e.Handled = !isNumber;
         }
 
         private void ButtonClick(object sender, RoutedEventArgs e)

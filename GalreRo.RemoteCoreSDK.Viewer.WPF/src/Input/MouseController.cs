@@ -21,7 +21,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF.Input
     private double _x;
     private double _y;
     private Rectangle _desktopRect;
-    private Border _image;
+    private Border _view;
     private IRFBPointerEventsSender _sender;
 
     public void SetSize(Rectangle rect)
@@ -89,31 +89,29 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF.Input
 
     /// <summary>
     /// Maps the view position onto the desktop rectangle, e.g. width 1920, view width 960, _x 100,
-    /// X 0 gives 200. Until a move has set _image, the scale is 1.
+    /// X 0 gives 200. Until a move has set _view, the scale is 1.
     /// </summary>
     internal int xScaled()
     {
       double xScale = 1;
-      if (_desktopRect.Width > 1 && _image?.ActualWidth > 0)
+      if (_desktopRect.Width > 1 && _view?.ActualWidth > 0)
       {
-        xScale = _desktopRect.Width / _image.ActualWidth;
+        xScale = _desktopRect.Width / _view.ActualWidth;
       }
 
-      int x = (int)(_x * xScale + _desktopRect.X);
-      return x;
+      return (int)(_x * xScale + _desktopRect.X);
     }
 
     internal int yScaled()
     {
       double yScale = 1;
-      if (_desktopRect.Width > 1 && _image?.ActualHeight > 0)
+      if (_desktopRect.Width > 1 && _view?.ActualHeight > 0)
       {
         // Height uses the same ratio rule as xScaled.
-        yScale = _desktopRect.Height / _image.ActualHeight;
+        yScale = _desktopRect.Height / _view.ActualHeight;
       }
 
-      int y = (int)(_y * yScale + _desktopRect.Y);
-      return y;
+      return (int)(_y * yScale + _desktopRect.Y);
     }
 
     internal async void MouseMoveHandler(object sender, MouseEventArgs e)
@@ -125,7 +123,7 @@ namespace GalreRo.RemoteCoreSDK.Viewer.WPF.Input
 
       if (!(sender is Border control)) return;
       // The view used for scaling is taken from the sender of the latest move.
-      _image = control;
+      _view = control;
 
       System.Windows.Point point = e.GetPosition(control);
       // Moves under half a pixel on both axes are not sent.
